@@ -1,0 +1,1 @@
+using System.Linq;using Library;using Library.SystemModels;namespace Client.UserModels;public static class AlchemyGroundAppearance{public const float BasicScale=.75f;public static float ScaleFor(ItemInfo?item)=>item?.ItemType==ItemType.Elixir&&AlchemyRules.Basics.Any(recipe=>recipe.Name==item.ItemName&&recipe.Effect==item.ItemEffect)?BasicScale:1;}
