@@ -1,0 +1,333 @@
+namespace Library
+{
+    public enum MirClass : byte
+    {
+        Warrior,
+        Wizard,
+        Taoist,
+        Assassin,
+    }
+
+    public enum MirGender : byte
+    {
+        Male,
+        Female,
+    }
+
+    public enum HorseType : byte
+    {
+        None,
+        Brown,
+        White,
+        Red,
+        Black,
+    }
+
+    public enum Element : byte
+    {
+        None,
+        Fire,
+        Ice,
+        Lightning,
+        Wind,
+        Holy,
+        Dark,
+        Phantom,
+    }
+
+    public enum Rarity : byte
+    {
+        Common,
+        Superior,
+        Elite,
+        Uncommon,
+        Rare,
+        Epic,
+        Legendary,
+        Mythical,
+    }
+
+    public enum ItemType : byte
+    {
+        Nothing,
+        Consumable,
+        Weapon,
+        Armour,
+        Torch,
+        Helmet,
+        Necklace,
+        Bracelet,
+        Ring,
+        Shoes,
+        Poison,
+        Amulet,
+        Scroll,
+        DarkStone,
+        SocketGem,
+        Gem,
+        Ore,
+        Herb,
+        Elixir,
+        Book,
+        Card,
+        Flower,
+        Shield,
+        Emblem,
+        HorseArmour,
+        PurityStone,
+    }
+
+    /// <summary>Item effects the files name; the elixir effects are read by number (12, 14, 15, 104, 106, 107, 108).</summary>
+    public enum ItemEffect
+    {
+        None = 0,
+        Damage = 13,
+        AlchemyRecipeScroll = 200,
+        GemRecipeScroll = 201,
+    }
+
+    public enum MonsterFlag
+    {
+        None,
+        Shinsu,
+    }
+
+    public enum MonsterImage
+    {
+        None,
+        Meadowleaf,
+        Goldenbloom,
+        VioletBlossom,
+        Emberflower,
+        CrimsonBloom,
+        Shadowfern,
+        FrostLotus,
+        Starbloom,
+        SpiritMushroom,
+        Shinsu,
+        ShinsuFire,
+        ShinsuIce,
+        ShinsuLightning,
+        ShinsuWind,
+        ShinsuHoly,
+        ShinsuDark,
+    }
+
+    public enum MirAnimation
+    {
+        Standing,
+        Walking,
+        Pushed,
+        Attack1,
+        Attack2,
+        Attack3,
+        Harvest,
+        Show,
+        SitDown,
+        Stance,
+        Stance2,
+        Revive,
+        Skeleton,
+    }
+
+    public enum DemonLordSkill
+    {
+        Hellfire,
+        Beckon,
+        Purification,
+        Judgement,
+        Eruption,
+        ShadowRift,
+        MeteorRain,
+        Malediction,
+    }
+
+    public enum PassiveNodeType
+    {
+        Start,
+        Minor,
+        Normal,
+        Notable,
+        Keystone,
+    }
+
+    public enum PassiveNodeFamily
+    {
+        Core,
+        Defense,
+        Elements,
+        Offense,
+        Utility,
+        Vitality,
+    }
+
+    public enum LibraryFile
+    {
+        None,
+        BaseMagic,
+        CardArt,
+        CardDuel,
+        Castle,
+        Dialogue,
+        Effect,
+        ElfMonster61,
+        GameInter,
+        GameObjects,
+        GameObjects3,
+        Interface,
+        Interface3,
+        JobSystem1,
+        Mon2_Effect,
+        Mon3_Effect,
+        Mon4_Effect1,
+        Mon9_Effect1,
+        MonMagicEx,
+        NPCPart10,
+        ObjectEffect,
+        Prguide_UI,
+        Prguse,
+        Prguse3,
+        ProfAdvGem,
+        ProgUse,
+        Sakura,
+        ShinsuFire,
+        ShinsuIce,
+        ShinsuLightning,
+        ShinsuWind,
+        ShinsuHoly,
+        ShinsuDark,
+        ShujinkoMonster62,
+        ShujinkoMonster62_2,
+        ShujinkoMonster62_3,
+        ShujinkoMonster62_4,
+        ShujinkoMonster62_5,
+        ShujinkoMonster62_6,
+        ShujinkoMonster63,
+        ShujinkoMonster63_2,
+        ShujinkoMonster63_3,
+        ShujinkoMonster63_4,
+        Tool,
+        UI,
+    }
+
+    public enum BuffType
+    {
+        None,
+        AdamantineOfWater,
+        AdamantineOfWind,
+        BackFromDeath,
+        BestMixerBlessing,
+        BloodLust,
+        BloodlustBlessing,
+        BoneFamiliarBlessing,
+        CelestialLight,
+        Cloak,
+        Concentration,
+        CounterAttack,
+        DarkConversion,
+        Defiance,
+        ElementalBarrier,
+        ElementalSuperiority,
+        ErosionOfHope,
+        EssenceOfWater,
+        EssenceOfWind,
+        Evasion,
+        FortuneBlessing,
+        GhostWalk,
+        Guidance,
+        Heal,
+        HungerBlessing,
+        Invincibility,
+        Invisibility,
+        JudgementOfHeaven,
+        LifeSteal,
+        LifeStealBlessing,
+        LightningBlessing,
+        MagicResistance,
+        MagicShield,
+        Might,
+        PetBlessing,
+        PetEnhancer,
+        PotionResistance,
+        PurificationOfBody,
+        RagingWind,
+        ReflectDamage,
+        Renounce,
+        Resilience,
+        RevivalInstinct,
+        RingOfHeroBlessing,
+        SprintBlessing,
+        StrengthOfFaith,
+        SuperiorMagicShield,
+        TemptationOfDemon,
+        TemptationOfDemonPet,
+        TemptationOfFlesh,
+        TemptationOfWolf,
+        TemptationOfWolfPet,
+        TightWorkBlessing,
+        Transparency,
+        UltimateEnhancer,
+        UndeadCrusherBlessing,
+        UnyieldingForce,
+        WonderDrug,
+        WonderDrugPill,
+    }
+
+    public enum Stat
+    {
+        None,
+        Health,
+        Mana,
+        HealthPercent,
+        ManaPercent,
+        MinAC,
+        MaxAC,
+        MinMR,
+        MaxMR,
+        MinDC,
+        MaxDC,
+        MinMC,
+        MaxMC,
+        MinSC,
+        MaxSC,
+        Accuracy,
+        Agility,
+        AttackSpeed,
+        Luck,
+        Light,
+        Strength,
+        Comfort,
+        CriticalChance,
+        CriticalDamage,
+        LifeSteal,
+        FireAttack,
+        IceAttack,
+        LightningAttack,
+        WindAttack,
+        HolyAttack,
+        DarkAttack,
+        PhantomAttack,
+        FireResistance,
+        IceResistance,
+        LightningResistance,
+        WindResistance,
+        HolyResistance,
+        DarkResistance,
+        PhantomResistance,
+        PhysicalDefencePercent,
+        MagicDefencePercent,
+        DCPercent,
+        MCPercent,
+        SCPercent,
+        ExperienceRate,
+        GoldRate,
+        DropRate,
+        SkillRate,
+        PickUpRadius,
+        BagWeight,
+        WearWeight,
+        HandWeight,
+        PetDCPercent,
+        Duration,
+    }
+}

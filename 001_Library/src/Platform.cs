@@ -1,0 +1,49 @@
+using System.Collections;
+using System.Text.RegularExpressions;
+
+namespace System
+{
+    /// <summary>
+    /// The .NET 5+ members the project calls, written for net48 as C# 14 extension members so the calling lines stay as they are.
+    /// </summary>
+    public static class PlatformExtensions
+    {
+        extension(Math)
+        {
+            public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
+            public static long Clamp(long value, long min, long max) => value < min ? min : value > max ? max : value;
+            public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
+            public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
+            public static decimal Clamp(decimal value, decimal min, decimal max) => value < min ? min : value > max ? max : value;
+        }
+
+        extension(double)
+        {
+            public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
+        }
+
+        extension(Enum)
+        {
+            public static bool IsDefined<T>(T value) where T : struct, Enum => Enum.IsDefined(typeof(T), value);
+            public static T[] GetValues<T>() where T : struct, Enum => (T[])Enum.GetValues(typeof(T));
+        }
+
+        extension(ArgumentNullException)
+        {
+            public static void ThrowIfNull(object? argument, string? paramName = null)
+            {
+                if (argument == null) throw new ArgumentNullException(paramName);
+            }
+        }
+
+        extension<TKey, TValue>(IDictionary<TKey, TValue> dictionary)
+        {
+            public bool TryAdd(TKey key, TValue value)
+            {
+                if (dictionary.ContainsKey(key)) return false;
+                dictionary.Add(key, value);
+                return true;
+            }
+        }
+    }
+}

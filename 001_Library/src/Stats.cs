@@ -1,0 +1,44 @@
+namespace Library
+{
+    /// <summary>A set of stat values; zero entries are absent from Values.</summary>
+    public sealed class Stats
+    {
+        public Dictionary<Stat, int> Values { get; set; } = new Dictionary<Stat, int>();
+
+        public int this[Stat stat]
+        {
+            get => Values.TryGetValue(stat, out int value) ? value : 0;
+            set
+            {
+                if (value == 0) Values.Remove(stat);
+                else Values[stat] = value;
+            }
+        }
+
+        /// <summary>Adds every value of <paramref name="stats"/>; with <paramref name="removeZero"/> a sum of zero drops the entry.</summary>
+        public void Add(Stats stats, bool removeZero)
+        {
+            if (stats == null) return;
+            foreach (KeyValuePair<Stat, int> pair in stats.Values)
+            {
+                int value = this[pair.Key] + pair.Value;
+                if (value == 0 && !removeZero) Values[pair.Key] = 0;
+                else this[pair.Key] = value;
+            }
+        }
+
+        /// <summary>The element with the highest attack value; None when no element attack is set.</summary>
+        public Element GetAffinityElement()
+        {
+            Element result = Element.None;
+            int best = 0;
+            for (Stat stat = Stat.FireAttack; stat <= Stat.PhantomAttack; stat++)
+            {
+                if (this[stat] <= best) continue;
+                best = this[stat];
+                result = (Element)((int)Element.Fire + (stat - Stat.FireAttack));
+            }
+            return result;
+        }
+    }
+}
