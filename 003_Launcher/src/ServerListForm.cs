@@ -155,7 +155,9 @@ namespace Launcher
                 statusLabel.Text = $"Error loading servers: {ex.Message}";
             }
 
+            string status = statusLabel.Text;
             UpdateDataGridView();
+            statusLabel.Text = status;
         }
 
         private void UpdateDataGridView()
