@@ -243,7 +243,6 @@ public static class PassiveTreeReferenceLayout
     {
         // Keep the class id before clearing it, because the split at the end depends on it.
         var cid = tree.ClassId;
-        tree.ClassId = -1;
 
         // NextNodeId is incremented once per template entry, so this keeps the increments below
         // int overflow. The check subtracts from MaxValue so the comparison cannot overflow
@@ -251,6 +250,7 @@ public static class PassiveTreeReferenceLayout
         // untouched.
         if (tree.NextNodeId > int.MaxValue - (Layout.Length + 1))
             throw new ArgumentException("No quedan suficientes IDs para la plantilla.");
+        tree.ClassId = -1;
 
         // ToDictionary on an array runs at once, giving consecutive ids in array order. For
         // example, with NextNodeId at 500, template 1 becomes 500, template 2 becomes 501 and
