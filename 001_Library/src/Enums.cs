@@ -330,4 +330,105 @@ namespace Library
         PetDCPercent,
         Duration,
     }
+
+    public enum MirDirection : byte
+    {
+        Up,
+        UpRight,
+        Right,
+        DownRight,
+        Down,
+        DownLeft,
+        Left,
+        UpLeft,
+    }
+
+    public enum MirAction : byte
+    {
+        Standing,
+        Moving,
+        Attack1,
+        Attack2,
+        Attack3,
+    }
+
+    public enum ObjectType : byte
+    {
+        None,
+        Player,
+        Item,
+        NPC,
+        Monster,
+    }
+
+    public enum MessageType
+    {
+        Normal,
+        Shout,
+        System,
+        GameMaster,
+        Group,
+        WhisperIn,
+        WhisperOut,
+        Guild,
+        Hint,
+    }
+
+    public enum GridType
+    {
+        None,
+        Inventory,
+        Equipment,
+        Belt,
+        BeltShortcut,
+        Storage,
+    }
+
+    public enum EquipmentSlot
+    {
+        Weapon,
+        Armour,
+        Helmet,
+        Torch,
+        Necklace,
+        BraceletL,
+        BraceletR,
+        RingL,
+        RingR,
+        Shoes,
+        Poison,
+        Amulet,
+        Flower,
+        HorseArmour,
+        Emblem,
+        Shield,
+    }
+
+    [Flags]
+    public enum UserItemFlags
+    {
+        None = 0,
+        Locked = 1,
+        QuestItem = 2,
+        Bound = 4,
+    }
+
+    /// <summary>Classes allowed to use an item: bit 1 &lt;&lt; (int)MirClass.</summary>
+    [Flags]
+    public enum RequiredClass : byte
+    {
+        None = 0,
+        Warrior = 1,
+        Wizard = 2,
+        Taoist = 4,
+        Assassin = 8,
+        All = Warrior | Wizard | Taoist | Assassin,
+    }
+
+    public enum NPCDialogType
+    {
+        None,
+        Sell,
+        Repair,
+    }
 }

@@ -6,6 +6,26 @@ namespace Library
     {
         /// <summary>Cells between two points, moving in eight directions.</summary>
         public static int Distance(Point a, Point b) => Math.Max(Math.Abs(a.X - b.X), Math.Abs(a.Y - b.Y));
+
+        public static bool InRange(Point a, Point b, int range) => Distance(a, b) <= range;
+
+        /// <summary>The point <paramref name="distance"/> cells from <paramref name="location"/> towards <paramref name="direction"/> (Up is -Y).</summary>
+        public static Point Move(Point location, MirDirection direction, int distance = 1)
+        {
+            int d = (int)direction;
+            int x = d is 1 or 2 or 3 ? 1 : d is 5 or 6 or 7 ? -1 : 0;
+            int y = d is 7 or 0 or 1 ? -1 : d is 3 or 4 or 5 ? 1 : 0;
+            return new Point(location.X + x * distance, location.Y + y * distance);
+        }
+
+        /// <summary>The nearest of the eight directions from <paramref name="source"/> towards <paramref name="destination"/>.</summary>
+        public static MirDirection DirectionFromPoint(Point source, Point destination)
+        {
+            double angle = Math.Atan2(destination.X - source.X, source.Y - destination.Y) * 4 / Math.PI; // 0 = Up, clockwise
+            return (MirDirection)(((int)Math.Round(angle) + 8) % 8);
+        }
+
+        public static MirDirection ShiftDirection(MirDirection direction, int shift) => (MirDirection)(((int)direction + shift % 8 + 8) % 8);
     }
 
     /// <summary>One animation: frames Start..Start+Count-1, Skip frames per direction, Duration per frame.</summary>

@@ -10,6 +10,7 @@ namespace Library
         public static DBCollection<MonsterInfo> MonsterInfoList { get; } = new DBCollection<MonsterInfo>();
         public static DBCollection<MapInfo> MapInfoList { get; } = new DBCollection<MapInfo>();
         public static DBCollection<NPCInfo> NPCInfoList { get; } = new DBCollection<NPCInfo>();
+        public static DBCollection<NPCPage> NPCPageList { get; } = new DBCollection<NPCPage>();
         public static DBCollection<QuestInfo> QuestInfoList { get; } = new DBCollection<QuestInfo>();
         public static DBCollection<MilestoneInfo> MilestoneInfoList { get; } = new DBCollection<MilestoneInfo>();
         public static DBCollection<MilestoneInfoTask> MilestoneTaskInfoList { get; } = new DBCollection<MilestoneInfoTask>();

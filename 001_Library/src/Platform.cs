@@ -36,6 +36,22 @@ namespace System
             }
         }
 
+        extension(string text)
+        {
+            public string Replace(string oldValue, string newValue, StringComparison comparisonType)
+            {
+                if (string.IsNullOrEmpty(oldValue)) throw new ArgumentException("The value cannot be empty.", nameof(oldValue));
+                Text.StringBuilder result = new();
+                int start = 0, index;
+                while ((index = text.IndexOf(oldValue, start, comparisonType)) >= 0)
+                {
+                    result.Append(text, start, index - start).Append(newValue);
+                    start = index + oldValue.Length;
+                }
+                return result.Append(text, start, text.Length - start).ToString();
+            }
+        }
+
         extension<TKey, TValue>(IDictionary<TKey, TValue> dictionary)
         {
             public bool TryAdd(TKey key, TValue value)
