@@ -16,6 +16,9 @@ namespace Library
         public int CurrentDurability { get; set; }
         public UserItemFlags Flags { get; set; }
         public Stats AddedStats { get; set; } = new Stats();
+        public TimeSpan ExpireTime { get; set; }
+        /// <summary>The item's open sockets; a slot without an entry is closed.</summary>
+        public List<ClientItemSocket> Sockets { get; set; } = new List<ClientItemSocket>();
 
         /// <summary>Bag weight of the whole stack.</summary>
         [IgnorePropertyPacket]
@@ -46,6 +49,8 @@ namespace Library
             Flags = item.Flags;
             AddedStats = new Stats();
             AddedStats.Add(item.AddedStats, false);
+            ExpireTime = item.ExpireTime;
+            Sockets = item.Sockets.ToList();
         }
 
         [CompleteObject]
@@ -53,6 +58,13 @@ namespace Library
         {
             Info = Globals.ItemInfoList.Binding.FirstOrDefault(x => x.Index == InfoIndex);
         }
+    }
+
+    /// <summary>An open socket of an item and the gem set in it (null while empty).</summary>
+    public sealed class ClientItemSocket
+    {
+        public int Slot { get; set; }
+        public ClientUserItem Gem { get; set; }
     }
 
     /// <summary>A cell of an item grid, and how many of its stack an action takes.</summary>

@@ -81,6 +81,7 @@ namespace Library
     public enum ItemEffect
     {
         None = 0,
+        Gold = 1,
         Damage = 13,
         AlchemyRecipeScroll = 200,
         GemRecipeScroll = 201,
@@ -149,6 +150,8 @@ namespace Library
         Normal,
         Notable,
         Keystone,
+        ScoreNode,
+        Mastery,
     }
 
     public enum PassiveNodeFamily
@@ -159,6 +162,10 @@ namespace Library
         Offense,
         Utility,
         Vitality,
+        Blood,
+        Frost,
+        Storm,
+        Void,
     }
 
     public enum LibraryFile
@@ -314,6 +321,7 @@ namespace Library
         HolyResistance,
         DarkResistance,
         PhantomResistance,
+        PhysicalResistance,
         PhysicalDefencePercent,
         MagicDefencePercent,
         DCPercent,
@@ -430,5 +438,16 @@ namespace Library
         None,
         Sell,
         Repair,
+        GemWorkshop,
+        Alchemy,
+    }
+
+    /// <summary>How the server answered a brew (NPCAlchemyResult).</summary>
+    public enum AlchemyCraftStatus
+    {
+        Success,
+        AlreadyRunning,
+        Refused,
+        Cancelled,
     }
 }

@@ -36,6 +36,20 @@ namespace System
             }
         }
 
+        extension(ObjectDisposedException)
+        {
+            public static void ThrowIf(bool condition, object instance)
+            {
+                if (condition) throw new ObjectDisposedException(instance?.GetType().FullName);
+            }
+        }
+
+        extension(RegexOptions)
+        {
+            /// <summary>net48 has only the backtracking engine; callers keep their match timeout.</summary>
+            public static RegexOptions NonBacktracking => RegexOptions.None;
+        }
+
         extension(string text)
         {
             public string Replace(string oldValue, string newValue, StringComparison comparisonType)
@@ -61,5 +75,20 @@ namespace System
                 return true;
             }
         }
+    }
+
+    /// <summary>Single-precision maths (net48 has only Math).</summary>
+    public static class MathF
+    {
+        public const float PI = (float)Math.PI;
+        public static float Sqrt(float x) => (float)Math.Sqrt(x);
+        public static float Sin(float x) => (float)Math.Sin(x);
+        public static float Cos(float x) => (float)Math.Cos(x);
+        public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
+        public static float Pow(float x, float y) => (float)Math.Pow(x, y);
+        public static float Floor(float x) => (float)Math.Floor(x);
+        public static float Round(float x) => (float)Math.Round(x);
+        public static float Min(float x, float y) => Math.Min(x, y);
+        public static float Max(float x, float y) => Math.Max(x, y);
     }
 }

@@ -41,4 +41,34 @@ namespace Library
             return result;
         }
     }
+
+    /// <summary>How a stat reads: Maximum stats are percentages.</summary>
+    public enum StatType
+    {
+        Default,
+        Maximum,
+    }
+
+    /// <summary>How a stat is shown (its title, format and mode).</summary>
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class StatDescription : Attribute
+    {
+        public string Title { get; set; }
+        public string Format { get; set; }
+        public StatType Mode { get; set; }
+    }
+
+    /// <summary>The eight resistances (seven elements and physical); each point of one is 10%.</summary>
+    public static class Resistance
+    {
+        public static readonly Stat[] LegacyStats =
+        {
+            Stat.FireResistance, Stat.IceResistance, Stat.LightningResistance, Stat.WindResistance,
+            Stat.HolyResistance, Stat.DarkResistance, Stat.PhantomResistance, Stat.PhysicalResistance,
+        };
+
+        public static bool IsResistance(Stat stat) => Array.IndexOf(LegacyStats, stat) >= 0;
+
+        public static int Percentage(Stats stats, Stat stat) => stats == null || !IsResistance(stat) ? 0 : stats[stat] * 10;
+    }
 }

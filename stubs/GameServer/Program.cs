@@ -54,10 +54,12 @@ namespace GameServer
         public int Map { get; set; }
         public int X { get; set; }
         public int Y { get; set; }
+        /// <summary>A bag item's durability (an ore's purity in thousandths of a percent).</summary>
+        public int Durability { get; set; }
     }
 
     /// <summary>A character as the settings give it; its state lives on here between sessions.</summary>
-    internal sealed class Character
+    internal sealed partial class Character
     {
         public int Index { get; set; }
         public string Name { get; set; }
@@ -167,7 +169,10 @@ namespace GameServer
                 character.Bag = new ClientUserItem[Settings.InventorySize];
                 character.Worn = new ClientUserItem[Enum.GetValues(typeof(EquipmentSlot)).Length];
                 for (int i = 0; i < character.Inventory.Count; i++)
+                {
                     character.Bag[i] = Slotted(NewItem(character.Inventory[i].Item, character.Inventory[i].Count), i);
+                    character.Bag[i].CurrentDurability = character.Inventory[i].Durability;
+                }
                 foreach (SpawnSettings worn in character.Equipment)
                     character.Worn[(int)worn.Slot] = Slotted(NewItem(worn.Item, worn.Count), (int)worn.Slot);
             }
@@ -206,7 +211,7 @@ namespace GameServer
         }
     }
 
-    internal sealed class Connection
+    internal sealed partial class Connection
     {
         private readonly TcpClient _client;
         private readonly NetworkStream _stream;
@@ -270,10 +275,20 @@ namespace GameServer
                 case C.NPCCall p when _player != null: NPCCall(p.ObjectID); break;
                 case C.NPCButtonPress p when _player?.NPCPage != null: NPCButton(p.ButtonID); break;
                 case C.NPCClose when _player != null: _player.NPC = null; _player.NPCPage = null; break;
+                case C.ItemUse p when _player != null && AlchemyScroll(p.Link) != null: LearnAlchemyRecipe(p.Link); break;
                 case C.ItemUse p when _player != null: ItemUse(p.Link); break;
+                case C.NPCAlchemyCraft p when _player != null: AlchemyCraft(p); break;
+                case C.NPCAlchemyCancel p when _player != null: AlchemyCancel(p.OperationId); break;
                 case C.ItemMove p when _player != null: ItemMove(p); break;
                 case C.ItemDrop p when _player != null: ItemDrop(p.Link); break;
                 case C.PickUp when _player != null: PickUp(); break;
+                case C.PassiveTreeRequest p when _player != null: PassiveTreeRequest(p); break;
+                case C.PassiveTreeAllocate p when _player != null: PassiveTreeAllocate(p); break;
+                case C.PassiveTreeReset when _player != null: PassiveTreeReset(); break;
+                case C.PassiveTreeSave p when _player != null: PassiveTreeSave(p); break;
+                case C.NPCSocketCombine p when _player != null: SocketCombine(p); break;
+                case C.NPCSocket p when _player != null: Socket(p); break;
+                case Packet when _player != null && Cards.Process(_player, packet): break;
                 default: Program.Log($"#{_id} ({Who}) ignored {packet.GetType().Name}"); break;
             }
         }
@@ -324,6 +339,7 @@ namespace GameServer
                 Send(ob.Appear());
             Program.Objects.Add(_player);
             Program.Broadcast(_player, _player.Appear());
+            SendGemsAndProfessions();
         }
 
         private void Logout()
@@ -345,6 +361,7 @@ namespace GameServer
         private void LeaveGame()
         {
             if (_player == null) return;
+            Cards.Leave(_player);
             Character character = _player.Character;
             character.X = _player.Location.X;
             character.Y = _player.Location.Y;
@@ -396,6 +413,7 @@ namespace GameServer
         {
             NPCPage page = _player.NPCPage.Buttons.FirstOrDefault(x => x.ButtonID == buttonID)?.DestinationPage;
             Program.Log($"#{_id} {Who} NPC button {buttonID} on page {_player.NPCPage.Index}: {(page != null ? "page " + page.Index : "no page")}");
+            if (page != null && Cards.OpenFromPage(_player, page)) return;
             if (page != null) ShowPage(_player.NPC, page);
         }
 
@@ -403,6 +421,7 @@ namespace GameServer
         {
             _player.NPC = npc;
             _player.NPCPage = page;
+            if (page.DialogType == NPCDialogType.Alchemy) SendAlchemyRecipes(null);
             Send(new S.NPCResponse { ObjectID = npc.ObjectID, Index = page.Index });
         }
 
@@ -421,6 +440,7 @@ namespace GameServer
         private void ItemUse(CellLinkInfo link)
         {
             ClientUserItem item = link == null ? null : Cell(link.GridType, link.Slot);
+            if (link?.GridType == GridType.Inventory && LearnGemRecipe(item, link.Slot)) return;
             bool ok = link?.GridType == GridType.Inventory && item?.Info.ItemType == ItemType.Consumable;
             if (ok)
             {

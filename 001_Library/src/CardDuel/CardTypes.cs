@@ -153,6 +153,7 @@ namespace Library.CardDuel
         public bool IsPresent { get; set; }
         public bool IsHidden { get; set; }
         public int CardId { get; set; }
+        public int InstanceId { get; set; }
         public string Name { get; set; }
         public CardType CardType { get; set; }
         public int Attack { get; set; }

@@ -12,6 +12,7 @@ namespace Library.SystemModels
         public int Image { get; set; }
         public Rarity Rarity { get; set; }
         public int GemCraftingPurity { get; set; }
+        public string Description { get; set; }
         public Stats Stats { get; set; } = new Stats();
         public RequiredClass RequiredClass { get; set; } = RequiredClass.All;
         public int Weight { get; set; }

@@ -47,7 +47,7 @@ internal static class CardAlbumCatalogPresentation
             1 => CardType.Monster,
             2 => CardType.Spell,
             3 => CardType.Trap,
-            4 => CardType.Equipment,
+            4 => CardType.Equip,
             _ => throw new ArgumentOutOfRangeException(nameof(filter))
         };
 
@@ -567,8 +567,8 @@ public sealed class CardAlbumDialog : DXWindow
         {
             // No title bar: draw the complete album art into the window surface
             _skin = RenderingPipelineManager.CreateTexture(Size,
-                RenderTextureFormat.ARGB8, RenderTextureUsage.None, RenderTexturePool.Default);
-            using var texture = RenderingPipelineManager.LockTexture(_skin, TextureLockMode.Write);
+                RenderTextureFormat.A8R8G8B8, RenderTextureUsage.None, RenderTexturePool.Default);
+            using var texture = RenderingPipelineManager.LockTexture(_skin, TextureLockMode.WriteOnly);
             // The bitmap writes straight into the locked texture memory, using the texture pitch
             // as its stride and premultiplied ARGB as the pixel format.
             using var bitmap = new Bitmap(Size.Width, Size.Height, texture.Pitch,

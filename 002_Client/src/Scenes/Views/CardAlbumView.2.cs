@@ -63,11 +63,11 @@ namespace Client.Scenes.Views
             {
                 // The old texture is released before it is replaced, so it is not leaked.
                 if (_texture.IsValid) RenderingPipelineManager.ReleaseTexture(_texture);
-                _texture = RenderingPipelineManager.CreateTexture(Size, RenderTextureFormat.Prgba);
+                _texture = RenderingPipelineManager.CreateTexture(Size, RenderTextureFormat.A8R8G8B8);
                 // The Bitmap wraps the locked texture memory using its pitch, so drawing writes
                 // straight into the texture. The using blocks dispose the Graphics and Bitmap
                 // before the lock is released.
-                using (var @lock = RenderingPipelineManager.LockTexture(_texture, TextureLockMode.Write))
+                using (var @lock = RenderingPipelineManager.LockTexture(_texture, TextureLockMode.WriteOnly))
                 using (var canvas = new Bitmap(Size.Width, Size.Height, @lock.Pitch,
                     System.Drawing.Imaging.PixelFormat.Format32bppArgb, @lock.DataPointer))
                 using (var g = Graphics.FromImage(canvas))
@@ -122,8 +122,8 @@ namespace Client.Scenes.Views
             if (!_texture.IsValid || state != _state)
             {
                 if (_texture.IsValid) RenderingPipelineManager.ReleaseTexture(_texture);
-                _texture = RenderingPipelineManager.CreateTexture(Size, RenderTextureFormat.Prgba);
-                using (var @lock = RenderingPipelineManager.LockTexture(_texture, TextureLockMode.Write))
+                _texture = RenderingPipelineManager.CreateTexture(Size, RenderTextureFormat.A8R8G8B8);
+                using (var @lock = RenderingPipelineManager.LockTexture(_texture, TextureLockMode.WriteOnly))
                 using (var canvas = new Bitmap(Size.Width, Size.Height, @lock.Pitch,
                     System.Drawing.Imaging.PixelFormat.Format32bppArgb, @lock.DataPointer))
                 using (var g = Graphics.FromImage(canvas))
@@ -252,7 +252,7 @@ namespace Client.Scenes.Views
             // Any missing piece (negative index, unloaded library, unavailable texture) skips this
             // layer without an error.
             if (index < 0 || !CEnvir.LibraryList.TryGetValue(LibraryFile.CardArt,
-                out MirLibrary library) || !library.TryGetTexture(index, out MirImage image, out RenderTexture texture,
+                out MirLibrary library) || !library.TryGetTexture(index, Shared.Envir.ImageType.Image, out MirImage image, out RenderTexture texture,
                 out Rectangle? source) || !texture.IsValid) return;
             // Each draw pushes back the cache expiry, so visible art stays loaded.
             image.ExpireTime = CEnvir.Now + Config.CacheDuration;

@@ -74,7 +74,7 @@ internal sealed class CardAlbumBookButton : DXButton
         {
             // The old texture is released before it is replaced, so only one is held.
             if (_texture.IsValid) RenderingPipelineManager.ReleaseTexture(_texture);
-            _texture = RenderingPipelineManager.CreateTexture(Size, RenderTextureFormat.Argb32, RenderTextureUsage.Dynamic);
+            _texture = RenderingPipelineManager.CreateTexture(Size, RenderTextureFormat.A8R8G8B8, RenderTextureUsage.Dynamic);
             // The bitmap writes straight into the locked texture memory using its pitch. Graphics,
             // bitmap and lock are disposed in reverse order.
             using (var locked = RenderingPipelineManager.LockTexture(_texture))
@@ -199,7 +199,7 @@ internal sealed class CardAlbumCardControl : DXControl
         _name.ForeColour = CardDuelPreviewPresentation.NameColour(card.Type);
         _type.LocalizedText = card.Type.ToString().ToUpperInvariant();
         // Only creatures carry stats, and the description area depends on that.
-        var hasStats = card.Type == CardType.Creature;
+        var hasStats = card.Type == CardType.Monster;
         var classicEffect = CardDuelPreviewPresentation.SimpleEffect(_card!);
         _description.Location = Scale(CardDuelPreviewPresentation.DescriptionBounds(hasStats)).Location;
         _description.Size = Scale(CardDuelPreviewPresentation.DescriptionBounds(hasStats)).Size;
@@ -270,7 +270,7 @@ internal sealed class CardAlbumCardControl : DXControl
         // The skin depends only on Size, so it is built once and kept until DisposeTexture.
         if (!_unknownTexture.IsValid)
         {
-            _unknownTexture = RenderingPipelineManager.CreateTexture(Size, RenderTextureFormat.Argb32, RenderTextureUsage.Dynamic);
+            _unknownTexture = RenderingPipelineManager.CreateTexture(Size, RenderTextureFormat.A8R8G8B8, RenderTextureUsage.Dynamic);
             using (var locked = RenderingPipelineManager.LockTexture(_unknownTexture))
             using (var bitmap = new System.Drawing.Bitmap(Size.Width, Size.Height, locked.Pitch, PixelFormat.Format32bppArgb, locked.DataPointer))
             using (var graphics = Graphics.FromImage(bitmap))
@@ -293,7 +293,7 @@ internal sealed class CardAlbumCardControl : DXControl
         RenderTexture texture = default;
         Rectangle? rect = default;
         // A negative index, missing library or missing texture draws nothing and does not throw.
-        if (index < 0 || !CEnvir.LibraryList.TryGetValue(LibraryFile.Dialogue, out var library) || !library.TryGetTexture(index, ImageType.Image, ref info, ref texture, ref rect) || !texture.IsValid) return;
+        if (index < 0 || !CEnvir.LibraryList.TryGetValue(LibraryFile.Dialogue, out var library) || !library.TryGetTexture(index, ImageType.Image, out info, out texture, out rect) || !texture.IsValid) return;
         // The expiry is refreshed so the cache keeps the image while it is on screen.
         info.ExpireTime = CEnvir.Now + Config.CacheDuration;
         var target = local;

@@ -310,7 +310,7 @@ namespace Client.Scenes.Views
             // The bar fills 325 px at 40 cards and is capped there. For example, 30 cards gives
             // 325 × 0.75 = 243.75, which rounds to 244 px.
             _progressFill.Size = new((int)Math.Round(325d * Math.Clamp((_view?.Total ?? 0) / 40d, 0d, 1d)), 9);
-            _summary.LocalizedText = $"Monstruos {CardDeckPresentation.TypeCount(_view, CardType.Creature)} · Magias {CardDeckPresentation.TypeCount(_view, CardType.Magic)} · Trampas {CardDeckPresentation.TypeCount(_view, CardType.Trap)} · Equipo {CardDeckPresentation.TypeCount(_view, CardType.Equipment)}";
+            _summary.LocalizedText = $"Monstruos {CardDeckPresentation.TypeCount(_view, CardType.Monster)} · Magias {CardDeckPresentation.TypeCount(_view, CardType.Spell)} · Trampas {CardDeckPresentation.TypeCount(_view, CardType.Trap)} · Equipo {CardDeckPresentation.TypeCount(_view, CardType.Equip)}";
             _status.LocalizedText = CardDeckPresentation.Status(_view);
             _status.ForeColour = _view?.Playable == true ? Color.FromArgb(174, 211, 136) : CardDeckLayout.Gold;
             _folio.LocalizedText = $"— {_page + 1} / {_pages.Count} —";
@@ -474,7 +474,7 @@ namespace Client.Scenes.Views
             // device loss invalidates it.
             if (!_skin.IsValid)
             {
-                _skin = RenderingPipelineManager.CreateTexture(Size, RenderTextureFormat.BGRA8, RenderTextureUsage.None, RenderTexturePool.Default);
+                _skin = RenderingPipelineManager.CreateTexture(Size, RenderTextureFormat.A8R8G8B8, RenderTextureUsage.None, RenderTexturePool.Default);
                 // The Bitmap wraps the locked texture memory with the lock's pitch, so GDI+ draws
                 // straight into the texture. The nested usings dispose Graphics, then Bitmap, then
                 // the lock, so the memory is released only after drawing has finished.

@@ -100,7 +100,7 @@ internal sealed class CardDuelArtControl : DXImageControl
             RenderTexture texture = default;
             Rectangle? source = null;
             if (strength <= 0f || !IsEnabled || Library == null ||
-                !Library.TryGetTexture(Index, ImageType.Image, ref image, ref texture, ref source) || !texture.IsValid)
+                !Library.TryGetTexture(Index, ImageType.Image, out image, out texture, out source) || !texture.IsValid)
                 return;
 
             DrawArtworkLight(texture, source, this, new Rectangle(DisplayArea.Location, Size), strength, ForeColour, GrayScale);

@@ -51,7 +51,7 @@ internal static class CardDuelAttackMotionPresentation
             // Attacker zones must be 0..4. TargetZone may also be -1. Only face-up, visible
             // monsters with a positive instance id animate.
             return motion != null && motion.Id > 0 && !motion.IsEffectDestruction &&
-                   (motion.AttackingPlayer == CardDuelPlayer.P1 || motion.AttackingPlayer == CardDuelPlayer.P2) &&
+                   (motion.AttackingPlayer == CardDuelPlayer.Player || motion.AttackingPlayer == CardDuelPlayer.Opponent) &&
                    motion.AttackerZone >= 0 && motion.AttackerZone < 5 &&
                    motion.TargetZone >= -1 && motion.TargetZone < 5 &&
                    motion.Attacker != null && motion.Attacker.IsPresent && !motion.Attacker.IsHidden &&

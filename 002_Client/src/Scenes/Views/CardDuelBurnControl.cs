@@ -107,7 +107,7 @@ internal sealed class CardDuelBurnControl : DXControl
 
                     // Rows are copied one at a time because the locked pitch can exceed the row
                     // width in bytes.
-                    using (TextureLock textureLock = RenderingPipelineManager.LockTexture(_fireTexture, TextureLockMode.Discard))
+                    using (TextureLock textureLock = RenderingPipelineManager.LockTexture(_fireTexture, TextureLockMode.DiscardContents))
                     {
                         for (int y = 0; y < fireSize.Height; y++)
                             Marshal.Copy(_firePixels, y * fireSize.Width, IntPtr.Add(textureLock.DataPointer, y * textureLock.Pitch), fireSize.Width);

@@ -25,7 +25,7 @@ internal static class CardDuelBurnPresentation
         public static bool Valid(CardDuelBattleDestructionView destruction)
         {
             return destruction != null &&
-                   (destruction.Controller == CardDuelPlayer.P1 || destruction.Controller == CardDuelPlayer.P2) &&
+                   (destruction.Controller == CardDuelPlayer.Player || destruction.Controller == CardDuelPlayer.Opponent) &&
                    destruction.ZoneIndex >= 0 && destruction.ZoneIndex < 5 &&
                    destruction.Card != null && destruction.Card.IsPresent && !destruction.Card.IsHidden &&
                    !destruction.Card.FaceDown && destruction.Card.InstanceId > 0 &&

@@ -37,7 +37,7 @@ internal static class CardDuelCardBackArtwork
                 if (nativeSize != control.Size)
                     return false;
 
-                bool textureReady = control.Library.TryGetTexture(control.Index, ImageType.Image, ref image, ref texture, ref source) && texture.IsValid;
+                bool textureReady = control.Library.TryGetTexture(control.Index, ImageType.Image, out image, out texture, out source) && texture.IsValid;
                 return CardDuelLayout.NativeCardBackReady(control.Size, nativeSize, textureReady);
             }
             catch (Exception ex) when (ex is IOException || ex is ArgumentException || ex is ExternalException)

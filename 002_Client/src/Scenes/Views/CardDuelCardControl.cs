@@ -243,7 +243,7 @@ namespace Client.Scenes.Views
             bool hidden = present && card.IsHidden;
             bool faceDown = present && (hidden || card.FaceDown);
             bool faceUp = CardDuelCardFrontPresentation.FaceUp(present, hidden, faceDown);
-            bool defenseOrientation = faceUp && card.CardType == CardType.Unit && card.Position == CardPosition.Defending;
+            bool defenseOrientation = faceUp && card.CardType == CardType.Monster && card.Position == CardPosition.Defense;
             SetDefenseOrientation(defenseOrientation);
             _frameImage.Index = faceUp ? CardDuelCardFrontPresentation.FrameIndex(card.CardType, _normalSize) : -1;
             _artImage.Index = faceUp ? CardDuelCardFrontPresentation.ArtworkIndex(card.CardId, _normalSize) : -1;
@@ -264,7 +264,7 @@ namespace Client.Scenes.Views
                 | System.Windows.Forms.TextFormatFlags.SingleLine
                 | System.Windows.Forms.TextFormatFlags.NoPrefix;
             // Poisoned units tint both artwork images red. Everything else is drawn untinted.
-            _legacyArtImage.ForeColour = _artImage.ForeColour = faceUp && card.CardType == CardType.Unit && card.IsRedPoisoned
+            _legacyArtImage.ForeColour = _artImage.ForeColour = faceUp && card.CardType == CardType.Monster && card.IsRedPoisoned
                 ? System.Drawing.Color.FromArgb(255, 85, 85) : System.Drawing.Color.White;
             // Distinct surface colours for an empty slot, a hidden card, and each card type.
             _artSurface.BackColour = !present
@@ -306,7 +306,7 @@ namespace Client.Scenes.Views
             _summaryLabel.ForeColour = frameReady ? System.Drawing.Color.FromArgb(42, 28, 19)
                 : System.Drawing.Color.FromArgb(244, 220, 158);
             _nameLabel.ForeColour = frameReady
-                && (_card.CardType == CardType.Unit || _card.CardType == CardType.Conspiracy)
+                && (_card.CardType == CardType.Monster || _card.CardType == CardType.Trap)
                 ? System.Drawing.Color.FromArgb(42, 28, 19)
                 : System.Drawing.Color.FromArgb(255, 240, 204);
             if (_nativeFrontVisible == frameReady) return;
@@ -403,13 +403,13 @@ namespace Client.Scenes.Views
             bool defiance = _card?.HasDefiance ?? false;
             if (_card?.HasMight != true && !defiance) return;
             if (_card is not { IsPresent: true, IsHidden: false, FaceDown: false,
-                    CardType: CardType.Unit } || !CardDuelCardFrontPresentation.IsField(_normalSize)) return;
+                    CardType: CardType.Monster } || !CardDuelCardFrontPresentation.IsField(_normalSize)) return;
             MirImage image = default;
             RenderTexture texture = default;
             Rectangle? source = default;
             if (!CEnvir.LibraryList.TryGetValue(LibraryFile.CardArt, out MirLibrary library)
                 || library == null || !library.TryGetTexture(384, ImageType.Image,
-                    ref image, ref texture, ref source) || !texture.IsValid) return;
+                    out image, out texture, out source) || !texture.IsValid) return;
 
             // Only an image of exactly 1024x1536 is drawn. The source mapping below scales the
             // 180x225 layout box onto the whole image, so an image of any other size is skipped.
@@ -493,14 +493,14 @@ namespace Client.Scenes.Views
         private void DrawMagicShield()
         {
             if (_card?.HasMagicShield != true || !_card.IsPresent || _card.IsHidden || _card.FaceDown ||
-                _card.CardType != CardType.Unit || !CardDuelCardFrontPresentation.IsField(_normalSize)) return;
+                _card.CardType != CardType.Monster || !CardDuelCardFrontPresentation.IsField(_normalSize)) return;
 
             MirImage image = default;
             RenderTexture texture = default;
             Rectangle? source = default;
             if (!CEnvir.LibraryList.TryGetValue(LibraryFile.MonMagicEx, out MirLibrary library)
                 || library == null || !library.TryGetTexture(850, ImageType.Image,
-                    ref image, ref texture, ref source) || !texture.IsValid)
+                    out image, out texture, out source) || !texture.IsValid)
                 return;
 
             // A 64x88 region at offset (27, 27) inside the library sprite. For a 180-high card the
@@ -608,10 +608,10 @@ namespace Client.Scenes.Views
 
         private static System.Drawing.Color CardSurfaceColour(CardType type) => type switch
         {
-            CardType.Unit => System.Drawing.Color.FromArgb(62, 42, 37),
+            CardType.Monster => System.Drawing.Color.FromArgb(62, 42, 37),
             CardType.Spell => System.Drawing.Color.FromArgb(35, 58, 63),
-            CardType.Conspiracy => System.Drawing.Color.FromArgb(54, 48, 36),
-            CardType.Minion => System.Drawing.Color.FromArgb(62, 39, 62),
+            CardType.Trap => System.Drawing.Color.FromArgb(54, 48, 36),
+            CardType.Equip => System.Drawing.Color.FromArgb(62, 39, 62),
             _ => System.Drawing.Color.FromArgb(36, 30, 32)
         };
 
@@ -702,8 +702,8 @@ namespace Client.Scenes.Views
             MirImage image = default;
             RenderTexture texture = default;
             Rectangle? source = default;
-            if (Library == null || !Library.TryGetTexture(Index, ImageType.Image, ref image, ref texture,
-                    ref source) || !texture.IsValid) return;
+            if (Library == null || !Library.TryGetTexture(Index, ImageType.Image, out image, out texture,
+                    out source) || !texture.IsValid) return;
 
             if (_card.DefenseOrientation)
                 _card.DrawDefenseTexture(texture, source, _normalLocation,
@@ -764,7 +764,7 @@ namespace Client.Scenes.Views
                 return CardDuelCardFrontPresentation.Ready(
                     control.Size, textureSize,
                     control.Library.TryGetTexture(control.Index, ImageType.Image,
-                        ref image, ref texture, ref source) && texture.IsValid);
+                        out image, out texture, out source) && texture.IsValid);
             }
             catch (Exception ex) when (ex is System.IO.IOException
                 or ArgumentException or System.Runtime.InteropServices.ExternalException)

@@ -213,8 +213,8 @@ namespace Client.Scenes.Views
             // If the library or either texture is unavailable, a plain background is drawn instead
             // of a partial frame.
             if (!CEnvir.LibraryList.TryGetValue(Library.LibraryFile.Prguse3, out MirLibrary library)
-                || !library.TryGetTexture(279, Shared.Envir.ImageType.Image, ref frame, ref frameTexture, ref framePresentation)
-                || !library.TryGetTexture(282, Shared.Envir.ImageType.Image, ref window, ref windowTexture, ref windowPresentation))
+                || !library.TryGetTexture(279, Shared.Envir.ImageType.Image, out frame, out frameTexture, out framePresentation)
+                || !library.TryGetTexture(282, Shared.Envir.ImageType.Image, out window, out windowTexture, out windowPresentation))
             {
                 RenderingPipelineManager.FillRectangle(ClipArea, Constants.WindowBackColour);
                 return;

@@ -515,13 +515,13 @@ namespace Client.Scenes.Views
             RenderTexture backdropTexture = default;
             Rectangle? backdropSource = default;
             MirImage image = default;
-            if (_backdropLibrary.GetSize(42) == Size && _backdropLibrary.TryGetTexture(42, ImageType.Image, ref image, ref backdropTexture, ref backdropSource))
+            if (_backdropLibrary.GetSize(42) == Size && _backdropLibrary.TryGetTexture(42, ImageType.Image, out image, out backdropTexture, out backdropSource))
                 PresentTexture(backdropTexture, backdropSource, Parent, DisplayArea, Color.White, this, 0, 0, 1F, true);
 
             Rectangle fieldBounds = CardDuelLayout.FieldArtBounds;
             RenderTexture fieldTexture = default;
             Rectangle? fieldSource = default;
-            bool available = _backdropLibrary.GetSize(41) == fieldBounds.Size && _backdropLibrary.TryGetTexture(41, ImageType.Image, ref image, ref fieldTexture, ref fieldSource);
+            bool available = _backdropLibrary.GetSize(41) == fieldBounds.Size && _backdropLibrary.TryGetTexture(41, ImageType.Image, out image, out fieldTexture, out fieldSource);
             SetFieldArtAvailable(available);
             if (!available) return;
 
@@ -1609,7 +1609,7 @@ namespace Client.Scenes.Views
                 return;
             }
 
-            if (destinationZoneIndex < 0 && spell.DestinationAfterEffect == CardDestination.Field)
+            if (destinationZoneIndex < 0 && spell.DestinationAfterEffect == CardDestination.RemainOnField)
             {
                 _spellActivationDestinationMode = true;
                 _positionSelector.Visible = false;

@@ -191,7 +191,7 @@ namespace Client.Scenes.Views
         /// Lit on either side's turn and dark once the duel is finished or complete.
         /// </summary>
         public static float TurnBandArtworkLight(Library.CardDuel.CardDuelStateView state) =>
-            IsTurnPanelActive(state, Library.CardDuel.CardDuelPlayer.Npc) ||
+            IsTurnPanelActive(state, Library.CardDuel.CardDuelPlayer.Opponent) ||
             IsTurnPanelActive(state, Library.CardDuel.CardDuelPlayer.Player) ? 0.8f : 0;
         public static float ActionArtworkLight(bool enabled, bool hovered, bool pressed) =>
             enabled && hovered && !pressed ? 0.35f : 0;
@@ -219,8 +219,8 @@ namespace Client.Scenes.Views
         public static bool IsTurnPanelActive(Library.CardDuel.CardDuelStateView state,
             Library.CardDuel.CardDuelPlayer panel)
         {
-            return state is not null && !state.IsFinished && state.Phase != Library.CardDuel.CardDuelPhase.Complete &&
-                (panel == Library.CardDuel.CardDuelPlayer.Npc || panel == Library.CardDuel.CardDuelPlayer.Player) &&
+            return state is not null && !state.IsFinished && state.Phase != Library.CardDuel.CardDuelPhase.Finished &&
+                (panel == Library.CardDuel.CardDuelPlayer.Opponent || panel == Library.CardDuel.CardDuelPlayer.Player) &&
                 state.CurrentTurn == panel;
         }
         public static Size LogArtSize => new(240, 228);

@@ -236,7 +236,7 @@ internal sealed class CardDuelLogHistory
         if (activation.ZoneIndex < 0 || activation.ZoneIndex >= 5) return;
         var card = activation.Card;
         if (card == null || !card.IsPresent || card.IsHidden || card.FaceDown ||
-            card.CardType != CardType.CardType_Trap || card.InstanceId <= 0 ||
+            card.CardType != CardType.Trap || card.InstanceId <= 0 ||
             !_activatedTraps.Add(card.InstanceId)) return;
         bool player = activation.Controller == CardDuelPlayer.Player;
         Add("{0} activated {1}.", player ? Tone.Player : Tone.Opponent,

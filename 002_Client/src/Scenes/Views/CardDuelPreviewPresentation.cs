@@ -61,9 +61,9 @@ namespace Client.Scenes.Views
         public static int FrameIndex(CardType type) => type switch
         {
             CardType.Monster => 148,
-            CardType.Item => 149,
-            CardType.Magic => 150,
-            CardType.Location => 151,
+            CardType.Spell => 149,
+            CardType.Equip => 150,
+            CardType.Trap => 151,
             _ => -1
         };
         /// <summary>
@@ -118,15 +118,15 @@ namespace Client.Scenes.Views
         /// <summary>
         /// Item and Magic names use a light colour. Every other type uses the dark Ink.
         /// </summary>
-        public static Color NameColour(CardType type) => type is CardType.Item or CardType.Magic
+        public static Color NameColour(CardType type) => type is CardType.Spell or CardType.Equip
             ? Color.FromArgb(255, 244, 214) : Ink;
         public static Color Ink => Color.FromArgb(42, 28, 19);
         public static Color ArtFallback(CardType type) => type switch
         {
             CardType.Monster => Color.FromArgb(55, 38, 29),
-            CardType.Item => Color.FromArgb(31, 57, 59),
-            CardType.Magic => Color.FromArgb(57, 35, 58),
-            CardType.Location => Color.FromArgb(51, 48, 35),
+            CardType.Spell => Color.FromArgb(31, 57, 59),
+            CardType.Equip => Color.FromArgb(57, 35, 58),
+            CardType.Trap => Color.FromArgb(51, 48, 35),
             _ => Color.FromArgb(55, 38, 29)
         };
         /// <summary>

@@ -1,6 +1,5 @@
 using Client.Controls;
 using Client.Envir;
-using Client.Scenes.Controls;
 using Library;
 using Library.CardDuel;
 using Microsoft.Win32;

@@ -2,7 +2,6 @@ using System.Windows.Forms;
 using Client.Controls;
 using Client.Envir;
 using Library;
-using Library.Cards;
 using Shared.Rendering;
 
 namespace Client.Scenes.Views
