@@ -67,7 +67,6 @@ namespace Library
         Gem,
         Ore,
         Herb,
-        Elixir,
         Book,
         Card,
         Flower,

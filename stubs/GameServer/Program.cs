@@ -24,7 +24,7 @@ using S = Library.Network.ServerPackets;
 
 namespace GameServer
 {
-    internal sealed class Settings
+    internal sealed partial class Settings
     {
         public int Port { get; set; } = 7000;
         public string DataFile { get; set; } = "Data/GameData.json";
@@ -56,6 +56,8 @@ namespace GameServer
         public int Y { get; set; }
         /// <summary>A bag item's durability (an ore's purity in thousandths of a percent).</summary>
         public int Durability { get; set; }
+        /// <summary>A bag item's level (a Mythic+ key's level).</summary>
+        public int Level { get; set; } = 1;
     }
 
     /// <summary>A character as the settings give it; its state lives on here between sessions.</summary>
@@ -172,6 +174,7 @@ namespace GameServer
                 {
                     character.Bag[i] = Slotted(NewItem(character.Inventory[i].Item, character.Inventory[i].Count), i);
                     character.Bag[i].CurrentDurability = character.Inventory[i].Durability;
+                    character.Bag[i].Level = character.Inventory[i].Level;
                 }
                 foreach (SpawnSettings worn in character.Equipment)
                     character.Worn[(int)worn.Slot] = Slotted(NewItem(worn.Item, worn.Count), (int)worn.Slot);
@@ -271,6 +274,7 @@ namespace GameServer
                 case C.Logout: Logout(); break;
                 case C.Walk p when _player != null: Move(p.Direction, 1); break;
                 case C.Run p when _player != null: Move(p.Direction, 2); break;
+                case C.Chat p when _player != null && (CombatChat(p.Text) || CosmeticChat(p.Text)): break;
                 case C.Chat p when _player != null: Chat(p.Text); break;
                 case C.NPCCall p when _player != null: NPCCall(p.ObjectID); break;
                 case C.NPCButtonPress p when _player?.NPCPage != null: NPCButton(p.ButtonID); break;
@@ -288,6 +292,8 @@ namespace GameServer
                 case C.PassiveTreeSave p when _player != null: PassiveTreeSave(p); break;
                 case C.NPCSocketCombine p when _player != null: SocketCombine(p); break;
                 case C.NPCSocket p when _player != null: Socket(p); break;
+                case C.MythicCommand p when _player != null: MythicCommand(p); break;
+                case C.CosmeticCommand p when _player != null: CosmeticCommand(p); break;
                 case Packet when _player != null && Cards.Process(_player, packet): break;
                 default: Program.Log($"#{_id} ({Who}) ignored {packet.GetType().Name}"); break;
             }
@@ -340,6 +346,8 @@ namespace GameServer
             Program.Objects.Add(_player);
             Program.Broadcast(_player, _player.Appear());
             SendGemsAndProfessions();
+            SendCosmetics();
+            SendMythicState();
         }
 
         private void Logout()

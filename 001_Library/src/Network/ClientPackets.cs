@@ -73,6 +73,23 @@ namespace Library.Network.ClientPackets
     {
     }
 
+    /// <summary>Player menu: invite the named player to the user's group.</summary>
+    public sealed class GroupInvite : Packet
+    {
+        public string Name { get; set; }
+    }
+
+    /// <summary>Player menu: trade with the player the user faces.</summary>
+    public sealed class TradeRequest : Packet
+    {
+    }
+
+    /// <summary>Player menu: add the named player to the friend list.</summary>
+    public sealed class FriendAdd : Packet
+    {
+        public string Name { get; set; }
+    }
+
     public sealed class CardAlbumTransfer : Packet
     {
         public string SessionId { get; set; }

@@ -179,7 +179,7 @@ namespace Client.Controls
         {
             if (!texture.IsValid) texture = RenderingPipelineManager.CreateTexture(bitmap.Size);
             using var texture_lock = RenderingPipelineManager.LockTexture(texture, TextureLockMode.ReadWrite);
-            using var wrapper = new Bitmap(bitmap.Width, bitmap.Height, texture_lock.Pitch, PixelFormat.Format32bppArgb, texture_lock.DataPointer);
+            using var wrapper = new Bitmap(bitmap.Width, bitmap.Height, texture_lock.Pitch, PixelFormat.Format32bppPArgb, texture_lock.DataPointer);
             using var graphics = Graphics.FromImage(wrapper);
             graphics.DrawImageUnscaled(bitmap, 0, 0);
         }

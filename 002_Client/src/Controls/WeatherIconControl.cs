@@ -71,8 +71,8 @@ namespace Client.Controls
                         {
                             var texture = RenderingPipelineManager.CreateTexture(
                                 new System.Drawing.Size(IconSize, IconSize),
-                                RenderTextureFormat.Bgra32,
-                                RenderTextureUsage.Default,
+                                RenderTextureFormat.A8R8G8B8,
+                                RenderTextureUsage.None,
                                 RenderTexturePool.Managed);
                             // The Bitmap writes straight into the locked texture memory using its
                             // pitch. The using order disposes g and bmp before the lock is

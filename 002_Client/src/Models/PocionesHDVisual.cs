@@ -123,7 +123,7 @@ internal static class PocionesHDVisual
         RenderTexture texture = default;
         Rectangle? offset = null;
         if (!TryLayout(npc, out Rectangle source, out RectangleF destination) ||
-            !artwork.TryGetTexture(27334 + npc.BodyFrame - 100, ImageType.Image, ref image, ref texture, ref offset))
+            !artwork.TryGetTexture(27334 + npc.BodyFrame - 100, ImageType.Image, out image, out texture, out offset))
             return false;
         // The texture may be a sub-region of a larger sheet. The source rectangle is shifted by
         // that region's position.

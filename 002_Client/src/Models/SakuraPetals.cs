@@ -239,7 +239,7 @@ public sealed class SakuraPetals
         MirImage image = default;
         RenderTexture texture = default;
         Rectangle? source = null;
-        if (!library.TryGetTexture(GroundImage, ImageType.Image, ref image, ref texture, ref source)) return;
+        if (!library.TryGetTexture(GroundImage, ImageType.Image, out image, out texture, out source)) return;
         TextureFilterMode filter = RenderingPipelineManager.GetTextureFilter();
         RenderingPipelineManager.SetTextureFilter(TextureFilterMode.Linear);
         try
@@ -283,7 +283,7 @@ public sealed class SakuraPetals
                     float sx = originX + tree.X * 48 + sample.X, sy = originY + tree.Y * 32 + sample.Y;
                     if (sx + sample.Size < 0 || sy + sample.Size < 0 || sx - sample.Size > viewport.Width ||
                         sy - sample.Size > viewport.Height ||
-                        !library.TryGetTexture(sample.Image, ImageType.Image, ref image, ref texture, ref source))
+                        !library.TryGetTexture(sample.Image, ImageType.Image, out image, out texture, out source))
                         continue;
                     // Centres the 64x64 petal, scales it so Size 7.2-9.2 maps to roughly
                     // 0.14-0.18, squashes it vertically by Fold, then rotates it and moves it to

@@ -117,7 +117,7 @@ internal static class SastreHDVisual
         RenderTexture texture = default;
         Rectangle? offset = null;
         if (!TryLayout(npc, out Rectangle source, out RectangleF destination) ||
-            !artwork.TryGetTexture(27338 + npc.BodyFrame - 700, ImageType.Image, ref image, ref texture, ref offset))
+            !artwork.TryGetTexture(27338 + npc.BodyFrame - 700, ImageType.Image, out image, out texture, out offset))
             return false;
         if (offset.HasValue)
             source.Offset(offset.Value.Location);

@@ -20,8 +20,8 @@ public static class AlchemyBasicRecipes
     // AC and MR show the min–max pair; any stat not listed here is labelled SC.
     var stat=recipe.Stat switch
     {
-     Stat.EXPPercent=>$"+{output.Stats[recipe.Stat]}% experiencia",Stat.DropRatePercent=>$"+{output.Stats[recipe.Stat]}% Drop Rate",
-     Stat.HP=>$"+{output.Stats[recipe.Stat]} HP máximos",Stat.MaxAC=>$"AC +{output.Stats[Stat.MinAC]}–{output.Stats[Stat.MaxAC]}",Stat.MaxMR=>$"MR +{output.Stats[Stat.MinMR]}–{output.Stats[Stat.MaxMR]}",
+     Stat.ExperienceRate=>$"+{output.Stats[recipe.Stat]}% experiencia",Stat.DropRate=>$"+{output.Stats[recipe.Stat]}% Drop Rate",
+     Stat.Health=>$"+{output.Stats[recipe.Stat]} HP máximos",Stat.MaxAC=>$"AC +{output.Stats[Stat.MinAC]}–{output.Stats[Stat.MaxAC]}",Stat.MaxMR=>$"MR +{output.Stats[Stat.MinMR]}–{output.Stats[Stat.MaxMR]}",
      Stat.MaxDC=>$"+{output.Stats[recipe.Stat]} DC",Stat.MaxMC=>$"+{output.Stats[recipe.Stat]} MC",_=>$"+{output.Stats[recipe.Stat]} SC"
     };
     // Any other id, including null, falls back to Destruction.

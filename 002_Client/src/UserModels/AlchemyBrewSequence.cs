@@ -6,7 +6,7 @@ public sealed class AlchemyBrewSequence
  /// </summary>
  public const double WarmupSeconds=.65,FillSeconds=5.60,SettleSeconds=.50,DurationSeconds=WarmupSeconds+FillSeconds+SettleSeconds;double _started;bool _confirmed,_delivered;
  public AlchemyBrewState State{get;private set;}public long Operation{get;private set;}public long Revision{get;private set;}public double Elapsed{get;private set;}
- public bool IsBusy=>State is AlchemyBrewState.Brewing or AlchemyBrewState.AwaitingServer;
+ public bool IsBusy=>State is AlchemyBrewState.Brewing or AlchemyBrewState.WaitingForResult;
  /// <summary>
  /// Fill rises linearly during the fill phase; at Elapsed 3.45 it is (3.45 − 0.65) / 5.60 = 0.5.
  /// </summary>
@@ -24,7 +24,7 @@ public sealed class AlchemyBrewSequence
  /// <summary>
  /// Reaching the end before confirmation waits in AwaitingServer; a later success completes it.
  /// </summary>
- void UpdateState(){if(Elapsed<DurationSeconds)return;var next=_confirmed?AlchemyBrewState.Completed:AlchemyBrewState.AwaitingServer;if(State!=next){State=next;Revision++;}}
+ void UpdateState(){if(Elapsed<DurationSeconds)return;var next=_confirmed?AlchemyBrewState.Completed:AlchemyBrewState.WaitingForResult;if(State!=next){State=next;Revision++;}}
  public bool TakeCompletion(){if(State!=AlchemyBrewState.Completed||_delivered)return false;_delivered=true;return true;}
  public void Cancel(){Operation++;State=AlchemyBrewState.Idle;Elapsed=0;_confirmed=_delivered=false;Revision++;}
 }

@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using Client.Controls;
 using Client.Envir;
 using Client.UserModels;
-using C = ClientPackets;
 
 namespace Client.Scenes.Views
 {

@@ -85,6 +85,77 @@ public sealed class AlchemyDialog : DXWindow
     public IReadOnlyList<AlchemyRecipeView> VisibleRecipes =>
         this.Recipes.Where(r => r.Learned == this.LearnedTab).ToArray();
 
+    /// <summary>
+    /// The skin paints the whole 720x465 window; the children are the silent hit areas it draws as
+    /// buttons and the item icons (six recipe rows, then three ingredient slots). The selection
+    /// reserves bag stacks read through <paramref name="inventory"/>.
+    /// </summary>
+    public AlchemyDialog(Func<int, AlchemyInventoryItem?> inventory, Func<IEnumerable<int>>? inventorySlots = null)
+    {
+        this.Selection = new AlchemySelection(inventory, inventorySlots);
+        this._appearance = new AlchemyAppearance();
+        this._actions = new Dictionary<string, DXButton>();
+        this._icons = new List<AlchemyIcon>();
+        this.HasTitle = false;
+        this.CloseButton.Visible = false;
+        this.Size = new Size(720, 465);
+
+        this.Action("close", CloseButtonBounds, "Cerrar", this.OnCloseClicked);
+        this.Action("basic", new Rectangle(17, 60, 70, 30), "Recetas básicas", this.OnBasicTabClicked);
+        this.Action("learned", new Rectangle(91, 60, 70, 30), "Recetas aprendidas", this.OnLearnedTabClicked);
+        for (int row = 0; row < RecipePageSize; row++)
+        {
+            int visible = row;
+            this.Action("recipe" + row, new Rectangle(17, 98 + row * 57, 144, 52), "",
+                () => this.SelectRecipe(this.VisibleRecipes[this.RecipeOffset + visible].Id));
+        }
+        this.Action("previous-recipes", new Rectangle(17, 392, 70, 24), "Recetas anteriores", this.OnPreviousRecipesClicked);
+        this.Action("next-recipes", new Rectangle(91, 392, 70, 24), "Recetas siguientes", this.OnNextRecipesClicked);
+
+        this.Action("ingredient", this.IngredientSlotBounds(0), "", this.OnIngredientClicked).MouseClick += this.OnIngredientMouseClick;
+        for (int slot = 1; slot < 3; slot++)
+        {
+            // The other two slots act like the first one on their own ingredient.
+            int visible = slot;
+            this.Action("ingredient" + slot, this.IngredientSlotBounds(slot), "", () =>
+            {
+                if (this.PickedInventorySlot?.Invoke() is int picked)
+                {
+                    this.Place(this.IngredientOffset + visible, picked, Control.ModifierKeys.HasFlag(Keys.Control));
+                    this.ReleasePickedItem?.Invoke();
+                }
+            }).MouseClick += (_, e) =>
+            {
+                if (!this.IsOperating && e?.Button == MouseButtons.Right)
+                {
+                    this.Selection.Remove(this.IngredientOffset + visible, Control.ModifierKeys.HasFlag(Keys.Control));
+                    this.RefreshControls();
+                }
+            };
+        }
+        for (int slot = 0; slot < 3; slot++)
+        {
+            int visible = slot;
+            Rectangle bounds = this.IngredientSlotBounds(slot);
+            this.Action("add-ingredient" + slot, new Rectangle(bounds.Right - 21, bounds.Y, 21, bounds.Height), "",
+                () => this.PlaceAvailable(this.IngredientOffset + visible));
+        }
+        this.Action("previous-ingredient", new Rectangle(163, 380, 16, 22), "Ingredientes anteriores", this.OnPreviousIngredientClicked);
+        this.Action("next-ingredient", new Rectangle(705, 380, 13, 22), "Ingredientes siguientes", this.OnNextIngredientClicked);
+        this.Action("minus", new Rectangle(474, 405, 24, 21), "Menos", this.OnMinusClicked);
+        this.Action("plus", new Rectangle(542, 405, 24, 21), "Más", this.OnPlusClicked);
+        this.Action("craft", new Rectangle(580, 403, 120, 25), "Fabricar", this.OnCraftClicked);
+
+        for (int icon = 0; icon < RecipePageSize + 3; icon++)
+        {
+            this._icons.Add(new AlchemyIcon { Parent = this, Size = icon < RecipePageSize ? new Size(28, 28) : new Size(18, 18) });
+        }
+
+        this.VisibleChanged += this.OnDialogVisibleChanged;
+        this.AlignCloseButton();
+        this.RefreshControls();
+    }
+
     private void OnCloseClicked()
     {
         this.Visible = false;
@@ -280,7 +351,7 @@ public sealed class AlchemyDialog : DXWindow
             return false;
         }
 
-        bool placed = this.Selection.PlaceFromInventory(slot, onlyNeeded: true);
+        bool placed = this.Selection.PlaceFromInventory(slot, wholeStack: true);
         this.RefreshControls();
         return placed;
     }
@@ -651,11 +722,11 @@ public sealed class AlchemyDialog : DXWindow
                 this._surface = RenderingPipelineManager.CreateTexture(Size);
             }
 
-            using var lock_ = RenderingPipelineManager.LockTexture(this._surface, Shared.Rendering.TextureLockMode.Write);
+            using var lock_ = RenderingPipelineManager.LockTexture(this._surface, Shared.Rendering.TextureLockMode.WriteOnly);
             // The bitmap writes straight into the locked texture memory using its pitch as the
             // stride. Using declarations dispose in reverse order, so graphics and bitmap are
             // released before the lock.
-            using var bitmap = new Bitmap(Size.Width, Size.Height, lock_.Pitch, PixelFormat.Format32bppArgb, lock_.DataPointer);
+            using var bitmap = new Bitmap(Size.Width, Size.Height, lock_.Pitch, PixelFormat.Format32bppPArgb, lock_.DataPointer);
             using var graphics = Graphics.FromImage(bitmap);
             this._appearance.Paint(graphics, this);
             this._skinState = state;
@@ -685,8 +756,8 @@ public sealed class AlchemyDialog : DXWindow
                 this._effects = RenderingPipelineManager.CreateTexture(size);
             }
 
-            using var lock_ = RenderingPipelineManager.LockTexture(this._effects, Shared.Rendering.TextureLockMode.Write);
-            using var bitmap = new Bitmap(size.Width, size.Height, lock_.Pitch, PixelFormat.Format32bppArgb, lock_.DataPointer);
+            using var lock_ = RenderingPipelineManager.LockTexture(this._effects, Shared.Rendering.TextureLockMode.WriteOnly);
+            using var bitmap = new Bitmap(size.Width, size.Height, lock_.Pitch, PixelFormat.Format32bppPArgb, lock_.DataPointer);
             using var graphics = Graphics.FromImage(bitmap);
             graphics.Clear(Color.Transparent);
             // Shifts the origin so PaintAnimation draws in dialog coordinates; the texture covers

@@ -4,7 +4,6 @@ using Client.UserModels;
 using Library;
 using Library.Network.ClientPackets;
 using Library.SystemModels;
-using SlimDX.Direct3D9;
 using System;
 using System.Collections.Generic;
 using System.Linq;

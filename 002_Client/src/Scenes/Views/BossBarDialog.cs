@@ -432,8 +432,8 @@ namespace Client.Scenes.Views
                     ControlTexture = handle;
                     RenderingPipelineManager.RegisterControlCache(this);
                 }
-                using (var stream = RenderingPipelineManager.LockTexture(handle, TextureLockMode.Write))
-                using (var bitmap = new Bitmap(Size.Width, Size.Height, stream.Pitch, PixelFormat.Format32bppArgb, stream.DataPointer))
+                using (var stream = RenderingPipelineManager.LockTexture(handle, TextureLockMode.WriteOnly))
+                using (var bitmap = new Bitmap(Size.Width, Size.Height, stream.Pitch, PixelFormat.Format32bppPArgb, stream.DataPointer))
                 using (Graphics graphics = Graphics.FromImage(bitmap))
                     BossPhasePainter.Draw(graphics, Size, active);
                 TextureValid = true;

@@ -120,7 +120,7 @@ public sealed class BottomBeltPanel : DXControl
             MirImage image = default;
             RenderTexture texture = default;
             Rectangle? source = default;
-            if (_artwork!.TryGetTexture(0, ImageType.Image, ref image, ref texture, ref source))
+            if (_artwork!.TryGetTexture(0, ImageType.Image, out image, out texture, out source))
                 PresentTexture(texture, source, Parent, DisplayArea, Color.White, this);
         };
     }

@@ -69,7 +69,7 @@ namespace Client.Scenes.Views
                 // before the lock is released.
                 using (var @lock = RenderingPipelineManager.LockTexture(_texture, TextureLockMode.WriteOnly))
                 using (var canvas = new Bitmap(Size.Width, Size.Height, @lock.Pitch,
-                    System.Drawing.Imaging.PixelFormat.Format32bppArgb, @lock.DataPointer))
+                    System.Drawing.Imaging.PixelFormat.Format32bppPArgb, @lock.DataPointer))
                 using (var g = Graphics.FromImage(canvas))
                 {
                     CardDeckSkin.DrawButton(g, Size, Active, IsEnabled, hover, pressed);
@@ -125,7 +125,7 @@ namespace Client.Scenes.Views
                 _texture = RenderingPipelineManager.CreateTexture(Size, RenderTextureFormat.A8R8G8B8);
                 using (var @lock = RenderingPipelineManager.LockTexture(_texture, TextureLockMode.WriteOnly))
                 using (var canvas = new Bitmap(Size.Width, Size.Height, @lock.Pitch,
-                    System.Drawing.Imaging.PixelFormat.Format32bppArgb, @lock.DataPointer))
+                    System.Drawing.Imaging.PixelFormat.Format32bppPArgb, @lock.DataPointer))
                 using (var g = Graphics.FromImage(canvas))
                 { CardDeckSkin.DrawRow(g, Size, Selected, Missing); _state = state; }
             }

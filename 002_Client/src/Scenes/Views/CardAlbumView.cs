@@ -78,7 +78,7 @@ internal sealed class CardAlbumBookButton : DXButton
             // The bitmap writes straight into the locked texture memory using its pitch. Graphics,
             // bitmap and lock are disposed in reverse order.
             using (var locked = RenderingPipelineManager.LockTexture(_texture))
-            using (var bitmap = new System.Drawing.Bitmap(Size.Width, Size.Height, locked.Pitch, PixelFormat.Format32bppArgb, locked.DataPointer))
+            using (var bitmap = new System.Drawing.Bitmap(Size.Width, Size.Height, locked.Pitch, PixelFormat.Format32bppPArgb, locked.DataPointer))
             using (var graphics = Graphics.FromImage(bitmap))
             {
                 CardAlbumSkin.DrawButton(graphics, SkinBounds, IsTab, Active, IsEnabled, hovered, pressed);
@@ -272,7 +272,7 @@ internal sealed class CardAlbumCardControl : DXControl
         {
             _unknownTexture = RenderingPipelineManager.CreateTexture(Size, RenderTextureFormat.A8R8G8B8, RenderTextureUsage.Dynamic);
             using (var locked = RenderingPipelineManager.LockTexture(_unknownTexture))
-            using (var bitmap = new System.Drawing.Bitmap(Size.Width, Size.Height, locked.Pitch, PixelFormat.Format32bppArgb, locked.DataPointer))
+            using (var bitmap = new System.Drawing.Bitmap(Size.Width, Size.Height, locked.Pitch, PixelFormat.Format32bppPArgb, locked.DataPointer))
             using (var graphics = Graphics.FromImage(bitmap))
             {
                 graphics.Clear(Color.Transparent);

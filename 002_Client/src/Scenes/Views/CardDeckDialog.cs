@@ -479,7 +479,7 @@ namespace Client.Scenes.Views
                 // straight into the texture. The nested usings dispose Graphics, then Bitmap, then
                 // the lock, so the memory is released only after drawing has finished.
                 using (TextureLock data = RenderingPipelineManager.LockTexture(_skin, TextureLockMode.DiscardContents))
-                using (Bitmap image = new(Size.Width, Size.Height, data.Pitch, PixelFormat.Format32bppArgb, data.DataPointer))
+                using (Bitmap image = new(Size.Width, Size.Height, data.Pitch, PixelFormat.Format32bppPArgb, data.DataPointer))
                 using (Graphics g = Graphics.FromImage(image))
                     CardDeckSkin.Draw(g);
             }

@@ -55,7 +55,7 @@ public sealed class CardTutorialDialog : DXWindow
     { base.OnBeforeChildrenDraw(); string hover=Hover(); if(!texture.IsValid){texture=RenderingPipelineManager.CreateTexture(Size); drawnRevision=-1;}
       // The bitmap writes straight into the locked texture memory. Drawing happens only when the
       // revision or the hovered button has changed.
-      if(drawnRevision!=Session.Revision||drawnHover!=hover){using TextureLock tl=RenderingPipelineManager.LockTexture(texture,TextureLockMode.WriteOnly); using var bmp=new Bitmap(Size.Width,Size.Height,tl.Pitch,System.Drawing.Imaging.PixelFormat.Format32bppArgb,tl.DataPointer); using var g=Graphics.FromImage(bmp); renderer.Draw(g,Size,Session,hover); drawnRevision=Session.Revision; drawnHover=hover;}
+      if(drawnRevision!=Session.Revision||drawnHover!=hover){using TextureLock tl=RenderingPipelineManager.LockTexture(texture,TextureLockMode.WriteOnly); using var bmp=new Bitmap(Size.Width,Size.Height,tl.Pitch,System.Drawing.Imaging.PixelFormat.Format32bppPArgb,tl.DataPointer); using var g=Graphics.FromImage(bmp); renderer.Draw(g,Size,Session,hover); drawnRevision=Session.Revision; drawnHover=hover;}
       PresentTexture(texture,Parent,DisplayArea,Color.White,this); }
     public override void OnLanguageChanged() { base.OnLanguageChanged(); renderer.RefreshLanguage(); drawnRevision=-1; InvalidateParentChildCache(); }
     public override void DisposeTexture() { if(texture.IsValid)RenderingPipelineManager.ReleaseTexture(texture); texture=default; drawnRevision=-1; base.DisposeTexture(); }

@@ -418,7 +418,7 @@ namespace Client.Scenes.Views
                     var entry = _materials[index]; var chosen = _selected.ContainsKey(entry.Slot); _rowSlots[i] = entry.Slot; _rows[i].Selected = chosen;
                     _icons[i].Item = new ClientUserItem(entry.Item, 1);
                     _names[i].LiteralText = entry.Item.Info.ItemName;
-                    _purities[i].LocalizedText = (entry.Item.Info.ItemType == ItemType.PurityStone ? "Pureza equiv. " : "Pureza ")
+                    _purities[i].LocalizedText = (entry.Item.Info.ItemType == ItemType.DarkStone ? "Pureza equiv. " : "Pureza ")
                         + FormatPurity(MaterialPurity(entry.Item) / 1000m) + (chosen ? " ✓" : "");
                     _purities[i].ForeColour = chosen ? Color.FromArgb(161, 212, 177) : GemCraftingSkin.Muted;
                     _pick[i].Label.LocalizedText = chosen ? "−" : "+";

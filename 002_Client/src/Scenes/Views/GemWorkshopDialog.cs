@@ -281,7 +281,7 @@ public sealed class GemWorkshopDialog : DXWindow
     }
     else if (Mode == GemWorkshopMode.Socketing)
     {
-      if (source.Item.Info.ItemType == Library.ItemType.Gem)
+      if (source.Item.Info.ItemType == Library.ItemType.SocketGem)
       {
         if (!_socketing.CanUseGem(source.Item, false)) return;
         destination = _socketing.GemCell;
@@ -476,11 +476,11 @@ public sealed class GemWorkshopDialog : DXWindow
       // The old texture is released before it is replaced, so a texture is not leaked on every
       // mode or socket change.
       if (_skin.IsValid) RenderingPipelineManager.ReleaseTexture(_skin);
-      _skin = RenderingPipelineManager.CreateTexture(Size, RenderTextureFormat.Argb8888, RenderTextureUsage.Managed, RenderTexturePool.Standard);
+      _skin = RenderingPipelineManager.CreateTexture(Size, RenderTextureFormat.A8R8G8B8, RenderTextureUsage.None, RenderTexturePool.Default);
       // The bitmap wraps the locked texture memory and uses the lock's Pitch as its stride, so
       // drawing writes straight into the texture even when rows are padded.
-      using (TextureLock locked = RenderingPipelineManager.LockTexture(_skin, TextureLockMode.Discard))
-      using (var bitmap = new System.Drawing.Bitmap(Size.Width, Size.Height, locked.Pitch, System.Drawing.Imaging.PixelFormat.Format32bppArgb, locked.DataPointer))
+      using (TextureLock locked = RenderingPipelineManager.LockTexture(_skin, TextureLockMode.DiscardContents))
+      using (var bitmap = new System.Drawing.Bitmap(Size.Width, Size.Height, locked.Pitch, System.Drawing.Imaging.PixelFormat.Format32bppPArgb, locked.DataPointer))
       using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
       {
         DrawSkin(graphics, Mode, _socketing.SelectedSocket);

@@ -165,13 +165,13 @@ internal sealed class GemWorkshopButton : Client.Controls.DXButton
         if (!_texture.IsValid || sig != _state)
         {
             if (_texture.IsValid) Shared.Rendering.RenderingPipelineManager.ReleaseTexture(_texture);
-            _texture = Shared.Rendering.RenderingPipelineManager.CreateTexture(Size, Shared.Rendering.RenderTextureFormat.R8G8B8A8, Shared.Rendering.RenderTextureUsage.RenderTarget, Shared.Rendering.RenderTexturePool.Default);
+            _texture = Shared.Rendering.RenderingPipelineManager.CreateTexture(Size, Shared.Rendering.RenderTextureFormat.A8R8G8B8, Shared.Rendering.RenderTextureUsage.RenderTarget, Shared.Rendering.RenderTexturePool.Default);
             // A Discard lock leaves the texture contents undefined, so the bitmap is cleared to
             // transparent before painting.
-            using var lock_ = Shared.Rendering.RenderingPipelineManager.LockTexture(_texture, Shared.Rendering.TextureLockMode.Discard);
+            using var lock_ = Shared.Rendering.RenderingPipelineManager.LockTexture(_texture, Shared.Rendering.TextureLockMode.DiscardContents);
             // The bitmap writes straight into the locked texture memory using the lock's pitch.
             // Because it is declared after the lock, it is disposed first, before the lock ends.
-            using var bmp = new Bitmap(Size.Width, Size.Height, lock_.Pitch, System.Drawing.Imaging.PixelFormat.Format32bppArgb, lock_.DataPointer);
+            using var bmp = new Bitmap(Size.Width, Size.Height, lock_.Pitch, System.Drawing.Imaging.PixelFormat.Format32bppPArgb, lock_.DataPointer);
             using (var g = Graphics.FromImage(bmp))
             {
                 g.Clear(Color.Transparent);
@@ -210,9 +210,9 @@ internal sealed class GemWorkshopRecipeTab : Client.Controls.DXButton
         if (!_texture.IsValid || sig != _state)
         {
             if (_texture.IsValid) Shared.Rendering.RenderingPipelineManager.ReleaseTexture(_texture);
-            _texture = Shared.Rendering.RenderingPipelineManager.CreateTexture(Size, Shared.Rendering.RenderTextureFormat.R8G8B8A8, Shared.Rendering.RenderTextureUsage.RenderTarget, Shared.Rendering.RenderTexturePool.Default);
-            using var lock_ = Shared.Rendering.RenderingPipelineManager.LockTexture(_texture, Shared.Rendering.TextureLockMode.Discard);
-            using var bmp = new Bitmap(Size.Width, Size.Height, lock_.Pitch, System.Drawing.Imaging.PixelFormat.Format32bppArgb, lock_.DataPointer);
+            _texture = Shared.Rendering.RenderingPipelineManager.CreateTexture(Size, Shared.Rendering.RenderTextureFormat.A8R8G8B8, Shared.Rendering.RenderTextureUsage.RenderTarget, Shared.Rendering.RenderTexturePool.Default);
+            using var lock_ = Shared.Rendering.RenderingPipelineManager.LockTexture(_texture, Shared.Rendering.TextureLockMode.DiscardContents);
+            using var bmp = new Bitmap(Size.Width, Size.Height, lock_.Pitch, System.Drawing.Imaging.PixelFormat.Format32bppPArgb, lock_.DataPointer);
             using var g = Graphics.FromImage(bmp);
             g.Clear(Color.Transparent);
             var r = new Rectangle(Point.Empty, Size);

@@ -125,10 +125,10 @@ namespace Client.Scenes.Views
                 Stat.MaxSC => "SC máximo",
                 Stat.MinAC => "AC mínimo",
                 Stat.MaxAC => "AC máximo",
-                Stat.MinMAC => "MR mínimo",
-                Stat.MaxMAC => "MR máximo",
-                Stat.HP => "HP",
-                Stat.MP => "MP",
+                Stat.MinMR => "MR mínimo",
+                Stat.MaxMR => "MR máximo",
+                Stat.Health => "HP",
+                Stat.Mana => "MP",
                 Stat.Accuracy => "Precisión",
                 Stat.Agility => "Agilidad",
                 Stat.CriticalChance => "Crítico",
@@ -146,7 +146,7 @@ namespace Client.Scenes.Views
                 Stat.HolyResistance => "ADV sagrado",
                 Stat.DarkResistance => "ADV oscuro",
                 Stat.PhantomResistance => "ADV fantasma",
-                Stat.Ultimate => "ADV físico",
+                Stat.PhysicalResistance => "ADV físico",
                 _ => description?.Title ?? stat.ToString(),
             };
         }

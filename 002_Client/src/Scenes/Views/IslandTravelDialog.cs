@@ -182,12 +182,12 @@ public sealed class IslandTravelDialog:DXWindow
         RenderingPipelineManager.FillRectangle(DisplayArea,Color.FromArgb(8,14,16));
         // Created on first draw. DisposeTexture resets it and sets dirty, so it is recreated and
         // re-uploaded here.
-        if(!texture.IsValid)texture=RenderingPipelineManager.CreateTexture(FrameSize,RenderTextureFormat.Rgba,RenderTextureUsage.None,RenderTexturePool.System);
+        if(!texture.IsValid)texture=RenderingPipelineManager.CreateTexture(FrameSize,RenderTextureFormat.A8R8G8B8,RenderTextureUsage.None,RenderTexturePool.System);
         if(dirty)
         {
             // Wraps the locked texture memory, using its pitch, in a Bitmap and copies the current
             // frame straight into it.
-            using(TextureLock locked=RenderingPipelineManager.LockTexture(texture,TextureLockMode.WriteDiscard))
+            using(TextureLock locked=RenderingPipelineManager.LockTexture(texture,TextureLockMode.DiscardContents))
             using(Bitmap buffer=new(FrameSize.Width,FrameSize.Height,locked.Pitch,System.Drawing.Imaging.PixelFormat.Format32bppPArgb,locked.DataPointer))
             using(Graphics graphics=Graphics.FromImage(buffer))
             {

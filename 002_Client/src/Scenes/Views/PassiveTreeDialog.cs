@@ -416,7 +416,7 @@ public sealed class PassiveTreeDialog : DXControl
             // leaves the selection as it was.
             if (LinkChild >= 0)
             {
-                try { Draft.ToggleParent(id, LinkChild); Rebuild(); _editor.LoadNode(); Status("Enlace cambiado en el borrador. Escape termina Conectar."); }
+                try { Draft.ToggleParent(LinkChild, id); Rebuild(); _editor.LoadNode(); Status("Enlace cambiado en el borrador. Escape termina Conectar."); }
                 catch (ArgumentException e) { Status(e.Message); }
                 return;
             }
@@ -653,7 +653,7 @@ public sealed class PassiveTreeDialog : DXControl
         return button;
     }
 
-    internal static DXLabel Label(DXControl parent, string text, int x, int y, int width, int height, SColour colour)
+    internal static DXLabel Label(DXControl parent, string text, int x, int y, int width, int height, SColour? colour = null)
     {
         return new DXLabel
         {
@@ -662,7 +662,7 @@ public sealed class PassiveTreeDialog : DXControl
             Location = new(x, y),
             Size = new(width, height),
             AutoSize = false,
-            ForeColour = colour,
+            ForeColour = colour ?? SColour.White,
             Font = new System.Drawing.Font("Segoe UI", 9f),
             DrawFormat = TextFormatFlags.Left | TextFormatFlags.Top | TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix,
             PassThrough = true
@@ -933,7 +933,7 @@ public sealed class PassiveTreeDialog : DXControl
                 continue;
             }
             if (!CEnvir.LibraryList.TryGetValue(LibraryFile.Interface3, out var library)
-                || !library.TryGetTexture(decoration.ImageIndex, Shared.Envir.ImageType.None, ref image, ref texture, ref bounds)) continue;
+                || !library.TryGetTexture(decoration.ImageIndex, Shared.Envir.ImageType.None, out image, out texture, out bounds)) continue;
             // The decoration is drawn only when its bounding square lies wholly inside the display
             // area.
             float radius = Math.Max(image.Width, image.Height) * zoom;

@@ -65,8 +65,8 @@ namespace Client.Scenes.Views
             PassiveTreeDialog.Button(_properties, "Editar estadísticas…", 6, 154, 200, () => StatWindow(false));
             PassiveTreeDialog.Button(_properties, "Eliminar nodo", 6, 181, 100, dialog.DeleteSelection);
             PassiveTreeDialog.Button(_properties, "Reglas…", 110, 181, 96, Rules);
-            PassiveTreeDialog.Button(_properties, "Deshacer", 6, 208, 98, () => dialog.Edit(dialog.Draft.Undo, false));
-            PassiveTreeDialog.Button(_properties, "Rehacer", 108, 208, 98, () => dialog.Edit(dialog.Draft.Redo, false));
+            PassiveTreeDialog.Button(_properties, "Deshacer", 6, 208, 98, () => dialog.Edit(() => dialog.Draft.Undo(), false));
+            PassiveTreeDialog.Button(_properties, "Rehacer", 108, 208, 98, () => dialog.Edit(() => dialog.Draft.Redo(), false));
 
             _decorative = Panel(this, 0, 340, 212, 140, Color.MediumPurple);
             PassiveTreeDialog.Label(_decorative, "Decorativo (Interface.zl)", 6, 4, 198, 18);
@@ -252,7 +252,7 @@ namespace Client.Scenes.Views
             stat.SelectedItem = PassiveTreeCodec.EditableStats[0];
             stat.SelectedLabel.Text = stat.SelectedItem.ToString();
             DXTextBox value = Field(box, "1", 220, 220, 100, 8);
-            list.selectedItemChanged += (_, _) =>
+            list.SelectedItemChanged += (_, _) =>
             {
                 if (list.SelectedItem?.Item is Stat selected)
                 {

@@ -245,7 +245,8 @@ internal sealed class PassiveTreeRenderCache : IDisposable
         try
         {
             using Graphics bakeGraphics = Graphics.FromImage(page);
-            bakeGraphics.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
+            // Blending onto the transparent page gives the same pixels; SourceCopy clears the rest of the page under libgdiplus.
+            bakeGraphics.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceOver;
             // row holds the tallest image on the current shelf.
             int x = Padding, y = Padding, row = 0;
 
@@ -368,7 +369,7 @@ internal sealed class PassiveTreeRenderCache : IDisposable
     private void Upload(Bitmap image)
     {
         RenderTexture texture = RenderingPipelineManager.CreateTexture(image.Size,
-            RenderTextureFormat.Default, RenderTextureUsage.Default, RenderTexturePool.Managed);
+            RenderTextureFormat.A8R8G8B8, RenderTextureUsage.None, RenderTexturePool.Managed);
         try
         {
             using TextureLock locked = RenderingPipelineManager.LockTexture(texture, TextureLockMode.WriteOnly);
@@ -507,7 +508,7 @@ internal sealed class PassiveTreeRenderCache : IDisposable
         bounds.Offset(origin);
         // Active and selectable branches draw their contour sprite first; the others are
         // drawn in a muted grey.
-        bool contour = active || state is PassiveVisualState.SelectableOne or PassiveVisualState.SelectableTwo;
+        bool contour = active || state is PassiveVisualState.Available or PassiveVisualState.Pending;
         Color colour = active ? PassiveTreePresentation.BranchColour(edge.Child.Family)
             : PassiveTreePresentation.Colour(state);
         // Both sprites for the edge must have been baked from the graph given to Prepare, or the

@@ -88,7 +88,7 @@ internal sealed class PlayerClassPortrait : IDisposable
         // A cached texture is shared. Callers must not release it, because Dispose does.
         if (textures.TryGetValue(race, out RenderTexture texture)) return texture;
         using Bitmap bitmap = Bake(race);
-        texture = RenderingPipelineManager.CreateTexture(bitmap.Size, RenderTextureFormat.ARGB, RenderTextureUsage.PixelLocked);
+        texture = RenderingPipelineManager.CreateTexture(bitmap.Size, RenderTextureFormat.A8R8G8B8, RenderTextureUsage.Dynamic);
         try
         {
             using (TextureLock lockedPixels = RenderingPipelineManager.LockTexture(texture, TextureLockMode.WriteOnly))

@@ -24,8 +24,8 @@ internal sealed class ProfessionPlantSurface:DXControl
 			// The Bitmap writes straight into the locked texture memory using its pitch. Disposal
 			// runs in reverse order, so the lock is released last.
 			_texture=RenderingPipelineManager.CreateTexture(Size);
-			using TextureLock l=RenderingPipelineManager.LockTexture(_texture,TextureLockMode.Write);
-			using Bitmap b=new(Size.Width,Size.Height,l.Pitch,System.Drawing.Imaging.PixelFormat.Format32bppArgb,l.DataPointer);
+			using TextureLock l=RenderingPipelineManager.LockTexture(_texture,TextureLockMode.WriteOnly);
+			using Bitmap b=new(Size.Width,Size.Height,l.Pitch,System.Drawing.Imaging.PixelFormat.Format32bppPArgb,l.DataPointer);
 			using Graphics g=Graphics.FromImage(b);
 			// Maps the logical catalogue size onto the actual control size.
 			g.ScaleTransform(Size.Width/(_row?622f:654f),Size.Height/(_row?40f:512f));
@@ -62,8 +62,8 @@ internal sealed class ProfessionPlantButton:DXButton
 		if(!_texture.IsValid||_state!=state){
 			if(_texture.IsValid)RenderingPipelineManager.ReleaseTexture(_texture);
 			_texture=RenderingPipelineManager.CreateTexture(Size);
-			using TextureLock l=RenderingPipelineManager.LockTexture(_texture,TextureLockMode.Write);
-			using Bitmap b=new(Size.Width,Size.Height,l.Pitch,System.Drawing.Imaging.PixelFormat.Format32bppArgb,l.DataPointer);
+			using TextureLock l=RenderingPipelineManager.LockTexture(_texture,TextureLockMode.WriteOnly);
+			using Bitmap b=new(Size.Width,Size.Height,l.Pitch,System.Drawing.Imaging.PixelFormat.Format32bppPArgb,l.DataPointer);
 			using Graphics g=Graphics.FromImage(b);
 			g.ScaleTransform(Size.Width/(float)_logicalSize.Width,Size.Height/(float)_logicalSize.Height);
 			// Hover shading applies only while enabled.

@@ -315,7 +315,7 @@ public sealed class ProfessionDialog : DXWindow
         _gemListEmpty.Visible = gems.Length == 0;
         // MiningGemUnlocks must have at least one entry. Below its first Minimum the message names
         // that level; otherwise an empty result means an empty catalogue.
-        _gemListEmpty.LocalizedText = data.Level < ProfessionPresentation.MiningGemUnlocks[0].Minimum ? $"Las gemas se desbloquean a partir del nivel {ProfessionPresentation.MiningGemUnlocks[0].Minimum}." : "No hay gemas disponibles en el catálogo.";
+        _gemListEmpty.LocalizedText = data.Level < ProfessionPresentation.MiningGemUnlocks[0].RequiredLevel ? $"Las gemas se desbloquean a partir del nivel {ProfessionPresentation.MiningGemUnlocks[0].RequiredLevel}." : "No hay gemas disponibles en el catálogo.";
         for (int i = 0; i < _gemRows.Length; i++)
         {
             bool has = i < gems.Length;
@@ -491,8 +491,8 @@ public sealed class ProfessionDialog : DXWindow
         {
             if (_skin.IsValid) RenderingPipelineManager.ReleaseTexture(_skin);
             _skin = RenderingPipelineManager.CreateTexture(Size);
-            using TextureLock locked = RenderingPipelineManager.LockTexture(_skin, TextureLockMode.Write);
-            using Bitmap bitmap = new(Size.Width, Size.Height, locked.Pitch, PixelFormat.Format32bppArgb, locked.DataPointer);
+            using TextureLock locked = RenderingPipelineManager.LockTexture(_skin, TextureLockMode.WriteOnly);
+            using Bitmap bitmap = new(Size.Width, Size.Height, locked.Pitch, PixelFormat.Format32bppPArgb, locked.DataPointer);
             using var graphics = Graphics.FromImage(bitmap);
             // Painting happens in 960×620 design units, which this transform stretches to the
             // current size.

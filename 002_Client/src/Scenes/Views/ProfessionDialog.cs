@@ -60,7 +60,7 @@ internal sealed class ProfessionGemPortrait : DXControl
         // within the texture.
         PresentTexture(texture, new Rectangle(frameOrigin.X + visible.X, frameOrigin.Y + visible.Y,
             visible.Width, visible.Height), Parent, new Rectangle(destination, visible.Size),
-            Color.White, this, opacity: scale);
+            Color.White, this, scale: scale);
         // Each paint pushes the image's cache expiry forward, so it stays loaded while shown.
         image.ExpireTime = CEnvir.Now + Config.CacheDuration;
     }

@@ -6,8 +6,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Client.Controls;
 using Library;
-using MirAudio;
-using MirGraphics;
 using Shared.Rendering;
 using Font = System.Drawing.Font;
 using Image = System.Drawing.Image;
@@ -508,7 +506,7 @@ internal sealed class SakuraMagicArtwork : IDisposable
             // Nearest filtering keeps samples inside the atlas cell. The previous filter and
             // opacity are restored in finally so the global pipeline state never leaks into other
             // draws.
-            RenderingPipelineManager.SetTextureFilter(TextureFilterMode.Nearest);
+            RenderingPipelineManager.SetTextureFilter(TextureFilterMode.PointClamp);
             RenderingPipelineManager.SetOpacity(opacity);
             RenderingPipelineManager.DrawTexture(texture, sample, drawn, tint ?? Color.White);
         }

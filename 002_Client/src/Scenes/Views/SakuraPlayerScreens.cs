@@ -293,7 +293,7 @@ internal sealed class SakuraQuestSkin : IDisposable
     private static RenderTexture Upload(Bitmap bitmap)
     {
         RenderTexture t = RenderingPipelineManager.CreateTexture(bitmap.Size);
-        using TextureLock l = RenderingPipelineManager.LockTexture(t, TextureLockMode.Write);
+        using TextureLock l = RenderingPipelineManager.LockTexture(t, TextureLockMode.WriteOnly);
         var data = bitmap.LockBits(new(Point.Empty, bitmap.Size), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
         try
         {
@@ -327,7 +327,7 @@ internal sealed class SakuraQuestSkin : IDisposable
         float opacity = RenderingPipelineManager.GetOpacity();
         try
         {
-            RenderingPipelineManager.SetTextureFilter(TextureFilterMode.Point);
+            RenderingPipelineManager.SetTextureFilter(TextureFilterMode.PointClamp);
             RenderingPipelineManager.SetOpacity(owner.Opacity);
             foreach ((Rectangle a, Rectangle b) in patches) Patch(texture, a, b, owner, Color.White);
         }

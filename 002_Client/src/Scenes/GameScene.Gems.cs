@@ -1,0 +1,50 @@
+using System.Collections.Generic;
+using System.Drawing;
+using System.Windows.Forms;
+using Client.Controls;
+using Client.Scenes.Views;
+using Library;
+
+namespace Client.Scenes
+{
+    /// <summary>
+    /// The gem workshop (opened by the Gem Cutter's page) and the professions window (key J; the
+    /// guide book's button opens it too), with the learned gem recipes and the professions the
+    /// server sends.
+    /// </summary>
+    public sealed partial class GameScene
+    {
+        public GemCraftingDialog GemCraftingBox { get; private set; }
+        public NPCSocketCombineDialog NPCSocketCombineBox { get; private set; }
+        public NPCSocketDialog NPCSocketBox { get; private set; }
+        public GemWorkshopDialog GemWorkshopBox { get; private set; }
+        public ProfessionDialog ProfessionBox { get; private set; }
+        public List<string> LearnedGemRecipes { get; set; } = new List<string>();
+        /// <summary>Null until the server sends them.</summary>
+        public List<ClientProfessionInfo> Professions { get; set; }
+
+        partial void CreateGemWindows()
+        {
+            GemCraftingBox = new GemCraftingDialog();
+            NPCSocketCombineBox = new NPCSocketCombineDialog();
+            NPCSocketBox = new NPCSocketDialog();
+            GemWorkshopBox = new GemWorkshopDialog(GemCraftingBox, NPCSocketCombineBox, NPCSocketBox) { Parent = this, Visible = false };
+            ProfessionBox = new ProfessionDialog { Parent = this, Visible = false };
+            KeyDown += (o, e) =>
+            {
+                if (e.KeyCode != Keys.J || FocusControl is DXTextBox) return;
+                ProfessionBox.Location = new Point(Math.Max(0, (UISize.Width - ProfessionBox.Size.Width) / 2), Math.Max(0, (UISize.Height - ProfessionBox.Size.Height) / 2));
+                ProfessionBox.Visible = !ProfessionBox.Visible;
+                e.Handled = true;
+            };
+        }
+    }
+}
+
+namespace Client.Scenes.Views
+{
+    public sealed partial class NPCBox
+    {
+        partial void OpenGemWorkshop() => GameScene.Game.GemWorkshopBox.Open();
+    }
+}
