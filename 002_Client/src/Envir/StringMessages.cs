@@ -74,6 +74,7 @@ namespace Client.Envir
         public string CommonRarityElite { get; set; } = "Elite";
         public string CommonRaritySuperior { get; set; } = "Superior";
         public string ConnectionLost { get; set; } = "The connection to the server was lost.";
+        public string InspectPlayerFormat { get; set; } = "{0}: level {1} {2}.";
         public string InventoryTitle { get; set; } = "Inventory";
         public string LogOut { get; set; } = "Log Out";
         public string LoginButton { get; set; } = "Log In";
@@ -85,7 +86,6 @@ namespace Client.Envir
         public string MonsterDialogUndeadIconHint { get; set; } = "Undead";
         public string MonsterDialogUntamableIconHint { get; set; } = "Cannot be tamed";
         public string Password { get; set; } = "Password";
-        public string PlayerSelectedFormat { get; set; } = "Selected {0}, level {1} {2}.";
         public string SelectTitle { get; set; } = "Select Character";
         public string StartGame { get; set; } = "Start Game";
         public string WelcomeFormat { get; set; } = "Welcome, {0}, to {1}.";

@@ -90,7 +90,7 @@ namespace Client.Scenes
         /// <summary>The player menu's Inspect: what the client knows of the player, in the chat log.</summary>
         public void InspectPlayer(PlayerObject player)
         {
-            ReceiveChat(string.Format(CEnvir.Language.PlayerSelectedFormat, player.Name, player.Level, player.Class), MessageType.Hint);
+            ReceiveChat(string.Format(CEnvir.Language.InspectPlayerFormat, player.Name, player.Level, player.Class), MessageType.Hint);
         }
 
         public ClientUserItem GetItem(GridType grid, int slot)

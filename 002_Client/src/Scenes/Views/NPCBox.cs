@@ -46,13 +46,14 @@ namespace Client.Scenes.Views
             Buttons.Clear();
 
             string say = Page?.Say ?? string.Empty;
-            PageLabel.Text = Link.Replace(say, string.Empty).Trim();
+            string text = Link.Replace(say, string.Empty).Trim();
+            PageLabel.Text = GameText.Page(text, text);
             MatchCollection links = Link.Matches(say);
             int x = ClientArea.X + 4, width = links.Count == 0 ? 0 : Math.Min(130, (ClientArea.Width - 8 - 6 * (links.Count - 1)) / links.Count);
             foreach (Match match in links)
             {
                 int id = int.Parse(match.Groups[2].Value);
-                DXButton button = new DXButton { Parent = this, Size = new Size(width, DefaultHeight), Location = new Point(x, ClientArea.Bottom - DefaultHeight - 4), Label = { Text = match.Groups[1].Value } };
+                DXButton button = new DXButton { Parent = this, Size = new Size(width, DefaultHeight), Location = new Point(x, ClientArea.Bottom - DefaultHeight - 4), Label = { Text = GameText.T(match.Groups[1].Value) } };
                 button.MouseClick += (o, e) => CEnvir.Enqueue(new C.NPCButtonPress { ButtonID = id });
                 Buttons.Add(button);
                 x += width + 6;
