@@ -64,6 +64,9 @@ public class ControlTests
             Click(new Point(5, 5));
             Assert.Equal(0, clicks);
 
+            // A frame lays the box out in its Sakura skin (SakuraPromptArtwork) before anyone can click it.
+            Shared.Rendering.RenderingPipelineManager.ResetBackBuffer(scene.Size);
+            box.Draw();
             Click(Centre(box.OKButton));
             Assert.True(box.IsDisposed);
             Click(new Point(5, 5));

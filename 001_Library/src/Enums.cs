@@ -216,6 +216,24 @@ namespace Library
         UI,
     }
 
+    /// <summary>What poisons an object carries; single-bit flags (MonsterStatusStates lists each).</summary>
+    [Flags]
+    public enum PoisonType
+    {
+        None = 0,
+        Green = 1 << 0,
+        Red = 1 << 1,
+        Slow = 1 << 2,
+        Stun = 1 << 3,
+        Silenced = 1 << 4,
+        Fear = 1 << 5,
+        DelayedExplosion = 1 << 6,
+        Bleeding = 1 << 7,
+        Paralysis = 1 << 8,
+        LRParalysis = 1 << 9,
+        Frozen = 1 << 10,
+    }
+
     public enum BuffType
     {
         None,
@@ -336,6 +354,14 @@ namespace Library
         HandWeight,
         PetDCPercent,
         Duration,
+        /// <summary>Teleport rings the user wears (AutoHuntDialog's map teleport needs one).</summary>
+        SorceryRing,
+    }
+
+    public enum MagicType
+    {
+        None,
+        PoisonDust,
     }
 
     public enum MirDirection : byte
@@ -448,5 +474,37 @@ namespace Library
         AlreadyRunning,
         Refused,
         Cancelled,
+    }
+
+    /// <summary>Map and object effects the server sends (MapEffect, ObjectEffect). The three rings stay consecutive.</summary>
+    public enum Effect
+    {
+        None,
+        DemonCounterRing,
+        DemonCounterRingMedium,
+        DemonCounterRingLarge,
+        InfernalVolleyPrepare,
+        AnnihilationCollapse,
+        TriziqueMeteor,
+        BulgareAnnihilation,
+        DemonBellicose,
+        DemonBalor,
+        DemonPuissance,
+        DemonCrescendo,
+        DemonMalediction,
+        DemonBulgareRing,
+        DemonBulgareFaults,
+    }
+
+    /// <summary>The world's light stage (WorldLightClock.Evaluate).</summary>
+    public enum LightSetting
+    {
+        Normal,
+        Dawn,
+        Day,
+        Evening,
+        Night,
+        /// <summary>Follows the world clock's daylight at every hour (the client's ambient light, ImmersiveLightMath).</summary>
+        Always,
     }
 }

@@ -26,6 +26,8 @@ namespace Library
         }
 
         public static MirDirection ShiftDirection(MirDirection direction, int shift) => (MirDirection)(((int)direction + shift % 8 + 8) % 8);
+
+        public static double DegreesToRadians(double degrees) => degrees * Math.PI / 180D;
     }
 
     /// <summary>One animation: frames Start..Start+Count-1, Skip frames per direction, Duration per frame.</summary>
@@ -37,6 +39,8 @@ namespace Library
         public TimeSpan Duration { get; }
         public bool StaticSpeed { get; set; }
         public bool Reversed { get; set; }
+        /// <summary>The whole animation in milliseconds.</summary>
+        public double Sum => FrameCount * Duration.TotalMilliseconds;
 
         public Frame(int startIndex, int frameCount, int offSet, TimeSpan duration)
         {
@@ -64,5 +68,27 @@ namespace Library
         }
 
         public static string Format(int minute) => $"{minute / 60:00}:{minute % 60:00}";
+
+        /// <summary>
+        /// The light stage at a minute of the day and the daylight (0 night … 1 day): dawn 05:00–07:00
+        /// and dusk 19:00–22:00 ramp between night and day.
+        /// </summary>
+        public static (LightSetting, float) Evaluate(int minute)
+        {
+            minute = (minute % 1440 + 1440) % 1440;
+            if (minute < 300 || minute >= 1320) return (LightSetting.Night, 0F);
+            if (minute < 420) return (LightSetting.Dawn, (minute - 300) / 120F);
+            if (minute < 1140) return (LightSetting.Day, 1F);
+            return (LightSetting.Evening, 1F - (minute - 1140) / 180F);
+        }
+
+        public static string StageName(LightSetting stage) => stage switch
+        {
+            LightSetting.Dawn => "Amanecer",
+            LightSetting.Day => "Día",
+            LightSetting.Evening => "Atardecer",
+            LightSetting.Night => "Noche",
+            _ => "Automático",
+        };
     }
 }

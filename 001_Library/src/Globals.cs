@@ -15,6 +15,10 @@ namespace Library
         public static DBCollection<MilestoneInfo> MilestoneInfoList { get; } = new DBCollection<MilestoneInfo>();
         public static DBCollection<MilestoneInfoTask> MilestoneTaskInfoList { get; } = new DBCollection<MilestoneInfoTask>();
         public static DBCollection<GemRecipeInfo> GemRecipeInfoList { get; } = new DBCollection<GemRecipeInfo>();
+
+        /// <summary>Light colours of effects.</summary>
+        public static readonly System.Drawing.Color FireColour = System.Drawing.Color.FromArgb(255, 140, 40), NoneColour = System.Drawing.Color.White,
+            DarkColour = System.Drawing.Color.FromArgb(120, 60, 160), LightningColour = System.Drawing.Color.FromArgb(150, 190, 255);
     }
 }
 

@@ -8,6 +8,8 @@ namespace System
     /// </summary>
     public static class PlatformExtensions
     {
+        private static readonly Runtime.CompilerServices.ConditionalWeakTable<Windows.Forms.TextBox, string> Placeholders = new();
+
         extension(Math)
         {
             public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
@@ -22,10 +24,58 @@ namespace System
             public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
         }
 
+        extension(float)
+        {
+            public static bool IsFinite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);
+        }
+
         extension(Enum)
         {
             public static bool IsDefined<T>(T value) where T : struct, Enum => Enum.IsDefined(typeof(T), value);
             public static T[] GetValues<T>() where T : struct, Enum => (T[])Enum.GetValues(typeof(T));
+        }
+
+        extension(Environment)
+        {
+            /// <summary>Milliseconds of a monotonic clock (the Stopwatch's), never wrapping.</summary>
+            public static long TickCount64 => Diagnostics.Stopwatch.GetTimestamp() / (Diagnostics.Stopwatch.Frequency / 1000);
+        }
+
+        extension<T>(Collections.Generic.IEnumerable<T> source)
+        {
+            public Collections.Generic.IEnumerable<T[]> Chunk(int size)
+            {
+                if (size < 1) throw new ArgumentOutOfRangeException(nameof(size));
+                Collections.Generic.List<T> chunk = new(size);
+                foreach (T item in source)
+                {
+                    chunk.Add(item);
+                    if (chunk.Count < size) continue;
+                    yield return chunk.ToArray();
+                    chunk.Clear();
+                }
+                if (chunk.Count > 0) yield return chunk.ToArray();
+            }
+
+            public Collections.Generic.IEnumerable<(T First, TSecond Second)> Zip<TSecond>(Collections.Generic.IEnumerable<TSecond> second) => Linq.Enumerable.Zip(source, second, (a, b) => (a, b));
+        }
+
+        extension<TKey, TValue>(Collections.Generic.KeyValuePair<TKey, TValue> pair)
+        {
+            public void Deconstruct(out TKey key, out TValue value)
+            {
+                key = pair.Key;
+                value = pair.Value;
+            }
+        }
+
+        extension(Security.Cryptography.SHA256)
+        {
+            public static byte[] HashData(IO.Stream source)
+            {
+                using Security.Cryptography.SHA256 sha = Security.Cryptography.SHA256.Create();
+                return sha.ComputeHash(source);
+            }
         }
 
         extension(ArgumentNullException)
@@ -66,6 +116,26 @@ namespace System
             }
         }
 
+        extension(MatchCollection matches)
+        {
+            /// <summary>net48's MatchCollection is not an IEnumerable&lt;Match&gt;.</summary>
+            public Collections.Generic.IEnumerable<TResult> Select<TResult>(Func<Match, TResult> selector) => Linq.Enumerable.Select(Linq.Enumerable.Cast<Match>(matches), selector);
+        }
+
+        extension(Windows.Forms.TextBox textBox)
+        {
+            /// <summary>The hint for an empty box. net48's TextBox has no cue text, so it is kept for the box but not drawn.</summary>
+            public string PlaceholderText
+            {
+                get => Placeholders.TryGetValue(textBox, out string text) ? text : string.Empty;
+                set
+                {
+                    Placeholders.Remove(textBox);
+                    Placeholders.Add(textBox, value ?? string.Empty);
+                }
+            }
+        }
+
         extension<TKey, TValue>(IDictionary<TKey, TValue> dictionary)
         {
             public bool TryAdd(TKey key, TValue value)
@@ -90,5 +160,19 @@ namespace System
         public static float Round(float x) => (float)Math.Round(x);
         public static float Min(float x, float y) => Math.Min(x, y);
         public static float Max(float x, float y) => Math.Max(x, y);
+    }
+}
+
+namespace System.Numerics
+{
+    /// <summary>Bit counting (net48's BitOperations is internal).</summary>
+    public static class BitOperations
+    {
+        public static int PopCount(uint value)
+        {
+            int count = 0;
+            for (; value != 0; value &= value - 1) count++;
+            return count;
+        }
     }
 }

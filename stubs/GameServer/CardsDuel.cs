@@ -317,6 +317,7 @@ namespace GameServer
                 Program.Log($"Card duel {Id}: {side.Name} {packet.GetType().Name} refused: {refusal}");
                 Cards.Message(side.Player, refusal);
             }
+            else Program.Log($"Card duel {Id}: {side.Name} {packet.GetType().Name}");
             if (!_finished) Send(s => new S.CardDuelState { State = View(s) });
         }
 

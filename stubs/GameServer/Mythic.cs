@@ -1,9 +1,9 @@
 // Stand-in server: Mythic+ dungeons. The settings' MythicDungeons are the catalogue, sent when the
 // game starts and on request. A run starts with a key item from the bag (taken; its Level is the
-// key level) for a dungeon that takes that key at that level; its timer runs from then. The
-// stand-in has no combat, so two chat lines stand for its results: "@kill <monster>" (a monster of
-// that name near the player falls; a boss counts as a boss, or as the final boss once the other
-// objectives are done) and "@die" (the player dies: the run counts it and loses DeathPenalty).
+// key level) for a dungeon that takes that key at that level; its timer runs from then. Every
+// monster the player kills (Combat.MonsterKilled) counts as an enemy, a boss, or the final boss
+// once the other objectives are done; every death (Die) is counted and costs DeathPenalty. The
+// chat lines "@kill <monster>" and "@die" kill a monster near the player, or the player, at once.
 // Killing the final boss opens the chest; claiming it gives the key back upgraded by the time
 // tier (+3 / +2 / +1, -1 in overtime). Abandoning an unfinished run gives the key back one level
 // lower. Each change is sent as MythicRunUpdate; each command is answered with MythicCommandResult.
@@ -38,8 +38,12 @@ namespace GameServer
         private static readonly TimeSpan DeathPenalty = TimeSpan.FromSeconds(5);
         private static int _mythicRequests;
 
+        private static bool _mythicHooked;
+
         private void SendMythicState()
         {
+            if (!_mythicHooked) Combat.MonsterKilled += MythicKill;
+            _mythicHooked = true;
             Send(new S.MythicCatalog { Dungeons = Program.Settings.MythicDungeons });
             Send(new S.MythicRunUpdate { Run = _player.Character.MythicRun ?? new ClientMythicRunInfo() });
         }
@@ -118,45 +122,63 @@ namespace GameServer
         private void MythicProgress()
         {
             ClientMythicRunInfo run = _player.Character.MythicRun;
-            run.Overtime |= DateTime.Now > run.Deadline;
+            run.Overtime |= DateTime.Now > run.Deadline && !run.FinalBossKilled;
             if (run.EnemyKills >= run.EnemyTotal && run.BossKills >= run.BossTotal) run.ObjectivesComplete = run.FinalBossSpawned = true;
+            Program.Log($"#{_id} {Who} Mythic+ {run.DungeonName} +{run.KeyLevel}: {run.EnemyKills}/{run.EnemyTotal} enemies, {run.BossKills}/{run.BossTotal} bosses, final boss {(run.FinalBossKilled ? "killed" : run.FinalBossSpawned ? "up" : "locked")}, {run.Deaths} deaths{(run.RewardClaimed ? ", chest claimed" : "")}");
             Send(new S.MythicRunUpdate { Run = run });
         }
 
-        /// <summary>The stand-in's combat: "@kill &lt;monster&gt;" and "@die" (see the top of this file); false for other chat.</summary>
+        /// <summary>
+        /// "@kill &lt;monster&gt;" (a living monster of that name near the player falls to them at once,
+        /// through Combat.Kill: the Demon Lord is too strong to fight down here) and "@die" (the player
+        /// dies, through Die); false for other chat.
+        /// </summary>
         private bool CombatChat(string text)
         {
             string[] words = text?.Trim().Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries) ?? new string[0];
             if (words.Length == 0 || (words[0] != "@kill" && words[0] != "@die")) return false;
-
-            ClientMythicRunInfo run = _player.Character.MythicRun;
-            MonsterObject monster = words[0] != "@kill" ? null : Program.Objects.OfType<MonsterObject>().FirstOrDefault(x => x.Map == _player.Map
-                && string.Equals(x.Info.MonsterName, words.Length > 1 ? words[1] : null, StringComparison.OrdinalIgnoreCase) && Functions.InRange(x.Location, _player.Location, Program.Settings.ChatRange));
-            string message = words[0] == "@kill" && monster == null ? "There is no such monster near you."
-                : monster != null ? $"You kill {monster.Info.MonsterName}." : "You die, and get up again.";
-            Send(new S.Chat { Text = message, Type = MessageType.System });
-            if (run == null || run.FinalBossKilled || (words[0] == "@kill" && monster == null)) return true;
-
-            if (monster == null)
+            if (words[0] == "@die")
             {
-                run.Deaths++;
-                run.Deadline -= DeathPenalty;
-                run.TwoLevelDeadline -= DeathPenalty;
-                run.ThreeLevelDeadline -= DeathPenalty;
-                _player.Character.MythicTimer?.Change(run.Deadline > DateTime.Now ? run.Deadline - DateTime.Now : TimeSpan.Zero, Timeout.InfiniteTimeSpan);
+                Send(new S.Chat { Text = "You die.", Type = MessageType.System });
+                Die("@die");
+                return true;
             }
-            else if (monster.Info.IsBoss && run.FinalBossSpawned)
+
+            MonsterObject monster = Program.Objects.OfType<MonsterObject>().FirstOrDefault(x => x.Map == _player.Map && !x.Dead
+                && string.Equals(x.Info.MonsterName, words.Length > 1 ? words[1] : null, StringComparison.OrdinalIgnoreCase) && Functions.InRange(x.Location, _player.Location, Program.Settings.ChatRange));
+            Send(new S.Chat { Text = monster == null ? "There is no such monster near you." : $"You kill {monster.Info.MonsterName}.", Type = MessageType.System });
+            if (monster != null) Combat.Kill(monster, _player);
+            return true;
+        }
+
+        /// <summary>Combat.MonsterKilled: a kill by a player in a run counts as an enemy, a boss, or the final boss once the other objectives are done.</summary>
+        private static void MythicKill(PlayerObject killer, MonsterObject monster)
+        {
+            ClientMythicRunInfo run = killer?.Character.MythicRun;
+            if (run == null || run.FinalBossKilled) return;
+            if (monster.Info.IsBoss && run.FinalBossSpawned)
             {
                 DateTime now = DateTime.Now;
                 run.FinalBossKilled = run.RewardChestAvailable = true;
-                _player.Character.MythicUpgrade = now > run.Deadline ? -1 : now <= run.ThreeLevelDeadline ? 3 : now <= run.TwoLevelDeadline ? 2 : 1;
-                _player.Character.MythicTimer?.Dispose();
+                killer.Character.MythicUpgrade = now > run.Deadline ? -1 : now <= run.ThreeLevelDeadline ? 3 : now <= run.TwoLevelDeadline ? 2 : 1;
+                killer.Character.MythicTimer?.Dispose();
             }
             else if (monster.Info.IsBoss) run.BossKills = Math.Min(run.BossTotal, run.BossKills + 1);
             else run.EnemyKills++;
-            Program.Log($"#{_id} {Who} Mythic+ {words[0]}: {run.EnemyKills}/{run.EnemyTotal} enemies, {run.BossKills}/{run.BossTotal} bosses, final boss {(run.FinalBossKilled ? "killed" : run.FinalBossSpawned ? "up" : "locked")}, {run.Deaths} deaths");
+            killer.Connection.MythicProgress();
+        }
+
+        /// <summary>Called by Die: a death in a run is counted and brings its deadlines DeathPenalty closer.</summary>
+        private void MythicDeath()
+        {
+            ClientMythicRunInfo run = _player.Character.MythicRun;
+            if (run == null || run.FinalBossKilled) return;
+            run.Deaths++;
+            run.Deadline -= DeathPenalty;
+            run.TwoLevelDeadline -= DeathPenalty;
+            run.ThreeLevelDeadline -= DeathPenalty;
+            _player.Character.MythicTimer?.Change(run.Deadline > DateTime.Now ? run.Deadline - DateTime.Now : TimeSpan.Zero, Timeout.InfiniteTimeSpan);
             MythicProgress();
-            return true;
         }
 
         private string MythicClaim(out bool accepted)

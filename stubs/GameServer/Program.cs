@@ -93,6 +93,7 @@ namespace GameServer
             stats[Stat.BagWeight] = 50 + Level * 5;
             stats[Stat.WearWeight] = 15 + Level;
             stats[Stat.HandWeight] = 15 + Level;
+            stats[Stat.PickUpRadius] = 1;
             foreach (ClientUserItem item in Worn.Where(x => x != null))
                 stats.Add(item.Info.Stats, true);
             return stats;
@@ -116,7 +117,7 @@ namespace GameServer
         public override Packet Appear() => new S.ObjectNPC { ObjectID = ObjectID, NPCIndex = Info.Index, Location = Location, Direction = Direction };
     }
 
-    internal sealed class MonsterObject : MapObject
+    internal sealed partial class MonsterObject : MapObject
     {
         public MonsterInfo Info;
         public int HP;
@@ -191,6 +192,7 @@ namespace GameServer
 
             TcpListener listener = new TcpListener(IPAddress.Loopback, Settings.Port);
             listener.Start();
+            Connection.StartWorldTimer();
             Log($"Game server stand-in on 127.0.0.1:{Settings.Port}: {Settings.Accounts.Count} accounts, {Objects.Count} objects, data {Settings.DataFile}");
             for (int id = 1; ; id++)
             {
@@ -271,14 +273,19 @@ namespace GameServer
             {
                 case C.Login p: Login(p); break;
                 case C.StartGame p: StartGame(p); break;
+                case C.Logout when _observing != null: StopObserving(); break;
                 case C.Logout: Logout(); break;
+                case C.GMPanelRequest p when _account != null: GMPanel(p); break;
+                case C.ObserverRequest p when _player != null: Observe(p.Name); break;
+                case C.Chat when _player != null && ChatBanned(): break;
                 case C.Walk p when _player != null: Move(p.Direction, 1); break;
                 case C.Run p when _player != null: Move(p.Direction, 2); break;
-                case C.Chat p when _player != null && (CombatChat(p.Text) || CosmeticChat(p.Text)): break;
+                case C.Chat p when _player != null && (CombatChat(p.Text) || CosmeticChat(p.Text) || Whisper(p.Text)): break;
                 case C.Chat p when _player != null: Chat(p.Text); break;
                 case C.NPCCall p when _player != null: NPCCall(p.ObjectID); break;
                 case C.NPCButtonPress p when _player?.NPCPage != null: NPCButton(p.ButtonID); break;
                 case C.NPCClose when _player != null: _player.NPC = null; _player.NPCPage = null; break;
+                case C.ItemUse p when _player != null && p.Link?.GridType == GridType.Belt: BeltUse(p.Link); break;
                 case C.ItemUse p when _player != null && AlchemyScroll(p.Link) != null: LearnAlchemyRecipe(p.Link); break;
                 case C.ItemUse p when _player != null: ItemUse(p.Link); break;
                 case C.NPCAlchemyCraft p when _player != null: AlchemyCraft(p); break;
@@ -294,6 +301,18 @@ namespace GameServer
                 case C.NPCSocket p when _player != null: Socket(p); break;
                 case C.MythicCommand p when _player != null: MythicCommand(p); break;
                 case C.CosmeticCommand p when _player != null: CosmeticCommand(p); break;
+                case C.GroupInvite p when _player != null: GroupInvite(p.Name); break;
+                case C.TradeRequest when _player != null: TradeRequest(); break;
+                case C.FriendAdd p when _player != null: FriendAdd(p.Name); break;
+                case C.Inspect p when _player != null: Inspect(p.ObjectID); break;
+                case C.TownRevive when _player != null: Revive(true); break;
+                case C.LocalRevive when _player != null: Revive(false); break;
+                case C.GuideBookBichonProvinceTravel when _player != null: BichonProvinceTravel(); break;
+                case C.SetAutoHunt p when _player != null: SetAutoHunt(p.Enabled); break;
+                case C.Attack p when _player != null: Attack(p.Direction); break;
+                case C.NPCSell p when _player != null: NPCSell(p); break;
+                case C.NPCBuy p when _player != null: NPCBuy(p); break;
+                case C.TeleportRing p when _player != null: TeleportRing(p); break;
                 case Packet when _player != null && Cards.Process(_player, packet): break;
                 default: Program.Log($"#{_id} ({Who}) ignored {packet.GetType().Name}"); break;
             }
@@ -305,6 +324,7 @@ namespace GameServer
             AccountSettings account = Program.Settings.Accounts.FirstOrDefault(x => string.Equals(x.Account, p.Account, StringComparison.OrdinalIgnoreCase));
             string refusal = account == null || account.Password != p.Password ? "Wrong account name or password."
                 : Program.LoggedIn.Contains(account) ? "This account is already logged in." : null;
+            refusal ??= GMLoginRefusal(account);
             Program.Log($"#{_id} login '{p.Account}': {refusal ?? "accepted"}");
             Send(new S.Login { Success = refusal == null, Message = refusal });
             if (refusal != null) return;
@@ -348,6 +368,10 @@ namespace GameServer
             SendGemsAndProfessions();
             SendCosmetics();
             SendMythicState();
+            SendPlayerState();
+            SendAutoHuntState();
+            SendWeather();
+            SendHudState();
         }
 
         private void Logout()
@@ -374,6 +398,7 @@ namespace GameServer
             character.X = _player.Location.X;
             character.Y = _player.Location.Y;
             character.Direction = _player.Direction;
+            PresenceLeft();
             Program.Objects.Remove(_player);
             Program.Broadcast(_player, new S.ObjectRemove { ObjectID = _player.ObjectID });
             Program.Log($"#{_id} {character.Name} leaves the game at {_player.Location}");
@@ -394,6 +419,7 @@ namespace GameServer
 
             Send(new S.UserLocation { Direction = _player.Direction, Location = _player.Location });
             if (ok) Program.Broadcast(_player, new S.ObjectMove { ObjectID = _player.ObjectID, Direction = direction, Location = destination, Distance = distance });
+            if (ok) PresenceChanged();
         }
 
         private void Chat(string text)
@@ -434,7 +460,7 @@ namespace GameServer
         }
 
         private ClientUserItem[] Grid(GridType grid) =>
-            grid == GridType.Inventory ? _player.Character.Bag : grid == GridType.Equipment ? _player.Character.Worn : null;
+            grid == GridType.Inventory ? _player.Character.Bag : grid == GridType.Equipment ? _player.Character.Worn : grid == GridType.Storage ? _player.Character.Storage : null;
 
         private ClientUserItem Cell(GridType grid, int slot)
         {
@@ -509,7 +535,7 @@ namespace GameServer
         private void PickUp()
         {
             ClientUserItem[] bag = _player.Character.Bag;
-            foreach (ItemObject ground in Program.Objects.OfType<ItemObject>().Where(x => x.Map == _player.Map && x.Location == _player.Location).ToList())
+            foreach (ItemObject ground in Program.Objects.OfType<ItemObject>().Where(x => x.Map == _player.Map && Functions.InRange(x.Location, _player.Location, _player.Character.Stats()[Stat.PickUpRadius])).ToList())
             {
                 ClientUserItem stack = bag.FirstOrDefault(x => x != null && x.InfoIndex == ground.Item.InfoIndex && x.Count + ground.Item.Count <= x.Info.StackSize);
                 int free = Array.IndexOf(bag, null);

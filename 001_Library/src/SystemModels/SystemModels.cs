@@ -60,6 +60,9 @@ namespace Library.SystemModels
         public int Image { get; set; }
         public MapRegion Region { get; set; }
         public NPCPage EntryPage { get; set; }
+        /// <summary>The quest this NPC has for the player now (a travel-route marker carries it), if any.</summary>
+        public QuestInfo CurrentQuest { get; set; }
+        public string RegionName => Region?.Map?.Description;
     }
 
     /// <summary>One page of an NPC's dialog: its text (Say) and where its buttons lead.</summary>
@@ -105,6 +108,17 @@ namespace Library.SystemModels
         public string QuestName { get; set; }
         public NPCInfo StartNPC { get; set; }
         public NPCInfo FinishNPC { get; set; }
+        public List<QuestTask> Tasks { get; set; } = new List<QuestTask>();
+    }
+
+    /// <summary>One objective of a quest: Amount of Target (its text, looked up by GameText.QuestTarget).</summary>
+    public sealed class QuestTask
+    {
+        public int Index { get; set; }
+        public string Target { get; set; }
+        public int Amount { get; set; }
+        /// <summary>The monster whose kills a kill task counts.</summary>
+        public MonsterInfo Monster { get; set; }
     }
 
     public sealed class MilestoneInfo

@@ -34,6 +34,8 @@ namespace Client.Controls
             ScrollBar = new DXVScrollBar { Parent = this, Change = DXListBoxItem.ItemHeight, HideWhenNoScroll = true };
             ScrollBar.ValueChanged += (o, e) => UpdateItems();
             MouseWheel += ScrollBar.DoMouseWheel;
+            // Rows leaving with the list are no change of selection (the owners' settings keep their values).
+            Disposing += (o, e) => SelectedItemChanged = null;
         }
 
         /// <summary>Selects the row whose Item equals the value (or nothing).</summary>

@@ -59,6 +59,18 @@ namespace Client.Controls
             if (buttons == DXMessageBoxButtons.OKCancel) CancelButton = Button("Cancel");
 
             SetClientSize(Label.Size);
+            Sakura = new SakuraPromptArtwork(this, Label, Array.FindAll(new[] { OKButton, YesButton, NoButton, CancelButton }, b => b != null));
+        }
+
+        /// <summary>The Sakura notice skin: it sizes the box to its text and the screen, scrolls long text and draws the panel.</summary>
+        private readonly SakuraPromptArtwork Sakura;
+
+        protected override void DrawControl() => Sakura.Draw();
+
+        public override void DisposeTexture()
+        {
+            Sakura?.Release();
+            base.DisposeTexture();
         }
 
         private DXButton Button(string text)
@@ -155,7 +167,19 @@ namespace Client.Controls
             ConfirmButton.Location = new Point(Size.Width / 2 - 90, Size.Height - 43);
             CancelButton.Location = new Point(Size.Width / 2 + 10, Size.Height - 43);
             if (Parent != null) Location = new Point(Math.Max(0, (Parent.Size.Width - Size.Width) / 2), Math.Max(0, (Parent.Size.Height - Size.Height) / 2));
+            Sakura = new SakuraPromptArtwork(this, Label, new[] { ConfirmButton, CancelButton }, ValueTextBox);
             ValueTextBox.SetFocus();
+        }
+
+        /// <summary>The Sakura input skin: it lays out the text, the framed text box and the buttons and draws the panel.</summary>
+        private readonly SakuraPromptArtwork Sakura;
+
+        protected override void DrawControl() => Sakura.Draw();
+
+        public override void DisposeTexture()
+        {
+            Sakura?.Release();
+            base.DisposeTexture();
         }
     }
 }

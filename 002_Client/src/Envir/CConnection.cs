@@ -133,7 +133,11 @@ namespace Client.Envir
             old?.Dispose();
         }
 
-        private void Process(S.GameLogout p) => SelectScene.Show(p.Characters);
+        private void Process(S.GameLogout p)
+        {
+            PluginRuntime.MythicClient.Reset();
+            SelectScene.Show(p.Characters);
+        }
 
         private void Process(S.SelectLogout p) => LoginScene.Show();
 

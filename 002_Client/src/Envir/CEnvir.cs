@@ -18,7 +18,7 @@ namespace Client.Envir
         public static DateTime Now { get; private set; } = DateTime.Now;
         public static Random Random { get; } = new Random();
         public static StringMessages Language { get; } = new StringMessages();
-        public static Dictionary<LibraryFile, MirLibrary> LibraryList { get; } = new Dictionary<LibraryFile, MirLibrary>();
+        public static LibraryDictionary LibraryList { get; } = new LibraryDictionary();
 
         /// <summary>Packets waiting for the connection to send them.</summary>
         public static Queue<Packet> OutgoingPackets { get; } = new Queue<Packet>();
@@ -76,6 +76,16 @@ namespace Client.Envir
             }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
+        }
+    }
+
+    /// <summary>The loaded libraries; indexing a library whose file is missing gives null (nothing to draw) instead of throwing.</summary>
+    public sealed class LibraryDictionary : Dictionary<LibraryFile, MirLibrary>
+    {
+        public new MirLibrary this[LibraryFile file]
+        {
+            get => TryGetValue(file, out MirLibrary library) ? library : null;
+            set => base[file] = value;
         }
     }
 }

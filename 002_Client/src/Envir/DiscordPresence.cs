@@ -102,7 +102,7 @@ namespace Client.Envir
                         Details=characterName,
                         Timestamps=new Timestamps(sessionStartedAtUtc),
                         State=characterClass+" · Nivel "+level,
-                        Buttons=new[]{new Button
+                        Buttons=new[]{new DiscordRPC.Button
                         {
                             Label="Join Discord",
                             Url=DiscordPresence.DiscordInviteUrl

@@ -183,7 +183,7 @@ namespace Client.Models
             // Reviving comes before targeting because nothing else can act while dead.
             if (Config.AutoReviveEnabled && Game.User.Dead)
             {
-                CEnvir.Enqueue(new TownRevive());
+                if (CEnvir.Now >= LastAutoSurvivalTime) { CEnvir.Enqueue(new TownRevive()); LastAutoSurvivalTime = CEnvir.Now.AddSeconds(2); }
                 return;
             }
 
@@ -292,8 +292,8 @@ namespace Client.Models
             {
                 if (g?.Item?.Stats == null)
                     continue;
-                if ((g.Item.Stats.Values.ContainsKey(Stat.HP) && g.Item.Stats[Stat.HP] > 0) ||
-                    (g.Item.Stats.Values.ContainsKey(Stat.MP) && g.Item.Stats[Stat.MP] > 0))
+                if ((g.Item.Stats.Values.ContainsKey(Stat.Health) && g.Item.Stats[Stat.Health] > 0) ||
+                    (g.Item.Stats.Values.ContainsKey(Stat.Mana) && g.Item.Stats[Stat.Mana] > 0))
                     return true;
             }
             return false;
@@ -391,9 +391,9 @@ namespace Client.Models
                     foreach (NPCGood g in page.Goods)
                     {
                         if (g?.Item == null) continue;
-                        if (healthPotion == null && g.Item.Stats != null && g.Item.Stats.Values.ContainsKey(Stat.HP) && g.Item.Stats[Stat.HP] > 0)
+                        if (healthPotion == null && g.Item.Stats != null && g.Item.Stats.Values.ContainsKey(Stat.Health) && g.Item.Stats[Stat.Health] > 0)
                             healthPotion = g;
-                        if (manaPotion == null && g.Item.Stats != null && g.Item.Stats.Values.ContainsKey(Stat.MP) && g.Item.Stats[Stat.MP] > 0)
+                        if (manaPotion == null && g.Item.Stats != null && g.Item.Stats.Values.ContainsKey(Stat.Mana) && g.Item.Stats[Stat.Mana] > 0)
                             manaPotion = g;
                     }
                     if (healthPotion != null && Config.AutoBuyHealthPotionCount > 0)
@@ -487,6 +487,8 @@ namespace Client.Models
                     CurrentPath = null;
                     _cityRoutineState = CityRoutineState.CalledSellNPC;
                 }
+                else if (CurrentPath == null)
+                    _cityRoutineState = CityRoutineState.FindSellNPC;
                 else
                     AutoWalkPath();
                 return;
@@ -518,6 +520,8 @@ namespace Client.Models
                     CurrentPath = null;
                     _cityRoutineState = CityRoutineState.CalledRepairNPC;
                 }
+                else if (CurrentPath == null)
+                    _cityRoutineState = CityRoutineState.FindRepairNPC;
                 else
                     AutoWalkPath();
                 return;
@@ -778,7 +782,7 @@ namespace Client.Models
                 var n2 = CurrentPath[index + 2].Location;
                 var n3 = CurrentPath[index + 3].Location;
                 MirDirection dir2 = Functions.DirectionFromPoint(n2, n3);
-                if (dir == dir2)
+                if (dir == dir2 && next == n2)
                 {
                     next = n3;
                     distance = Functions.Distance(current, next);
@@ -817,7 +821,7 @@ namespace Client.Models
 
         public void PickupItems()
         {
-            if (!Config.AutoPickupEnabled) return;
+            if (!Config.AutoPickupEnabled || CEnvir.Now < Game.PickUpTime) return;
             ItemObject nearestItem = FindNearestItem();
             if (nearestItem == null) return;
             int distanceToItem = Functions.Distance(MapControl.User.CurrentLocation, nearestItem.CurrentLocation);
@@ -1212,7 +1216,7 @@ namespace Client.Models
             foreach (var cell in Game.BeltBox.Grid.Grid)
             {
                 var item = cell.Item;
-                if (item != null && item.Info.ItemType == ItemType.Consumable && item.Info.Stats.Values.ContainsKey(Stat.HP) && item.Info.Stats[Stat.HP] > 0)
+                if (item != null && item.Info.ItemType == ItemType.Consumable && item.Info.Stats.Values.ContainsKey(Stat.Health) && item.Info.Stats[Stat.Health] > 0)
                 {
                     bestPotion = item;
                     gridType = GridType.Belt;
@@ -1226,7 +1230,7 @@ namespace Client.Models
                 for (int i = 0; i < inventory.Length; i++)
                 {
                     ClientUserItem item = inventory[i];
-                    if (item != null && item.Info.ItemType == ItemType.Consumable && item.Info.Stats.Values.ContainsKey(Stat.HP) && item.Info.Stats[Stat.HP] > 0)
+                    if (item != null && item.Info.ItemType == ItemType.Consumable && item.Info.Stats.Values.ContainsKey(Stat.Health) && item.Info.Stats[Stat.Health] > 0)
                     {
                         bestPotion = item;
                         gridType = GridType.Inventory;
@@ -1251,7 +1255,7 @@ namespace Client.Models
             foreach (var cell in Game.BeltBox.Grid.Grid)
             {
                 var item = cell.Item;
-                if (item != null && item.Info.ItemType == ItemType.Consumable && item.Info.Stats.Values.ContainsKey(Stat.MP) && item.Info.Stats[Stat.MP] > 0)
+                if (item != null && item.Info.ItemType == ItemType.Consumable && item.Info.Stats.Values.ContainsKey(Stat.Mana) && item.Info.Stats[Stat.Mana] > 0)
                 {
                     bestPotion = item;
                     gridType = GridType.Belt;
@@ -1265,7 +1269,7 @@ namespace Client.Models
                 for (int i = 0; i < inventory.Length; i++)
                 {
                     ClientUserItem item = inventory[i];
-                    if (item != null && item.Info.ItemType == ItemType.Consumable && item.Info.Stats.Values.ContainsKey(Stat.MP) && item.Info.Stats[Stat.MP] > 0)
+                    if (item != null && item.Info.ItemType == ItemType.Consumable && item.Info.Stats.Values.ContainsKey(Stat.Mana) && item.Info.Stats[Stat.Mana] > 0)
                     {
                         bestPotion = item;
                         gridType = GridType.Inventory;

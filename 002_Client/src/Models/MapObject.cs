@@ -32,6 +32,11 @@ namespace Client.Models
         public bool Visible { get; set; } = true;
         public int CurrentHP { get; set; }
         public Stats Stats { get; set; } = new Stats();
+        public PoisonType Poison { get; set; }
+        /// <summary>The buffs others can see on this object (the status icons).</summary>
+        public Dictionary<BuffType, TimeSpan> VisibleBuffs { get; } = new Dictionary<BuffType, TimeSpan>();
+        /// <summary>Effects playing on the object (the map runs and draws them with it).</summary>
+        public List<MirEffect> Effects { get; } = new List<MirEffect>();
 
         /// <summary>Screen position of the top-left corner of the object's cell.</summary>
         public int DrawX, DrawY;
@@ -68,15 +73,21 @@ namespace Client.Models
             }
         }
 
-        public bool MouseOver(Point p) => Visible && DisplayBody.Contains(p);
+        public virtual bool MouseOver(Point p) => Visible && DisplayBody.Contains(p);
+
+        /// <summary>Draws the object's own art in place of the placeholder; false = none drawn.</summary>
+        protected virtual bool DrawBody() => false;
 
         public virtual void Draw()
         {
             Rectangle body = DisplayBody;
-            Color colour = Dead ? Color.FromArgb(90, 90, 90) : PlaceholderColour;
-            RenderingPipelineManager.FillRectangle(body, Color.FromArgb(MouseObject == this ? 200 : 140, colour));
-            foreach (Rectangle edge in new[] { new Rectangle(body.X, body.Y, body.Width, 1), new Rectangle(body.X, body.Bottom - 1, body.Width, 1), new Rectangle(body.X, body.Y, 1, body.Height), new Rectangle(body.Right - 1, body.Y, 1, body.Height) })
-                RenderingPipelineManager.FillRectangle(edge, TargetObject == this ? Color.Yellow : Color.FromArgb(220, colour));
+            if (!DrawBody())
+            {
+                Color colour = Dead ? Color.FromArgb(90, 90, 90) : PlaceholderColour;
+                RenderingPipelineManager.FillRectangle(body, Color.FromArgb(MouseObject == this ? 200 : 140, colour));
+                foreach (Rectangle edge in new[] { new Rectangle(body.X, body.Y, body.Width, 1), new Rectangle(body.X, body.Bottom - 1, body.Width, 1), new Rectangle(body.X, body.Y, 1, body.Height), new Rectangle(body.Right - 1, body.Y, 1, body.Height) })
+                    RenderingPipelineManager.FillRectangle(edge, TargetObject == this ? Color.Yellow : Color.FromArgb(220, colour));
+            }
 
             NameLabel ??= new DXLabel { IsControl = false };
             NameLabel.Text = Name;
@@ -101,6 +112,9 @@ namespace Client.Models
         public MirGender Gender { get; set; }
         public HorseType Horse { get; set; }
         public string Title { get; set; }
+        public string GuildRank { get; set; }
+        /// <summary>A player shown as a monster (the boss bar treats it as a boss).</summary>
+        public bool IsMonster { get; set; }
 
         /// <summary>The look the server sends (CosmeticClient): weapon, costume and helmet shapes (-1 = none) and the armour effect wings show through.</summary>
         public int LibraryWeaponShape { get; set; } = -1;
@@ -162,6 +176,8 @@ namespace Client.Models
         public Currency GameGold { get; } = new Currency();
         /// <summary>Seconds of auto-hunt time left.</summary>
         public long AutoTime { get; set; }
+        /// <summary>The spells the user knows, by spell.</summary>
+        public Dictionary<MagicType, ClientUserMagic> Magics { get; } = new Dictionary<MagicType, ClientUserMagic>();
         public DateTime NextActionTime { get; set; }
         public DateTime MoveTime { get; set; }
         public DateTime NextRunTime { get; set; }
@@ -195,11 +211,19 @@ namespace Client.Models
         /// <summary>
         /// Does what the action asks if the map allows it: a move (Extra[0] = cells, 1 walks, 2
         /// runs) goes to the server at once and shows locally; the server's UserLocation answer
-        /// confirms or corrects it.
+        /// confirms or corrects it. An attack (Attack1) strikes the cell next to the user in its direction.
         /// </summary>
         public void AttemptAction(ObjectAction action)
         {
             if (CEnvir.Now < NextActionTime || Dead || GameScene.Game?.Observer == true) return;
+            if (action.Action == MirAction.Attack1)
+            {
+                // A blow at whatever stands next to the user that way; the server applies the damage.
+                Direction = action.Direction;
+                CEnvir.Enqueue(new C.Attack { Direction = action.Direction });
+                NextActionTime = CEnvir.Now.AddMilliseconds(800);
+                return;
+            }
             if (action.Action != MirAction.Moving) return;
 
             int steps = action.Extra.Length > 0 && action.Extra[0] is int count ? count : 1;
@@ -218,6 +242,13 @@ namespace Client.Models
         public override ObjectType Race => ObjectType.Monster;
         public MonsterInfo MonsterInfo { get; }
         public string PetOwner { get; set; }
+        public MonsterImage Image => MonsterInfo?.Image ?? default;
+        /// <summary>No monster animations ship: a monster always stands (no frames, no body art).</summary>
+        public MirAction CurrentAction { get; set; } = MirAction.Standing;
+        public Frame CurrentFrame { get; set; }
+        public DateTime FrameStart { get; set; }
+        public MirLibrary BodyLibrary { get; set; }
+        public int GrowthLevel { get; set; }
 
         protected override Color PlaceholderColour => MonsterInfo?.IsBoss == true ? Color.DarkRed : Color.IndianRed;
         protected override Color NameColour => Color.FromArgb(255, 220, 200);
@@ -244,6 +275,31 @@ namespace Client.Models
         protected override Color PlaceholderColour => Color.SeaGreen;
         protected override Color NameColour => Color.LightGreen;
 
+        /// <summary>
+        /// The body: its library (no NPC image archive is named or ships, so none until a visual
+        /// sets one), its shape (NPCInfo.Image), images per shape and animations. The HD visuals
+        /// swap these in Apply and draw, pick and shade the bodies they know themselves.
+        /// </summary>
+        public MirLibrary BodyLibrary { get; set; }
+        public int BodyShape { get; set; }
+        public int BodyOffSet { get; set; } = 100;
+        public Dictionary<MirAnimation, Frame> Frames { get; set; }
+        /// <summary>The castle the NPC serves; no castles exist here.</summary>
+        public object Castle => null;
+        public Color DrawColour => Color.White;
+
+        /// <summary>The body image shown now: the shape's block of images plus the standing animation's frame.</summary>
+        public int BodyFrame
+        {
+            get
+            {
+                int frame = 0;
+                if (Frames != null && Frames.TryGetValue(MirAnimation.Standing, out Frame standing) && standing.FrameCount > 0)
+                    frame = standing.StartIndex + (int)(CEnvir.Now.Ticks / Math.Max(1, standing.Duration.Ticks) % standing.FrameCount);
+                return BodyShape * BodyOffSet + frame;
+            }
+        }
+
         public NPCObject(S.ObjectNPC p)
         {
             ObjectID = p.ObjectID;
@@ -251,6 +307,25 @@ namespace Client.Models
             Name = GameText.NPCName(NPCInfo?.NPCName ?? $"NPC {p.NPCIndex}");
             CurrentLocation = p.Location;
             Direction = p.Direction;
+
+            BodyShape = NPCInfo?.Image ?? 0;
+            Frames = new Dictionary<MirAnimation, Frame> { [MirAnimation.Standing] = new Frame(0, 4, 0, TimeSpan.FromMilliseconds(500)) };
+            CarniceroHDVisual.Apply(this);
+            JunkyardHDVisual.Apply(this);
+            UtileroEliteVisual.Apply(this);
+        }
+
+        protected override bool DrawBody()
+        {
+            if (!JunkyardHDVisual.TryDrawShadow(this, 0.5F)) UtileroEliteVisual.TryDrawShadow(this, 0.5F);
+            return JunkyardHDVisual.TryDraw(this) || UtileroEliteVisual.TryDraw(this) || PocionesHDVisual.TryDraw(this) || SastreHDVisual.TryDraw(this);
+        }
+
+        public override bool MouseOver(Point p)
+        {
+            if (Visible && (JunkyardHDVisual.TryMouseOver(this, p, out bool hit) || UtileroEliteVisual.TryMouseOver(this, p, out hit) ||
+                PocionesHDVisual.TryMouseOver(this, p, out hit) || SastreHDVisual.TryMouseOver(this, p, out hit))) return hit;
+            return base.MouseOver(p);
         }
     }
 

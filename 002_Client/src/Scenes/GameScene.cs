@@ -78,37 +78,50 @@ namespace Client.Scenes
             PassiveTreeDialog = new PassiveTreeDialog { Parent = this, Visible = false };
             GroupBox = new GroupDialog { Parent = this, Visible = false };
             CreateGemWindows();
+            CreateCardWindows();
+            CreatePlayerWindows();
+            CreateGMWindows();
+            CreateHud();
+            CreateAutoHuntWindows();
             ReceiveChat(string.Format(CEnvir.Language.WelcomeFormat, User.Name, MapControl.MapInfo?.PlayerDescription ?? MapControl.MapInfo?.Description), MessageType.Hint);
             DiscordPresence.UpdateCharacter(User.Name, User.Class.ToString(), User.Level);
         }
 
         /// <summary>In GameScene.Gems.cs, which joins the build with the windows it creates.</summary>
         partial void CreateGemWindows();
+        /// <summary>In GameScene.Cards.cs.</summary>
+        partial void CreateCardWindows();
+
+        /// <summary>In GameScene.Player.cs: the player windows (revive, guide book, auto-potion, island travel).</summary>
+        partial void CreatePlayerWindows();
+        /// <summary>In GameScene.GM.cs: the GM panel.</summary>
+        partial void CreateGMWindows();
+        /// <summary>In GameScene.Hud.cs: the HUD (player status, belt, master/student bar, quest tracker, boss bar).</summary>
+        partial void CreateHud();
+        /// <summary>In GameScene.AutoHunt.cs: the auto-hunt manager and dialog (key H), storage.</summary>
+        partial void CreateAutoHuntWindows();
 
         public void ReceiveChat(string text, MessageType type, List<ClientUserItem> linkedItems = null) => ChatBox.ReceiveChat(text, type);
 
-        /// <summary>The player menu's Inspect: what the client knows of the player, in the chat log.</summary>
-        public void InspectPlayer(PlayerObject player)
-        {
-            ReceiveChat(string.Format(CEnvir.Language.InspectPlayerFormat, player.Name, player.Level, player.Class), MessageType.Hint);
-        }
+        /// <summary>The player menu's Inspect: asks the server, whose answer ShowInspect puts in the chat log.</summary>
+        public void InspectPlayer(PlayerObject player) => CEnvir.Enqueue(new Library.Network.ClientPackets.Inspect { ObjectID = player.ObjectID });
 
         public ClientUserItem GetItem(GridType grid, int slot)
         {
-            ClientUserItem[] items = grid == GridType.Inventory ? Inventory : grid == GridType.Equipment ? Equipment : null;
+            ClientUserItem[] items = ItemGrid(grid);
             return items != null && slot >= 0 && slot < items.Length ? items[slot] : null;
         }
 
         public void SetItem(GridType grid, int slot, ClientUserItem item)
         {
-            ClientUserItem[] items = grid == GridType.Inventory ? Inventory : grid == GridType.Equipment ? Equipment : null;
+            ClientUserItem[] items = ItemGrid(grid);
             if (items == null || slot < 0 || slot >= items.Length) return;
             if (item != null) item.Slot = slot;
             items[slot] = item;
-            if (grid == GridType.Inventory) InventoryBox.Grid.Grid[slot].RefreshItem();
+            ItemGridBox(grid)?.Grid[slot].RefreshItem();
         }
 
-        /// <summary>Enter opens the chat line, I the bag, N the minimap.</summary>
+        /// <summary>Enter opens the chat line, I the bag, N the minimap, 1–6 use the belt.</summary>
         public override void OnKeyDown(KeyEventArgs e)
         {
             base.OnKeyDown(e);
@@ -118,10 +131,17 @@ namespace Client.Scenes
                 PassiveTreeDialog.Visible = !PassiveTreeDialog.Visible;
                 e.Handled = true;
             }
+            // F12 opens and closes the GM panel, for an admin only.
+            if (!e.Handled && e.KeyCode == Keys.F12 && IsAdmin)
+            {
+                GMPanelDialog.Visible = !GMPanelDialog.Visible;
+                e.Handled = true;
+            }
             if (e.Handled || DXTextBox.ActiveTextBox != null) return;
             if (e.KeyCode == Keys.Enter) ChatTextBox.TextBox.SetFocus();
             else if (e.KeyCode == Keys.I) InventoryBox.Visible = !InventoryBox.Visible;
             else if (e.KeyCode == Keys.N) MiniMapBox.Visible = !MiniMapBox.Visible;
+            else if (e.KeyCode >= Keys.D1 && e.KeyCode <= Keys.D6) UseBeltShortcut(e.KeyCode - Keys.D1);
             else return;
             e.Handled = true;
         }
@@ -129,8 +149,9 @@ namespace Client.Scenes
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);
-            if (!disposing) return;
-            if (Game == this) Game = null;
+            // A scene replaced by a new one (observing, another map) leaves the new scene's user alone.
+            if (!disposing || Game != this) return;
+            Game = null;
             DiscordPresence.Clear();
             MapObject.User = null;
             MapObject.TargetObject = MapObject.MouseObject = MapObject.MagicObject = null;

@@ -775,6 +775,7 @@ namespace Client.Scenes.Views
                 {
                     Config.AutoHuntEnabled = false;
                     GameScene.Game.AutoHuntManager?.StopAutoHunt();
+                    AutoHuntButton.Label.Text = CEnvir.Language.AutoHuntStart;
                 }
             }
         }

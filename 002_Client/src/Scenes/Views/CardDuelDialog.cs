@@ -761,9 +761,9 @@ namespace Client.Scenes.Views
 
             // Seconds are rounded up and floored at 0. With 9.2 s left it shows 10, and once the
             // deadline passes it stays at 0.
-            _timerLabel.LocalizedText = hasDeadline ? Math.Max(0, (int)Math.Ceiling((deadline - CEnvir.Now).TotalSeconds)).ToString() : "--";
+            _timerLabel.LocalizedText = hasDeadline ? Math.Max(0, (int)Math.Ceiling((deadline - CEnvir.Now.ToUniversalTime()).TotalSeconds)).ToString() : "--";
             // Red from 10 s before the deadline, so exactly 10.0 s left is already red.
-            _timerLabel.ForeColour = hasDeadline && deadline <= CEnvir.Now.AddSeconds(10) ? Color.FromArgb(255, 105, 82) : Color.FromArgb(201, 170, 112);
+            _timerLabel.ForeColour = hasDeadline && deadline <= CEnvir.Now.ToUniversalTime().AddSeconds(10) ? Color.FromArgb(255, 105, 82) : Color.FromArgb(201, 170, 112);
         }
 
         private void DismissFinalResult()
@@ -3555,6 +3555,9 @@ namespace Client.Scenes.Views
 
         private void ResetResurrectionSelection()
         {
+            // A cancelled selection gives End Turn back the state's rule (UpdateResurrectionTargets took it away).
+            if (_selectingResurrection && !_placementRequestPending && _state != null)
+                _endTurnButton.Enabled = _state.PlayerTurn && !_state.IsFinished && !_state.HasPendingAttack && !_state.HasPendingDraw;
             _selectingResurrection = false;
             _resurrectionChoosingZone = false;
             _resurrectionSourceId = 0;

@@ -23,7 +23,7 @@ namespace Client.Scenes.Views
 
         public static bool Animated(CardDuelHighlight role) =>
             role is CardDuelHighlight.Attacker or CardDuelHighlight.Target
-                or CardDuelHighlight.Effect or CardDuelHighlight.Combat;
+                or CardDuelHighlight.Effect;
 
         /// <summary>
         /// Raised cosine from 0 to 1 and back once per PeriodMs: 0 at 0 ms, 1 at 800 ms, 0 again at

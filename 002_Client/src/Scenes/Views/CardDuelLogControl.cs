@@ -50,6 +50,7 @@ namespace Client.Scenes.Views
                 DrawTexture = false,
                 BackColour = System.Drawing.Color.Transparent,
                 IsControl = true,
+                Clip = true,
             };
             _scroll = new DXVScrollBar
             {

@@ -3,8 +3,6 @@ using Library.CardDuel;
 
 namespace Client.Scenes.Views
 {
-    public enum CardTutorialScene { EmptyBoard, MonsterPlaced, Attack, HeroicSummon, Direct, Item, Magic, Location, Boon, Curse, DeckLimit, SideDeck, Finish }
-
     public sealed record CardTutorialExercise(string Prompt, string[] Choices, int Correct, string Success, string[] Hints);
     /// <summary>
     /// Exercises defaults to null for lessons that have no practice questions.

@@ -75,7 +75,7 @@ namespace Client.Scenes.Views
             string area = GameScene.Game.MapControl?.MapInfo?.PlayerDescription ?? "Desconocido";
             _nameLabel.LiteralText = user.Name;
             _detailsLabel.LocalizedText = $"Clase: {user.Class}\nNivel: {user.Level}\nGremio: {guild}{rank}";
-            _vitalsLabel.LocalizedText = $"HP: {user.CurrentHP:N0} / {user.Stats[Library.Stat.HP]:N0}\nMP: {user.CurrentMP:N0} / {user.Stats[Library.Stat.MP]:N0}\nOro: {user.Gold.Amount:N0}";
+            _vitalsLabel.LocalizedText = $"HP: {user.CurrentHP:N0} / {user.Stats[Library.Stat.Health]:N0}\nMP: {user.CurrentMP:N0} / {user.Stats[Library.Stat.Mana]:N0}\nOro: {user.Gold.Amount:N0}";
             _locationLabel.LocalizedText = $"UBICACIÓN\n{area}\nX: {user.CurrentLocation.X}   Y: {user.CurrentLocation.Y}";
             RefreshTravelAvailability();
         }

@@ -30,7 +30,7 @@ namespace Client.Scenes.Views
                 cell.ShowCountLabel = true;
                 cell.MouseClick += (o, e) =>
                 {
-                    if (e?.Button == MouseButtons.Right && cell.Item != null && !cell.Locked && GameScene.Game?.AlchemyDialog?.IsVisible != true)
+                    if (e?.Button == MouseButtons.Right && cell.Item != null && !cell.Locked && GameScene.Game?.AlchemyDialog?.IsVisible != true && GameScene.Game?.DepositToAlbum(cell.Item) != true)
                         CEnvir.Enqueue(new C.ItemUse { Link = new CellLinkInfo { GridType = GridType.Inventory, Slot = cell.Slot, Count = 1 } });
                 };
             }

@@ -11,6 +11,7 @@ namespace Client.Scenes.Views
     public sealed class MainPanel : DXControl
     {
         private readonly DXLabel NameLabel, HealthLabel, ManaLabel, LocationLabel, GoldLabel;
+        private readonly WeatherIconControl WeatherIcon;
 
         public MainPanel()
         {
@@ -26,6 +27,7 @@ namespace Client.Scenes.Views
             ManaLabel = new DXLabel { Parent = this, Location = new Point(130, 28), ForeColour = Color.FromArgb(120, 160, 255) };
             LocationLabel = new DXLabel { Parent = this, Location = new Point(250, 28), ForeColour = Color.Silver };
             GoldLabel = new DXLabel { Parent = this, Location = new Point(420, 28), ForeColour = Color.Gold };
+            WeatherIcon = new WeatherIconControl { Parent = this, Location = new Point(560, 15) };
 
             DXButton logout = new DXButton { Parent = this, Size = new Size(80, DefaultHeight), Location = new Point(Size.Width - 90, 16), Label = { Text = CEnvir.Language.LogOut } };
             logout.MouseClick += (o, e) => CEnvir.Enqueue(new C.Logout());
@@ -41,6 +43,10 @@ namespace Client.Scenes.Views
             ManaLabel.Text = $"MP {user.CurrentMP}/{user.Stats[Stat.Mana]}";
             LocationLabel.Text = $"{user.CurrentLocation.X}:{user.CurrentLocation.Y}";
             GoldLabel.Text = $"{user.Gold.Amount:N0} Gold";
+            // The map's weather by its icon order (Cyclone and Tornado have none of their own: the storm's).
+            string weather = GameScene.Game?.MapControl.Weather;
+            WeatherIcon.WeatherIndex = weather switch { "Rain" => 1, "Storm" or "Cyclone" or "Tornado" => 2, "Snow" => 3, "Fog" => 4, "BloodRain" => 5, "Meteor" => 6, "SandStorm" => 7, _ => 0 };
+            WeatherIcon.Hint = weather;
         }
     }
 }

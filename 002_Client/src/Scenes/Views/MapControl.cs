@@ -28,10 +28,30 @@ namespace Client.Scenes.Views
         public static int OffSetX, OffSetY;
         public static int PixelOffsetX, PixelOffsetY;
 
-        public MapInfo MapInfo { get; }
+        private MapInfo _mapInfo;
+        /// <summary>The map shown; setting it loads the map's falling cherry petals (SakuraPetals finds the trees in its cells).</summary>
+        public MapInfo MapInfo
+        {
+            get => _mapInfo;
+            set
+            {
+                _mapInfo = value;
+                Petals.Load(Cells, CEnvir.Now);
+            }
+        }
+        /// <summary>The map's cells; no map files ship, so the open grid's cells hold no images (and no trees).</summary>
+        public Cell[,] Cells { get; } = new Cell[OpenGridSize.Width, OpenGridSize.Height];
+        public SakuraPetals Petals { get; } = new SakuraPetals();
         public Size MapSize { get; } = OpenGridSize;
         public List<MapObject> Objects { get; } = new List<MapObject>();
         public UserObject User => MapObject.User;
+        /// <summary>The map in cells.</summary>
+        public int Width => MapSize.Width;
+        public int Height => MapSize.Height;
+        /// <summary>Effects on map cells (MirEffect.MapTarget puts them here) and the weather's emitters.</summary>
+        public List<MirEffect> Effects { get; } = new List<MirEffect>();
+        public List<ParticleEmitter> WeatherEffects { get; } = new List<ParticleEmitter>();
+        public string Weather { get; private set; } = "Clear";
 
         private MouseButtons Held;
 
@@ -83,10 +103,30 @@ namespace Client.Scenes.Views
             (screen.X - DisplayArea.X - PixelOffsetX) / CellWidth - OffSetX + User.CurrentLocation.X,
             (screen.Y - DisplayArea.Y - PixelOffsetY) / CellHeight - OffSetY + User.CurrentLocation.Y);
 
+        /// <summary>The server's weather by name: its emitters replace the current ones (Tornado = an extreme cyclone; the other kinds have no emitter).</summary>
+        public void SetWeather(string weather)
+        {
+            Weather = weather ?? "Clear";
+            WeatherEffects.Clear();
+            switch (Weather)
+            {
+                case "BloodRain": WeatherEffects.Add(new Models.Particles.BloodRain(Point.Empty)); break;
+                case "SandStorm": WeatherEffects.Add(new Models.Particles.SandStorm(Point.Empty)); break;
+                case "Cyclone": WeatherEffects.Add(new Models.Particles.Cyclone(Point.Empty)); break;
+                case "Tornado": WeatherEffects.Add(new Models.Particles.Cyclone(Point.Empty, true)); break;
+            }
+        }
+
         public override void Process()
         {
             base.Process();
             if (User == null) return;
+
+            foreach (ParticleEmitter emitter in WeatherEffects.ToArray()) emitter.Process();
+            WeatherEffects.RemoveAll(x => x is Models.Particles.Tornado { IsFinished: true } && !x.HasParticles);
+            foreach (MirEffect effect in Effects.ToArray()) effect.Process();
+            foreach (MapObject ob in Objects.ToArray())
+                foreach (MirEffect effect in ob.Effects.ToArray()) effect.Process();
 
             MapObject.MouseObject = MouseControl == this ? Objects.Where(x => x.MouseOver(CEnvir.MouseLocation)).OrderBy(x => x.Race == ObjectType.Item).ThenByDescending(x => x.CurrentLocation.Y).FirstOrDefault() : null;
 
@@ -141,6 +181,9 @@ namespace Client.Scenes.Views
             for (int x = Math.Max(0, left); x <= Math.Min(MapSize.Width - 1, left + Size.Width / CellWidth + 1); x++)
                 RenderingPipelineManager.FillRectangle(new Rectangle(DisplayArea.X + (x - left) * CellWidth + PixelOffsetX, DisplayArea.Y + (y - top) * CellHeight + PixelOffsetY, CellWidth, CellHeight),
                     (x + y) % 2 == 0 ? Color.FromArgb(58, 84, 48) : Color.FromArgb(52, 76, 43));
+            // Screen position of cell (0,0), where the petal layer measures its trees from.
+            float originX = DisplayArea.X - left * CellWidth + PixelOffsetX, originY = DisplayArea.Y - top * CellHeight + PixelOffsetY;
+            Petals.DrawGround(originX, originY, Size);
 
             foreach (MapObject ob in Objects.Where(x => x.Visible).OrderBy(x => x.Race != ObjectType.Item).ThenBy(x => x.CurrentLocation.Y))
             {
@@ -148,7 +191,21 @@ namespace Client.Scenes.Views
                 ob.DrawY = DisplayArea.Y + (ob.CurrentLocation.Y - top) * CellHeight + PixelOffsetY;
                 if (ob.DrawX < DisplayArea.X - CellWidth * 2 || ob.DrawX > DisplayArea.Right + CellWidth || ob.DrawY < DisplayArea.Y - CellHeight * 3 || ob.DrawY > DisplayArea.Bottom + CellHeight * 2) continue;
                 ob.Draw();
+                if (Config.DrawEffects)
+                    foreach (MirEffect effect in ob.Effects) { effect.DrawX = ob.DrawX; effect.DrawY = ob.DrawY; effect.Draw(); }
             }
+            // Each row's falling petals, over its objects (the open grid has no tree rows of its own to draw between).
+            for (int y = 0; y < Height; y++) Petals.DrawRow(y, originX, originY, Size, CEnvir.Now);
+
+            if (Config.DrawEffects)
+                foreach (MirEffect effect in Effects)
+                {
+                    effect.DrawX = DisplayArea.X + (effect.Cell.X - left) * CellWidth + PixelOffsetX + effect.AdditionalOffSet.X;
+                    effect.DrawY = DisplayArea.Y + (effect.Cell.Y - top) * CellHeight + PixelOffsetY + effect.AdditionalOffSet.Y;
+                    effect.Draw();
+                }
+            if (Config.DrawParticles)
+                foreach (ParticleEmitter emitter in WeatherEffects) emitter.Draw();
         }
 
         protected override void Dispose(bool disposing)

@@ -61,6 +61,9 @@ namespace Client.Scenes.Views
             Visible = true;
             if (Page?.DialogType == NPCDialogType.Alchemy) AlchemyWorkshop.Open(GameScene.Game.AlchemyDialog);
             if (Page?.DialogType == NPCDialogType.GemWorkshop) OpenGemWorkshop();
+            // The repairer keeps the storage too; auto-hunt's town routine answers the pages it asked for.
+            if (Page?.DialogType == NPCDialogType.Repair) GameScene.Game.StorageBox.Visible = true;
+            GameScene.Game.AutoHuntManager?.OnNPCDialogOpened(Page);
         }
 
         /// <summary>In GameScene.Gems.cs, which joins the build with the gem workshop.</summary>

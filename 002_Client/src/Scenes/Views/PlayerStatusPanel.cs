@@ -194,8 +194,8 @@ public sealed class PlayerStatusPanel : DXControl
 		if (!IsReady || user is null) return;
 
 		// Negative values display as 0.
-		healthLabel.Text = $"{Math.Max(0,user.CurrentHP)}/{Math.Max(0,user.Stats[Stat.HP])}";
-		manaLabel.Text = $"{Math.Max(0,user.CurrentMP)}/{Math.Max(0,user.Stats[Stat.MP])}";
+		healthLabel.Text = $"{Math.Max(0,user.CurrentHP)}/{Math.Max(0,user.Stats[Stat.Health])}";
+		manaLabel.Text = $"{Math.Max(0,user.CurrentMP)}/{Math.Max(0,user.Stats[Stat.Mana])}";
 	}
 
 	private Rectangle At(Rectangle rect) => PlayerStatusLayout.Scale(rect,DisplayArea.Location,LayoutScale);
@@ -211,8 +211,8 @@ public sealed class PlayerStatusPanel : DXControl
 		DrawPortrait(At(PlayerStatusLayout.ClassPortrait));
 		DrawAsset(0, At(new Rectangle(Point.Empty, PlayerStatusLayout.FrameSize)), ClipArea);
 
-		DrawFill(1, PlayerStatusLayout.Health, MapObject.User.CurrentHP, MapObject.User.Stats[Stat.HP]);
-		DrawFill(2, PlayerStatusLayout.Mana, MapObject.User.CurrentMP, MapObject.User.Stats[Stat.MP]);
+		DrawFill(1, PlayerStatusLayout.Health, MapObject.User.CurrentHP, MapObject.User.Stats[Stat.Health]);
+		DrawFill(2, PlayerStatusLayout.Mana, MapObject.User.CurrentMP, MapObject.User.Stats[Stat.Mana]);
 	}
 
 	private void DrawFill(int index, Rectangle bounds, double value, double maximum)

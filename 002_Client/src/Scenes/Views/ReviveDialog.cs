@@ -186,10 +186,7 @@ public sealed class ReviveDialog : DXWindow
         _requestPending = true;
         RefreshBalance();
         CEnvir.Enqueue(new TownRevive());
-        // The flag is cleared as soon as the packet is queued, so the buttons are enabled again
-        // right away. Only ConfirmRevive hides the dialog.
-        _requestPending = false;
-        RefreshBalance();
+        // The flag holds until ConfirmRevive (or the next death), so a second click sends nothing.
     }
 
     private void SendLocalRevive()
@@ -207,8 +204,6 @@ public sealed class ReviveDialog : DXWindow
         _requestPending = true;
         RefreshBalance();
         CEnvir.Enqueue(new LocalRevive());
-        _requestPending = false;
-        RefreshBalance();
     }
 
     #endregion

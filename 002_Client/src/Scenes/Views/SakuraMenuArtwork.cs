@@ -34,7 +34,7 @@ sealed class SakuraMenuArtwork : IDisposable
     internal static Bitmap CreateSizedSurface(Size size)
     {
         var result = SakuraSocialArtwork.Surface(size);
-        using var papers = typeof(MenuDialog).Assembly.GetManifestResourceStream("Client.Assets.SakuraMenu.menu-approved.png")!;
+        using var papers = typeof(SakuraMenuArtwork).Assembly.GetManifestResourceStream("Client.Assets.SakuraMenu.menu-approved.png")!;
         using var strips = new Bitmap(papers);
         using var button = SakuraJournalArtwork.CreateButtonSurface();
         using var graphics = Graphics.FromImage(result);

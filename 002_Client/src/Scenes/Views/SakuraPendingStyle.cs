@@ -32,7 +32,7 @@ internal sealed class SakuraPendingStyle : IDisposable
         Art.Header(owner.TitleLabel, owner.CloseButton, size, caption);
         Art.Button(owner.CloseButton, new(size.Width - 40, 13, 28, 27), "×", false);
         Art.Label(owner.CloseButton.Label, new(Point.Empty, owner.CloseButton.Size), 15,
-            null, true, center: false);
+            null, true);
         // Kept as a single instance so it can be detached from an old parent's SizeChanged.
         fitHandler = (_, _) => Fit();
         owner.ParentChanged += (_, _) => WatchParent();

@@ -40,10 +40,10 @@ internal sealed class SakuraSocialArtwork : IDisposable
     }
 
     internal void Label(DXLabel label, SysRectangle r, float points = 9.5F,
-        SysColours? colour = null, bool centre = false, bool right = false, bool wrap = false)
+        SysColours? colour = null, bool centre = false, bool right = false, bool wrap = false, bool bold = false)
     {
         label.AutoSize = false;
-        label.Font = Font(points);
+        label.Font = bold ? new Font(Font(points), FontStyle.Bold) : Font(points);
         label.Gradient = label.Border = label.Outline = false;
         label.DrawTexture = true;
         label.BackColour = SysColours.Transparent;

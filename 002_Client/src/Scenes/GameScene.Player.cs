@@ -1,0 +1,92 @@
+using System.Drawing;
+using System.Linq;
+using Client.Envir;
+using Client.Models;
+using Client.Scenes.Views;
+using Library;
+using S = Library.Network.ServerPackets;
+
+namespace Client.Scenes
+{
+    /// <summary>
+    /// The player windows' side of the scene: the inspect answer, deaths and revivals (ReviveDialog:
+    /// opened by the user's death, closed by the server's revive), GameGold, the guide book's boat to
+    /// Bichon Province (IslandTravelDialog) and the change of map it ends with.
+    /// </summary>
+    public sealed partial class GameScene
+    {
+        public ReviveDialog ReviveBox { get; private set; }
+        /// <summary>The auto-potion window the guide book opens: the auto-hunt dialog, whose Auto Potion tab holds those settings.</summary>
+        public AutoHuntDialog AutoPotionBox => AutoHuntBox;
+        public IslandTravelDialog IslandTravelBox { get; private set; }
+        /// <summary>Whether the server lets the guide book send the user to Bichon Province now.</summary>
+        public bool GuideBookBichonTravelUnlocked { get; private set; }
+
+        partial void CreatePlayerWindows()
+        {
+            ReviveBox = new ReviveDialog { Parent = this, Visible = false };
+            ReviveBox.Location = new Point((UISize.Width - ReviveBox.Size.Width) / 2, (UISize.Height - ReviveBox.Size.Height) / 3);
+            CreateGuideWindows();
+        }
+
+        /// <summary>In GameScene.GuideBook.cs: GuideBookDialog (key F1), which joins the build with the professions window it opens.</summary>
+        partial void CreateGuideWindows();
+        partial void TravelStateChanged();
+
+        public void ShowInspect(S.InspectInfo p)
+        {
+            string worn = string.Join(", ", p.Equipment?.Select(x => x.Info?.ItemName) ?? Enumerable.Empty<string>());
+            ReceiveChat(string.Format(CEnvir.Language.InspectPlayerFormat, p.Name, p.Level, p.Class) + $" {p.Gender}, {p.MapName}. Worn: {(worn.Length > 0 ? worn : "-")}.", MessageType.Hint);
+        }
+
+        public void ObjectDied(S.ObjectDied p)
+        {
+            MapObject ob = MapControl.FindObject(p.ObjectID);
+            if (ob == null) return;
+            ob.MoveTo(p.Location, p.Direction);
+            ob.CurrentHP = 0;
+            ob.Dead = true;
+            if (ob == User) ReviveBox.ShowForDeath();
+        }
+
+        public void ObjectRevive(S.ObjectRevive p)
+        {
+            MapObject ob = MapControl.FindObject(p.ObjectID);
+            if (ob == null) return;
+            ob.MoveTo(p.Location, ob.Direction);
+            ob.CurrentHP = p.CurrentHP;
+            ob.Dead = false;
+            if (ob == User) ReviveBox.ConfirmRevive();
+        }
+
+        public void SetGameGold(long amount)
+        {
+            User.GameGold.Amount = amount;
+            ReviveBox.RefreshBalance();
+        }
+
+        public void SetTravelState(bool unlocked)
+        {
+            GuideBookBichonTravelUnlocked = unlocked;
+            TravelStateChanged();
+        }
+
+        public void StartIslandTravel(int destinationMap)
+        {
+            IslandTravelBox?.Dispose();
+            IslandTravelBox = new IslandTravelDialog(destinationMap) { Parent = this, Location = Point.Empty, Size = UISize, Visible = true };
+            IslandTravelBox.BringToFront();
+        }
+
+        /// <summary>The user is on another map: the old map's objects go (the server sends the new ones) and a boat trip there arrives.</summary>
+        public void ChangeMap(S.MapChanged p)
+        {
+            foreach (MapObject ob in MapControl.Objects.Where(x => x != User).ToList())
+                MapControl.RemoveObject(ob.ObjectID);
+            MapControl.MapInfo = Globals.MapInfoList.Binding.FirstOrDefault(x => x.Index == p.MapIndex);
+            User.MoveTo(p.Location, p.Direction);
+            ReceiveChat(string.Format(CEnvir.Language.WelcomeFormat, User.Name, MapControl.MapInfo?.PlayerDescription ?? MapControl.MapInfo?.Description), MessageType.Hint);
+            IslandTravelBox?.ConfirmArrival();
+        }
+    }
+}
