@@ -1,12 +1,22 @@
+using System.Drawing;
+using System.Windows.Forms;
+using Client.Controls;
+using Client.Envir;
+using Client.Scenes;
 using Client.Scenes.Views;
 using Library;
 using Library.SystemModels;
 using Xunit;
+using C = Library.Network.ClientPackets;
+using S = Library.Network.ServerPackets;
 
 namespace Tests;
 
+[Collection("Controls")]
 public class GemProfessionTests
 {
+    static GemProfessionTests() => GameData.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "GameData.json"));
+
     private static ItemInfo Gem(string family, Rarity rarity, int shape = 1, Stats? stats = null) =>
         new() { ItemName = $"{family} ({rarity})", ItemType = ItemType.SocketGem, Rarity = rarity, Shape = shape, Stats = stats ?? new Stats() };
 
@@ -85,5 +95,43 @@ public class GemProfessionTests
         Assert.Same(amethyst, gems[1].Item);
         Assert.Empty(ProfessionPresentation.MiningGems(14, catalog));
         Assert.Empty(ProfessionPresentation.MiningGems(80, null));
+    }
+
+    [Fact]
+    public void CuttingPicksEachIngredientUpToItsCountAndSendsThePicksForTheDataFilesRecipe()
+    {
+        // The vibration stone takes 2 Black Iron Ore (901) and 1 Garnet (902): the third ore and slot 4's
+        // invalid purity are refused.
+        int[][] bag = [[901, 62000], [901, 78000], [901, 91000], [902, 70000], [902, 500]];
+        var info = new S.StartInformation { Name = "Tester", MapIndex = 1, InventorySize = 8 };
+        for (int i = 0; i < bag.Length; i++)
+            info.Inventory.Add(new ClientUserItem(Globals.ItemInfoList.Binding.First(x => x.Index == bag[i][0]), 1) { Index = 100 + i, Slot = i, CurrentDurability = bag[i][1] });
+        GameScene scene = new(info);
+        DXControl.ActiveScene = scene;
+        try
+        {
+            scene.GemWorkshopBox.Open();
+            foreach (int slot in new[] { 2, 0, 1, 4, 3 }) scene.GemCraftingBox.SelectFromInventory(slot);
+            CEnvir.OutgoingPackets.Clear();
+            Rectangle craft = scene.GemWorkshopBox.DisplayArea;
+            Point p = new(craft.X + 670, craft.Y + 468);
+            DXControl.HandleMouseMove(new MouseEventArgs(MouseButtons.None, 0, p.X, p.Y, 0));
+            DXControl.HandleMouseDown(new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0));
+            DXControl.HandleMouseClick(new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0));
+            DXControl.HandleMouseUp(new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0));
+
+            C.NPCSocketCombine sent = Assert.IsType<C.NPCSocketCombine>(Assert.Single(CEnvir.OutgoingPackets));
+            Assert.Equal("vibration-stone", sent.CraftRecipeId);
+            Assert.Equal([0, 2, 3], sent.Materials.Select(x => x.Slot));
+            Assert.Equal([62000, 91000, 70000], sent.MaterialPurities);
+            // Mean purity 74.3 makes the Epic stone.
+            Assert.Equal("Vibration Stone (Epic)", Globals.ItemInfoList.Binding.First(x => x.Index == sent.ExpectedResultInfoIndex).ItemName);
+        }
+        finally
+        {
+            CEnvir.OutgoingPackets.Clear();
+            DXControl.ActiveScene = null;
+            scene.Dispose();
+        }
     }
 }

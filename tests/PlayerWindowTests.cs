@@ -13,9 +13,9 @@ using S = Library.Network.ServerPackets;
 
 namespace Tests;
 
-/// <summary>The player menu's placement and trade rules and what each of its actions sends; the revive window's balance and one-request guard.</summary>
+/// <summary>The player menu's placement and trade rules and what each of its actions sends; the revive window's balance and one-request guard; the guide book's travel button.</summary>
 [Collection("Controls")]
-public partial class PlayerWindowTests
+public class PlayerWindowTests
 {
     private static readonly MouseEventArgs Click = new(MouseButtons.Left, 1, 0, 0, 0);
 
@@ -100,6 +100,30 @@ public partial class PlayerWindowTests
 
             scene.ObjectRevive(new S.ObjectRevive { ObjectID = 1, Location = new Point(3, 4), CurrentHP = 30 });
             Assert.False(box.Visible || scene.User.Dead);
+        }
+        finally
+        {
+            scene.Dispose();
+            Sent();
+        }
+    }
+
+    [Fact]
+    public void GuideBookSendsTheBoatOnlyWhenTheServerUnlocksIt()
+    {
+        GameScene scene = new(new S.StartInformation { ObjectID = 1, Name = "Sakura", MapIndex = 1 });
+        try
+        {
+            GuideBookDialog book = scene.GuideBookBox;
+            book.Visible = true;
+            DXButton travel = book.Controls.SelectMany(x => x.Controls).SelectMany(x => x.Controls).OfType<DXButton>().ElementAt(1);
+            Assert.False(travel.Enabled);
+            scene.SetTravelState(true);
+            Assert.True(travel.Enabled);
+            Sent();
+            travel.OnMouseClick(Click);
+            Assert.IsType<C.GuideBookBichonProvinceTravel>(Assert.Single(Sent()));
+            Assert.False(book.Visible);
         }
         finally
         {

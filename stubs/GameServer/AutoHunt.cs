@@ -1,6 +1,7 @@
 // Part of the game server stand-in: what auto-hunt asks of the server. Auto-time (the
-// character's AutoTimeMinutes) counts down only while the client has auto-hunt on (SetAutoHunt)
-// and stops at zero; the time left goes to the client as AutoTimeChanged each second. The town's
+// character's AutoTimeMinutes, plus Duration minutes for each auto-time item used: Shape
+// AutoTimeItemShape) counts down only while the client has auto-hunt on (SetAutoHunt) and stops
+// at zero; the time left goes to the client as AutoTimeChanged each second. The town's
 // safe zone is every cell within SafeZoneRadius of the town point on the town map (Revive.cs);
 // the client is told when the user steps in or out (SafeZoneChanged). A Sell page's NPC buys the
 // bag items it deals in (NPCSell) and a page's goods are bought (NPCBuy), at Price per item
@@ -22,6 +23,8 @@ namespace GameServer
     {
         public int SafeZoneRadius { get; set; } = 9;
         public int StorageSize { get; set; } = 32;
+        /// <summary>The Shape of the items whose use grants Stats[Duration] minutes of auto-time (the client's Config.AutoTimeItemShape).</summary>
+        public int AutoTimeItemShape { get; set; } = 90;
     }
 
     internal sealed partial class Character
@@ -43,10 +46,25 @@ namespace GameServer
             if (character.AutoTimeLeft < 0) character.AutoTimeLeft = character.AutoTimeMinutes * 60;
             character.Storage ??= new ClientUserItem[Program.Settings.StorageSize];
             character.InSafeZone = null;
+            character.AutoHunting = false; // until this client asks again (SetAutoHunt)
             Send(new S.AutoTimeChanged { AutoTime = (long)character.AutoTimeLeft });
             Send(new S.StorageItems { Items = character.Storage.Where(x => x != null).ToList(), Size = character.Storage.Length });
             AutoHuntTick(TimeSpan.Zero);
             Combat.Start();
+        }
+
+        /// <summary>An auto-time item from the bag grants its Duration in minutes; false for any other item.</summary>
+        private bool UseAutoTimeItem(CellLinkInfo link)
+        {
+            ClientUserItem item = link?.GridType == GridType.Inventory ? Cell(GridType.Inventory, link.Slot) : null;
+            if (item == null || item.Info.Shape != Program.Settings.AutoTimeItemShape || item.Info.Stats[Stat.Duration] <= 0) return false;
+            Character character = _player.Character;
+            character.AutoTimeLeft = Math.Max(0, character.AutoTimeLeft) + item.Info.Stats[Stat.Duration] * 60;
+            if (--item.Count == 0) character.Bag[link.Slot] = null;
+            Program.Log($"#{_id} {Who} uses {item.Info.ItemName}: {(long)character.AutoTimeLeft} s of auto-time");
+            Send(new S.ItemChanged { Link = new CellLinkInfo { GridType = GridType.Inventory, Slot = link.Slot, Count = item.Count }, Success = true });
+            Send(new S.AutoTimeChanged { AutoTime = (long)character.AutoTimeLeft });
+            return true;
         }
 
         private void SetAutoHunt(bool enabled)

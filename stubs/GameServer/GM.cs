@@ -170,7 +170,18 @@ namespace GameServer
 
         private static string MapName(int map) => Globals.MapInfoList.Binding.FirstOrDefault(x => x.Index == map)?.Description ?? "Mapa " + map;
 
-        private static string IPAddress(PlayerObject player) => (player?.Connection._client.Client.RemoteEndPoint as System.Net.IPEndPoint)?.Address.ToString();
+        private static string IPAddress(PlayerObject player)
+        {
+            try { return (player?.Connection._client.Client?.RemoteEndPoint as System.Net.IPEndPoint)?.Address.ToString(); }
+            catch (ObjectDisposedException) { return null; }
+        }
+
+        /// <summary>Takes the player out of the world now and closes their connection.</summary>
+        private static void Kick(PlayerObject player)
+        {
+            player.Connection.LeaveGame();
+            player.Connection._client.Close();
+        }
 
         private static string LightLabel()
         {
@@ -285,14 +296,14 @@ namespace GameServer
                 }
                 case "KICK":
                     if (online == null) return Fail(target.Name + " no está conectado.", out ok);
-                    online.Connection._client.Close();
+                    Kick(online);
                     return target.Name + " ha sido expulsado.";
                 case "BAN":
                 {
                     AccountState state = State(AccountOf(target));
                     state.BanExpiry = DateTime.Now.AddMinutes(int.Parse(args[1]));
                     state.BanReason = args[2];
-                    online?.Connection._client.Close();
+                    if (online != null) Kick(online);
                     return $"Cuenta {AccountOf(target).Account} suspendida hasta {state.BanExpiry:g}.";
                 }
                 case "UNBAN":

@@ -1,5 +1,5 @@
 // Stand-in server: the gem workshop and the professions. The Gem Cutter's page (DialogType
-// GemWorkshop) opens the workshop, and while it is open the server cuts a gem from the chosen bag
+// GemWorkshop) opens the workshop, and near him the server cuts a gem from the chosen bag
 // materials (the recipe's gem at the rarity their purities reach: GemCraftingRules.Resolve),
 // combines three equal gems into one of the next tier, and socketing either opens a closed socket
 // (a shape 0 gem) or sets a gem into an open one (the old gem is destroyed). Using a gem recipe
@@ -23,9 +23,11 @@ namespace GameServer
 
     internal sealed partial class Connection
     {
-        private const string NoWorkshop = "Habla con el tallador de gemas para usar el taller.";
+        private const string NoWorkshop = "Acércate al tallador de gemas para usar el taller.";
 
-        private bool AtGemWorkshop => _player.NPCPage?.DialogType == NPCDialogType.GemWorkshop;
+        /// <summary>Near an NPC whose page opens the workshop.</summary>
+        private bool AtGemWorkshop => Program.Objects.OfType<NPCObject>().Any(x => x.Map == _player.Map && x.Info.EntryPage?.DialogType == NPCDialogType.GemWorkshop
+            && Functions.InRange(x.Location, _player.Location, Program.Settings.ChatRange));
 
         private void SendGemsAndProfessions()
         {

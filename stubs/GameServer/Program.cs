@@ -287,6 +287,7 @@ namespace GameServer
                 case C.NPCClose when _player != null: _player.NPC = null; _player.NPCPage = null; break;
                 case C.ItemUse p when _player != null && p.Link?.GridType == GridType.Belt: BeltUse(p.Link); break;
                 case C.ItemUse p when _player != null && AlchemyScroll(p.Link) != null: LearnAlchemyRecipe(p.Link); break;
+                case C.ItemUse p when _player != null && UseAutoTimeItem(p.Link): break;
                 case C.ItemUse p when _player != null: ItemUse(p.Link); break;
                 case C.NPCAlchemyCraft p when _player != null: AlchemyCraft(p); break;
                 case C.NPCAlchemyCancel p when _player != null: AlchemyCancel(p.OperationId); break;

@@ -98,7 +98,7 @@ namespace Client.Envir
         [ConfigSection("AutoHunt")]
         public static bool AutoHuntSkipPassiveMonsters { get; set; } = true;
         [ConfigSection("AutoHunt")]
-        public static int AutoTimeItemShape { get; set; }
+        public static int AutoTimeItemShape { get; set; } = 90;
         [ConfigSection("AutoHunt")]
         public static bool AutoReviveEnabled { get; set; }
         [ConfigSection("AutoHunt")]

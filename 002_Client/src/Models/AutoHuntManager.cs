@@ -414,9 +414,9 @@ namespace Client.Models
 
             // Reaching the Repair page is what starts storing; the storage window is then awaited
             // in the Storing step.
-            if (_cityRoutineState == CityRoutineState.CalledRepairNPC && page.DialogType == NPCDialogType.Repair)
+            if (_cityRoutineState == CityRoutineState.CalledRepairNPC)
             {
-                _cityRoutineState = CityRoutineState.Storing;
+                _cityRoutineState = page.DialogType == NPCDialogType.Repair ? CityRoutineState.Storing : CityRoutineState.Done;
                 return;
             }
         }

@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using Client.Controls;
 using Client.Envir;
-using Client.Models;
 using Client.Scenes.Views;
 using Library;
 using Library.CardDuel;

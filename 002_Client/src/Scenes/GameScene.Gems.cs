@@ -1,16 +1,12 @@
 using System.Collections.Generic;
-using System.Drawing;
-using System.Windows.Forms;
-using Client.Controls;
 using Client.Scenes.Views;
 using Library;
 
 namespace Client.Scenes
 {
     /// <summary>
-    /// The gem workshop (opened by the Gem Cutter's page) and the professions window (key J; the
-    /// guide book's button opens it too), with the learned gem recipes and the professions the
-    /// server sends.
+    /// The gem workshop (opened by the Gem Cutter's page) and the professions window (opened by the
+    /// guide book's button), with the learned gem recipes and the professions the server sends.
     /// </summary>
     public sealed partial class GameScene
     {
@@ -30,13 +26,6 @@ namespace Client.Scenes
             NPCSocketBox = new NPCSocketDialog();
             GemWorkshopBox = new GemWorkshopDialog(GemCraftingBox, NPCSocketCombineBox, NPCSocketBox) { Parent = this, Visible = false };
             ProfessionBox = new ProfessionDialog { Parent = this, Visible = false };
-            KeyDown += (o, e) =>
-            {
-                if (e.KeyCode != Keys.J || FocusControl is DXTextBox) return;
-                ProfessionBox.Location = new Point(Math.Max(0, (UISize.Width - ProfessionBox.Size.Width) / 2), Math.Max(0, (UISize.Height - ProfessionBox.Size.Height) / 2));
-                ProfessionBox.Visible = !ProfessionBox.Visible;
-                e.Handled = true;
-            };
         }
     }
 }

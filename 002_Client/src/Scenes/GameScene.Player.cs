@@ -1,5 +1,7 @@
 using System.Drawing;
 using System.Linq;
+using System.Windows.Forms;
+using Client.Controls;
 using Client.Envir;
 using Client.Models;
 using Client.Scenes.Views;
@@ -11,11 +13,12 @@ namespace Client.Scenes
     /// <summary>
     /// The player windows' side of the scene: the inspect answer, deaths and revivals (ReviveDialog:
     /// opened by the user's death, closed by the server's revive), GameGold, the guide book's boat to
-    /// Bichon Province (IslandTravelDialog) and the change of map it ends with.
+    /// Bichon Province (GuideBookDialog, key F1; IslandTravelDialog) and the change of map it ends with.
     /// </summary>
     public sealed partial class GameScene
     {
         public ReviveDialog ReviveBox { get; private set; }
+        public GuideBookDialog GuideBookBox { get; private set; }
         /// <summary>The auto-potion window the guide book opens: the auto-hunt dialog, whose Auto Potion tab holds those settings.</summary>
         public AutoHuntDialog AutoPotionBox => AutoHuntBox;
         public IslandTravelDialog IslandTravelBox { get; private set; }
@@ -26,12 +29,16 @@ namespace Client.Scenes
         {
             ReviveBox = new ReviveDialog { Parent = this, Visible = false };
             ReviveBox.Location = new Point((UISize.Width - ReviveBox.Size.Width) / 2, (UISize.Height - ReviveBox.Size.Height) / 3);
-            CreateGuideWindows();
+            GuideBookBox = new GuideBookDialog { Parent = this, Visible = false };
+            GuideBookBox.Location = new Point((UISize.Width - GuideBookBox.Size.Width) / 2, (UISize.Height - GuideBookBox.Size.Height) / 2);
+            KeyDown += (o, e) =>
+            {
+                if (e.KeyCode != Keys.F1 || FocusControl is DXTextBox) return;
+                GuideBookBox.Visible = !GuideBookBox.Visible;
+                if (GuideBookBox.Visible) GuideBookBox.BringToFront();
+                e.Handled = true;
+            };
         }
-
-        /// <summary>In GameScene.GuideBook.cs: GuideBookDialog (key F1), which joins the build with the professions window it opens.</summary>
-        partial void CreateGuideWindows();
-        partial void TravelStateChanged();
 
         public void ShowInspect(S.InspectInfo p)
         {
@@ -68,7 +75,7 @@ namespace Client.Scenes
         public void SetTravelState(bool unlocked)
         {
             GuideBookBichonTravelUnlocked = unlocked;
-            TravelStateChanged();
+            GuideBookBox.RefreshTravelAvailability();
         }
 
         public void StartIslandTravel(int destinationMap)

@@ -39,9 +39,14 @@ namespace Shared.Rendering
         public bool IsValid => Texture.IsValid;
     }
 
-    /// <summary>CPU access to a texture's pixels, 32 bpp B,G,R,A rows Pitch bytes apart; Dispose unlocks.</summary>
+    /// <summary>
+    /// CPU access to a texture's pixels, 32 bpp B,G,R,A rows Pitch bytes apart; Dispose unlocks.
+    /// Many painters present a texture while their `using var` lock is still open, so drawing a
+    /// texture first ends its open lock (GDI+ cannot draw a locked bitmap).
+    /// </summary>
     public sealed class TextureLock : IDisposable
     {
+        private static readonly Dictionary<Bitmap, TextureLock> Open = new Dictionary<Bitmap, TextureLock>();
         private Bitmap bitmap;
         private readonly System.Drawing.Imaging.BitmapData data;
 
@@ -49,6 +54,14 @@ namespace Shared.Rendering
         {
             this.bitmap = bitmap;
             data = bitmap.LockBits(new Rectangle(Point.Empty, bitmap.Size), System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            lock (Open) Open[bitmap] = this;
+        }
+
+        internal static void End(Bitmap bitmap)
+        {
+            TextureLock open;
+            lock (Open) Open.TryGetValue(bitmap, out open);
+            open?.Dispose();
         }
 
         public int Pitch => data.Stride;
@@ -57,6 +70,7 @@ namespace Shared.Rendering
         public void Dispose()
         {
             if (bitmap == null) return;
+            lock (Open) Open.Remove(bitmap);
             bitmap.UnlockBits(data);
             bitmap = null;
         }
