@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using System.Windows.Forms;
 using Client.Controls;
 using Client.Envir;
 using Library;
@@ -131,7 +130,8 @@ namespace Client.Scenes.Views
             if (!IsVisible) return;
             ItemInfo result = Result();
             if (GetInputInfo() != null) _made = null;
-            ResultCell.Item = result != null ? new ClientUserItem(result, 1) : _made;
+            ClientUserItem shown = result == null ? _made : ResultCell.Item?.Info == result ? ResultCell.Item : new ClientUserItem(result, 1);
+            if (ResultCell.Item != shown) ResultCell.Item = shown;
             StartButton.Enabled = !IsOperating && result != null && GameScene.Game?.Observer == false;
         }
     }
