@@ -167,6 +167,12 @@ namespace Library.Network.ServerPackets
         public ClientUserItem Item { get; set; }
     }
 
+    /// <summary>The user's new level.</summary>
+    public sealed class LevelChanged : Packet
+    {
+        public int Level { get; set; }
+    }
+
     public sealed class HealthChanged : Packet
     {
         public uint ObjectID { get; set; }

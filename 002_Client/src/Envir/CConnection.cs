@@ -151,6 +151,13 @@ namespace Client.Envir
 
         private void Process(S.UserLocation p) => MapObject.User?.MoveTo(p.Location, p.Direction);
 
+        private void Process(S.LevelChanged p)
+        {
+            if (MapObject.User == null) return;
+            MapObject.User.Level = p.Level;
+            DiscordPresence.UpdateCharacter(MapObject.User.Name, MapObject.User.Class.ToString(), p.Level);
+        }
+
         private void Process(S.Chat p) => ChatTranslationManager.ReceiveChat(p.Text, p.Type, p.LinkedItems);
 
         private void Process(S.NPCResponse p) => GameScene.Game?.NPCBox.Response(p);
