@@ -25,7 +25,15 @@ namespace Client
             KeyPreview = true;
             SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.Opaque, true);
             using (Graphics graphics = CreateGraphics()) CEnvir.SetDpi(graphics.DpiX);
-            frameTimer.Tick += (o, e) => CEnvir.GameLoop();
+            // The next frame is timed from the end of this one. Mono's X11 driver fires a due timer between queued
+            // input events (Windows holds WM_TIMER until the queue is empty), so frames slower than the interval
+            // would otherwise handle one input event per frame and starve painting.
+            frameTimer.Tick += (o, e) =>
+            {
+                frameTimer.Stop();
+                CEnvir.GameLoop();
+                if (!IsDisposed) frameTimer.Start();
+            };
         }
 
         protected override void OnShown(EventArgs e)
