@@ -53,7 +53,8 @@ namespace Client.Envir
         [ConfigSection("Weather")]
         public static float FogIntensity { get; set; } = 1F;
         [ConfigSection("Weather")]
-        public static float WindDirection { get; set; } = 200F;
+        /// <summary>Screen heading in degrees (90 = down). Cyclone rain spawns past the edge the wind comes from, so a mostly downward heading lets it cover the view.</summary>
+        public static float WindDirection { get; set; } = 110F;
         [ConfigSection("Weather")]
         public static float WindStrength { get; set; } = 6F;
         [ConfigSection("Weather")]

@@ -191,7 +191,8 @@ namespace Client.Models
                 Streak(Vector2.Normalize(Velocity) * BloodDropLength * 14F * Scale, Math.Max(1F, BloodDropWidth * 2F * Scale), Tint(Colour, alpha));
             else if (SandCloudStyle || TornadoParticleStyle)
             {
-                float size = 64F * Scale;
+                // Tornado and turbulence puffs stay small so hundreds of them draw a funnel, not one cloud.
+                float size = (SandCloudStyle ? 64F : 26F) * Scale;
                 RenderingPipelineManager.FillEllipse(new RectangleF(x - size / 2, y - size / 3, size, size * 2 / 3), Tint(Colour, alpha * (SandCloudStyle ? 0.8F : 0.5F)));
             }
             else if (TornadoDebrisStyle)
