@@ -105,6 +105,25 @@ public class CardClientTests
     }
 
     [Fact]
+    public void EscapeInADuelSendsTheSurrenderLikeItsCloseButton()
+    {
+        GameScene scene = new(new S.StartInformation { Name = "Yuki", MapIndex = 1 });
+        try
+        {
+            CEnvir.OutgoingPackets.Clear();
+            scene.CardDuelBox.StartDuel(State(3, true, 8000));
+            scene.OnKeyDown(new System.Windows.Forms.KeyEventArgs(System.Windows.Forms.Keys.Escape));
+            Assert.Equal("m", Assert.IsType<C.CardDuelSurrender>(Assert.Single(CEnvir.OutgoingPackets)).MatchId);
+            Assert.True(scene.CardDuelBox.Visible);
+        }
+        finally
+        {
+            scene.Dispose();
+            CEnvir.OutgoingPackets.Clear();
+        }
+    }
+
+    [Fact]
     public void TutorialPlaysPausesStepsAndChecksAnswers()
     {
         var session = new CardTutorialSession();

@@ -102,12 +102,12 @@ namespace Client.Controls
 
         public void SetClientSize(Size clientSize) => Size = new Size(clientSize.Width + Edge * 2, clientSize.Height + Top + Bottom);
 
-        /// <summary>Escape hides the top-most window that has a close button.</summary>
+        /// <summary>Escape clicks the close button of the top-most window that has one.</summary>
         public override void OnKeyDown(KeyEventArgs e)
         {
             base.OnKeyDown(e);
             if (e.Handled || e.KeyCode != Keys.Escape || !CloseButton.IsVisible || !CloseButton.IsEnabled) return;
-            Visible = false;
+            CloseButton.OnMouseClick(null);
             e.Handled = true;
         }
 

@@ -15,7 +15,7 @@ namespace Client.Envir
         public static int Port { get; set; } = 7000;
 
         [ConfigSection("Graphics")]
-        public static Size GameSize { get; set; } = new Size(1024, 768);
+        public static Size GameSize { get; set; } = new Size(1280, 960);
         [ConfigSection("Graphics")]
         public static string FontName { get; set; } = "Tahoma";
         [ConfigSection("Graphics")]
