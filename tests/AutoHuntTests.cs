@@ -146,6 +146,24 @@ public class AutoHuntTests
     }
 
     [Fact]
+    public void ThePathGoesAroundLivingPlayersMonstersAndNpcsButMayEndOnOne()
+    {
+        GameScene scene = Scene();
+        try
+        {
+            Add(scene, 20, 51, 49, npc: 10);
+            scene.MapControl.AddObject(new PlayerObject(new S.ObjectPlayer { ObjectID = 21, Name = "Yuki", Location = new Point(51, 50) }));
+            Add(scene, 22, 51, 51, monster: 1);
+            Add(scene, 23, 52, 50, monster: 1);     // the goal
+            List<Node> path = scene.AutoHuntManager.PathFinder.FindPath(new Point(50, 50), new Point(52, 50));
+            Assert.Equal(5, path.Count);
+            Assert.DoesNotContain(path, n => n.Location.X == 51 && Math.Abs(n.Location.Y - 50) <= 1);
+            Assert.Equal(new Point(52, 50), path.Last().Location);
+        }
+        finally { Done(scene); }
+    }
+
+    [Fact]
     public void InTownItSellsBuysPotionsThenStoresAtTheRepairer()
     {
         // Leather armour (sold), a health potion (a type the merchant doesn't take), an iron ring (superior: stored).

@@ -254,7 +254,7 @@ namespace Client.Scenes.Views
             var completed = dialog.LiveEnabled && dialog.Brew.State == AlchemyBrewState.Completed;
             // After a completed live brew, the selection's message wins. Otherwise a preview
             // notice takes priority over it.
-            string status = completed ? selection.Message :
+            string status = completed && !string.IsNullOrEmpty(selection.Message) ? selection.Message :
                 !string.IsNullOrEmpty(dialog.PreviewNotice) ? dialog.PreviewNotice : selection.Message;
             // While brewing, the fill percentage replaces any other status. The cast truncates, so
             // 0.999 shows 99 %.
