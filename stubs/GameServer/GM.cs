@@ -262,6 +262,8 @@ namespace GameServer
                         Program.Broadcast(online, online.Appear());
                         online.Connection.Send(new S.Chat { Text = $"Un GM ha fijado tu nivel en {target.Level}.", Type = MessageType.System });
                         online.Connection.Send(new S.LevelChanged { Level = target.Level });
+                        online.Connection.PresenceChanged();
+                        online.Connection.SendStats();
                     }
                     return $"{target.Name} tiene ahora nivel {target.Level}.";
                 case "CLASS":

@@ -4,8 +4,8 @@
 // from its settings (Quests: quest, tracked, task progress) and a kill task counts the kills of its
 // monster (QuestTask.Monster). Each monster's data (health, stats, boss phase: the Demon Lord's
 // by DemonLordRules) goes out when it is seen and whenever its health changes. The belt links
-// bag slots (settings Belt: a bag slot per belt slot, -1 for none); ItemUse on a belt slot uses
-// the linked bag item.
+// bag slots (settings Belt: a bag slot per belt slot, -1 for none); the client links the Index of
+// the item in each, sent again whenever it changes. ItemUse on a belt slot uses the linked bag item.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -75,7 +75,7 @@ namespace GameServer
         {
             Hud.Start();
             SendQuestLog();
-            Send(new S.BeltLinks { ItemIndexes = Enumerable.Range(0, 6).Select(i => BeltItem(i)?.Index ?? 0).ToList() });
+            Send(new S.BeltLinks { ItemIndexes = _beltLinks = BeltLinks() });
             foreach (MonsterObject monster in Program.Objects.OfType<MonsterObject>().Where(x => x.Map == _player.Map))
                 Send(Hud.ObjectData(monster));
             PresenceChanged();
@@ -104,7 +104,7 @@ namespace GameServer
             Dead = partner.Connection.Dead,
         };
 
-        /// <summary>This character entered or moved: both it and its partner learn where the other is.</summary>
+        /// <summary>This character entered, moved, died, revived, arrived by boat or changed level: both it and its partner learn where the other is.</summary>
         private void PresenceChanged()
         {
             PlayerObject partner = Partner(_player);
@@ -118,6 +118,17 @@ namespace GameServer
         {
             PlayerObject partner = Partner(_player);
             partner?.Connection.Send(Presence(partner, _player, false));
+        }
+
+        /// <summary>The links the client holds: the Index of the item in each linked bag slot.</summary>
+        private List<int> _beltLinks = new List<int>();
+
+        private List<int> BeltLinks() => Enumerable.Range(0, 6).Select(i => BeltItem(i)?.Index ?? 0).ToList();
+
+        /// <summary>After each request: a linked bag slot that now holds another item (a stack used up, bought again, moved) gives the client its new link.</summary>
+        private void BeltChanged()
+        {
+            if (_player != null && !BeltLinks().SequenceEqual(_beltLinks)) Send(new S.BeltLinks { ItemIndexes = _beltLinks = BeltLinks() });
         }
 
         private ClientUserItem BeltItem(int slot)

@@ -3,8 +3,9 @@
 // it bought, and its points come from its level (PassiveTreeDefinition.Points). Buying is checked
 // with PassiveTreeDefinition.CanAllocate, and an admin's save with PassiveTreeCodec.Validate (its
 // message goes back when it refuses); a saved tree gets the next revision and is what every player
-// of that class then receives. Every request is answered with S.PassiveTreeState. Nothing is
-// saved: a restart brings the default trees back.
+// of that class then receives. Every request is answered with S.PassiveTreeState; a purchase and
+// a reset also send the character's stats, which add PassiveTree.CalculateStats of its nodes
+// (S.StatsChanged). Nothing is saved: a restart brings the default trees back.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -50,6 +51,7 @@ namespace GameServer
             if (refusal == null) character.PassiveNodes.Add(p.NodeId);
             Program.Log($"#{_id} {Who} passive node {p.NodeId} (rev {p.Revision}): {refusal ?? "allocated"}");
             SendPassiveTree(character.Class, refusal ?? $"Asignado: {tree.Find(p.NodeId).Name}.");
+            if (refusal == null) SendStats();
         }
 
         private void PassiveTreeReset()
@@ -58,6 +60,18 @@ namespace GameServer
             _player.Character.PassiveNodes.Clear();
             Program.Log($"#{_id} {Who} resets {count} passive nodes");
             SendPassiveTree(_player.Character.Class, "Puntos devueltos.");
+            SendStats();
+        }
+
+        /// <summary>The nodes or the level changed the character's stats: the client gets them again, health and mana no higher than the new maximum.</summary>
+        private void SendStats()
+        {
+            Character character = _player.Character;
+            Stats stats = character.Stats();
+            character.HP = Math.Min(character.HP, stats[Stat.Health]);
+            character.MP = Math.Min(character.MP, stats[Stat.Mana]);
+            Program.Log($"#{_id} {Who} stats: {character.HP}/{stats[Stat.Health]} HP, {character.MP}/{stats[Stat.Mana]} MP");
+            Send(new S.StatsChanged { Stats = stats, CurrentHP = character.HP, CurrentMP = character.MP });
         }
 
         private void PassiveTreeSave(C.PassiveTreeSave p)

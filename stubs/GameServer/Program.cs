@@ -84,7 +84,7 @@ namespace GameServer
 
         public SelectInfo SelectInfo() => new SelectInfo { CharacterIndex = Index, CharacterName = Name, Level = Level, Class = Class, Gender = Gender, Location = Map, LastLogin = LastLogin };
 
-        /// <summary>Base health and mana by level plus what the worn items add.</summary>
+        /// <summary>Base health and mana by level plus what the worn items and the allocated passive nodes add.</summary>
         public Stats Stats()
         {
             Stats stats = new Stats();
@@ -96,6 +96,7 @@ namespace GameServer
             stats[Stat.PickUpRadius] = 1;
             foreach (ClientUserItem item in Worn.Where(x => x != null))
                 stats.Add(item.Info.Stats, true);
+            stats.Add(PassiveTree.CalculateStats(PassiveNodes), true);
             return stats;
         }
     }
@@ -251,7 +252,7 @@ namespace GameServer
             {
                 Packet packet;
                 while ((packet = Packet.Read(_stream)) != null)
-                    lock (Program.World) Process(packet);
+                    lock (Program.World) { Process(packet); BeltChanged(); }
             }
             catch (Exception ex) when (ex is IOException || ex is InvalidDataException || ex is ObjectDisposedException)
             {

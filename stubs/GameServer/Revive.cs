@@ -32,6 +32,7 @@ namespace GameServer
             Program.Log($"#{_id} {Who} dies ({cause}) at {_player.Location}");
             MythicDeath();
             Program.Broadcast(_player, new S.ObjectDied { ObjectID = _player.ObjectID, Location = _player.Location, Direction = _player.Direction }, true);
+            PresenceChanged();
         }
 
         /// <summary>At the start of the game: the guide book's travel state, and the death of one who left dead.</summary>
@@ -61,6 +62,7 @@ namespace GameServer
             else if (_player.Map != Program.Settings.TownMap) ChangeMap(Program.Settings.TownMap, new Point(Program.Settings.TownX, Program.Settings.TownY));
             else _player.Location = new Point(Program.Settings.TownX, Program.Settings.TownY);
             Program.Broadcast(_player, new S.ObjectRevive { ObjectID = _player.ObjectID, Location = _player.Location, CurrentHP = character.HP }, true);
+            PresenceChanged();
         }
     }
 }

@@ -61,6 +61,7 @@ namespace GameServer
                     ChangeMap(destination.Index, new Point(Program.Settings.TownX, Program.Settings.TownY));
                     Program.Log($"#{_id} {Who} arrives in {destination.Description}");
                     SendTravelState();
+                    PresenceChanged();
                 }
             }, null, IslandTravel.DurationMilliseconds, Timeout.Infinite);
             Send(new S.IslandTravelStart { DestinationMap = destination.Index });

@@ -173,6 +173,14 @@ namespace Library.Network.ServerPackets
         public int Level { get; set; }
     }
 
+    /// <summary>The user's new stats, with its health and mana (no higher than the new maximum).</summary>
+    public sealed class StatsChanged : Packet
+    {
+        public Stats Stats { get; set; } = new Stats();
+        public int CurrentHP { get; set; }
+        public int CurrentMP { get; set; }
+    }
+
     public sealed class HealthChanged : Packet
     {
         public uint ObjectID { get; set; }

@@ -158,6 +158,14 @@ namespace Client.Envir
             DiscordPresence.UpdateCharacter(MapObject.User.Name, MapObject.User.Class.ToString(), p.Level);
         }
 
+        private void Process(S.StatsChanged p)
+        {
+            if (MapObject.User == null) return;
+            MapObject.User.Stats = p.Stats;
+            MapObject.User.CurrentHP = p.CurrentHP;
+            MapObject.User.CurrentMP = p.CurrentMP;
+        }
+
         private void Process(S.Chat p) => ChatTranslationManager.ReceiveChat(p.Text, p.Type, p.LinkedItems);
 
         private void Process(S.NPCResponse p) => GameScene.Game?.NPCBox.Response(p);
