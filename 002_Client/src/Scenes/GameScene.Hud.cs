@@ -57,6 +57,7 @@ namespace Client.Scenes
         private void ProcessHud()
         {
             BeltBox.RefreshLinks(Inventory);
+            if (!MapControl.Objects.Contains(BossBarDialog.Boss)) BossBarDialog.Boss = null;
             if (TargetObject == BossBarDialog.Boss || !BossBarDialog.IsBoss(TargetObject)) return;
             BossBarDialog.Boss = TargetObject;
             BossBarDialog.Visible = true;

@@ -80,8 +80,8 @@ namespace Client.Scenes
             CreateGemWindows();
             CreateCardWindows();
             CreatePlayerWindows();
-            CreateGMWindows();
             CreateHud();
+            CreateGMWindows();
             CreateAutoHuntWindows();
             ReceiveChat(string.Format(CEnvir.Language.WelcomeFormat, User.Name, MapControl.MapInfo?.PlayerDescription ?? MapControl.MapInfo?.Description), MessageType.Hint);
             DiscordPresence.UpdateCharacter(User.Name, User.Class.ToString(), User.Level);

@@ -352,6 +352,9 @@ namespace Client.Scenes.Views
             BuildAutoSkillsTab();
         }
 
+        /// <summary>Brings up the Auto Potion tab, as the guide book's auto-potion button opens this window on it.</summary>
+        public void SelectAutoPotionTab() => TabControl.SelectedTab = AutoPotionTab;
+
         private void BuildAutoPickTab()
         {
             AutoPickTab = new DXTab { Parent = TabControl, TabButton = { Label = { Text = CEnvir.Language.AutoHuntTabAutoPick } }, Border = true };

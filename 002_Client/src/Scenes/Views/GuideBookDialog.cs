@@ -48,7 +48,7 @@ namespace Client.Scenes.Views
             CreateActionButton(actions, "PROFESIONES", new Point(14, 64), ShowProfessions, 396);
             _bichonTravelButton = CreateActionButton(actions, "IR A BICHON PROVINCE", new Point(14, 106), RequestBichonProvinceTravel, 396);
             _bichonTravelButton.Enabled = false;
-            CreateActionButton(actions, "AUTOPOCIONES", new Point(14, 148), () => Toggle(GameScene.Game.AutoPotionBox), 396);
+            CreateActionButton(actions, "AUTOPOCIONES", new Point(14, 148), () => { var box = GameScene.Game.AutoPotionBox; Toggle(box); if (box?.Visible == true) box.SelectAutoPotionTab(); }, 396);
 
             CreateHeading(travel, "VIAJES", new Point(14, 12));
             CreateLabel(travel, "Los destinos y permisos los controla el servidor.", new Point(14, 38), Color.Silver, 8F);
