@@ -128,7 +128,9 @@ namespace GameServer
         /// <summary>After each request: a linked bag slot that now holds another item (a stack used up, bought again, moved) gives the client its new link.</summary>
         private void BeltChanged()
         {
-            if (_player != null && !BeltLinks().SequenceEqual(_beltLinks)) Send(new S.BeltLinks { ItemIndexes = _beltLinks = BeltLinks() });
+            if (_player == null) return;
+            List<int> links = BeltLinks();
+            if (!links.SequenceEqual(_beltLinks)) Send(new S.BeltLinks { ItemIndexes = _beltLinks = links });
         }
 
         private ClientUserItem BeltItem(int slot)

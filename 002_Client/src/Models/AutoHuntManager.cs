@@ -59,7 +59,7 @@ namespace Client.Models
         {
             Game = game;
             MapControl = game.MapControl;
-            PathFinder = new PathFinder(cell => MapControl.ValidCell(cell) && !MapControl.Objects.Any(x => x != MapControl.User && x.Race != ObjectType.Item && !x.Dead && x.CurrentLocation == cell), 50);
+            PathFinder = new PathFinder(cell => MapControl.ValidCell(cell) && !MapControl.Occupied(cell), 50);
         }
 
         public void InitAutoHunt()

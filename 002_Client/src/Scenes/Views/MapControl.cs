@@ -94,10 +94,13 @@ namespace Client.Scenes.Views
             {
                 Point cell = Functions.Move(User.CurrentLocation, direction, i);
                 if (!ValidCell(cell)) return false;
-                if (checkObjects && Objects.Any(x => x != User && x.Race != ObjectType.Item && !x.Dead && x.CurrentLocation == cell)) return false;
+                if (checkObjects && Occupied(cell)) return false;
             }
             return true;
         }
+
+        /// <summary>Whether a living player, monster or NPC other than the user stands on the cell.</summary>
+        public bool Occupied(Point cell) => Objects.Any(x => x != User && x.Race != ObjectType.Item && !x.Dead && x.CurrentLocation == cell);
 
         public Point CellAt(Point screen) => new Point(
             (screen.X - DisplayArea.X - PixelOffsetX) / CellWidth - OffSetX + User.CurrentLocation.X,
