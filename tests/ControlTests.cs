@@ -1,4 +1,6 @@
 using System.Drawing;
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Client.Controls;
 using Client.Envir;
@@ -21,6 +23,22 @@ public class ControlTests
     }
 
     private static Point Centre(DXControl control) => new(control.DisplayArea.X + control.DisplayArea.Width / 2, control.DisplayArea.Y + control.DisplayArea.Height / 2);
+
+    [Fact]
+    public void RasterizedTextIsPremultipliedSoItsEdgesBlend()
+    {
+        using Font font = new("Arial", 12F);
+        using Bitmap surface = SharpUITextRasterizer.CreateSurface("Hens slain", font, new Size(90, 20), new Rectangle(0, 0, 90, 20),
+            Color.FromArgb(128, 200, 100, 50), TextFormatFlags.Default);
+        BitmapData data = surface.LockBits(new Rectangle(Point.Empty, surface.Size),
+            ImageLockMode.ReadOnly, PixelFormat.Format32bppPArgb);
+        byte[] bytes = new byte[data.Stride * data.Height];
+        Marshal.Copy(data.Scan0, bytes, 0, bytes.Length);
+        surface.UnlockBits(data);
+        List<int> inked = Enumerable.Range(0, bytes.Length / 4).Where(i => bytes[i * 4 + 3] > 0).ToList();
+        Assert.Contains(inked, i => bytes[i * 4 + 3] < 128);
+        Assert.All(inked, i => Assert.True(bytes[i * 4 + 2] <= bytes[i * 4 + 3] && bytes[i * 4] <= bytes[i * 4 + 3]));
+    }
 
     [Fact]
     public void WindowTitleLabelSpansItsParentAndFollowsOnlyTheCurrentOne()

@@ -233,8 +233,8 @@ namespace Client.Controls
 
         private static Bitmap Layer(string text, Font font, Size size, Rectangle bounds, Color ink, Color bottom, TextFormatFlags format)
         {
-            // The rasterizer writes ink colour with coverage as alpha: straight (not premultiplied)
-            // ARGB, so its bytes are copied into an Argb bitmap that GDI+ blends correctly. A
+            // The rasterizer's coverage is the alpha; each covered pixel takes the ink colour
+            // straight (not premultiplied) in an Argb bitmap that GDI+ blends correctly. A
             // gradient recolours each row from the ink colour at the top to the bottom colour.
             using Bitmap surface = SharpUITextRasterizer.CreateSurface(text, font, size, bounds, Color.FromArgb(ink.A, 255, 255, 255), format);
             Bitmap layer = new Bitmap(surface.Width, surface.Height, PixelFormat.Format32bppArgb);

@@ -59,8 +59,8 @@ namespace Client.Controls
         }
 
         /// <summary>
-        /// Draws white text on black, then turns brightness into alpha. Colour bytes take the ink
-        /// colour where coverage is non-zero and are zero elsewhere.
+        /// Draws white text on black, then turns brightness into alpha. Colour bytes are the ink
+        /// colour premultiplied by coverage, so they are zero where coverage is zero.
         /// </summary>
         internal static Bitmap CreateSurface(string text, Font pixelFont, Size textureSize,
             Rectangle textBounds, Color ink, TextFormatFlags format)
@@ -102,9 +102,9 @@ namespace Client.Controls
                         // luminance 128 gives 112*255/223=128, and with ink.A 128 that becomes
                         // 128*128/255=64.
                         var coverage = Math.Clamp((luminance - 16) * 255 / 223, 0, 255) * ink.A / 255;
-                        destinationRow[i] = coverage == 0 ? (byte)0 : ink.B;
-                        destinationRow[i + 1] = coverage == 0 ? (byte)0 : ink.G;
-                        destinationRow[i + 2] = coverage == 0 ? (byte)0 : ink.R;
+                        destinationRow[i] = (byte)(ink.B * coverage / 255);
+                        destinationRow[i + 1] = (byte)(ink.G * coverage / 255);
+                        destinationRow[i + 2] = (byte)(ink.R * coverage / 255);
                         destinationRow[i + 3] = (byte)coverage;
                     }
                     Marshal.Copy(destinationRow, 0, IntPtr.Add(destination.Scan0, y * destination.Stride), destinationRow.Length);
