@@ -1,4 +1,5 @@
 using System.Drawing;
+using Client.Controls;
 using Client.Envir;
 using Client.Models;
 using Client.Scenes;
@@ -161,6 +162,26 @@ public class AutoHuntTests
             Assert.Equal(new Point(52, 50), path.Last().Location);
         }
         finally { Done(scene); }
+    }
+
+    [Fact]
+    public void GoLocationTeleportsByTheRingToTheChosenCell()
+    {
+        (Config.AutoHuntMapIndex, Config.AutoHuntLocationX, Config.AutoHuntLocationY) = (1, 74, 76);
+        GameScene scene = Scene();
+        try
+        {
+            scene.User.Stats[Stat.SorceryRing] = 1;
+            scene.AutoHuntBox.GoLocationButton.OnMouseClick(null);
+            scene.Controls.OfType<DXMessageBox>().Single().YesButton.OnMouseClick(null);
+            C.TeleportRing teleport = Assert.IsType<C.TeleportRing>(Assert.Single(Sent()));
+            Assert.Equal((1, new Point(74, 76)), (teleport.Index, teleport.Location));
+        }
+        finally
+        {
+            (Config.AutoHuntMapIndex, Config.AutoHuntLocationX, Config.AutoHuntLocationY) = (-1, -1, -1);
+            Done(scene);
+        }
     }
 
     [Fact]

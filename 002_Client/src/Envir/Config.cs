@@ -93,9 +93,9 @@ namespace Client.Envir
         [ConfigSection("AutoHunt")]
         public static int AutoHuntMapIndex { get; set; } = -1;
         [ConfigSection("AutoHunt")]
-        public static int AutoHuntLocationX { get; set; }
+        public static int AutoHuntLocationX { get; set; } = -1;
         [ConfigSection("AutoHunt")]
-        public static int AutoHuntLocationY { get; set; }
+        public static int AutoHuntLocationY { get; set; } = -1;
         [ConfigSection("AutoHunt")]
         public static bool AutoHuntSkipPassiveMonsters { get; set; } = true;
         [ConfigSection("AutoHunt")]

@@ -872,7 +872,10 @@ namespace Client.Scenes.Views
             // sends nothing.
             result.YesButton.MouseClick += (o, _) =>
             {
-                CEnvir.Enqueue(new TeleportRing { Location = new System.Drawing.Point(100, 100), Index = mapIndex });
+                var location = Config.AutoHuntLocationX >= 0 && Config.AutoHuntLocationY >= 0
+                    ? new System.Drawing.Point(Config.AutoHuntLocationX, Config.AutoHuntLocationY)
+                    : new System.Drawing.Point(100, 100);
+                CEnvir.Enqueue(new TeleportRing { Location = location, Index = mapIndex });
                 GameScene.Game.ReceiveChat(string.Format(CEnvir.Language.AutoHuntTeleportingToFormat, mapName), MessageType.Hint);
             };
         }
