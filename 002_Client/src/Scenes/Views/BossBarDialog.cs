@@ -8,7 +8,6 @@ using Client.Models;
 using Client.UserModels;
 using Library;
 using Library.SystemModels;
-using SlimDXLibrary = Library.Resistance;
 using Shared.Rendering;
 using System.Drawing;
 using System.Drawing.Drawing2D;
@@ -210,7 +209,7 @@ namespace Client.Scenes.Views
                 : new[] { "Fire", "Ice", "Lightning", "Wind", "Holy", "Dark", "Phantom", "Physical" };
             for (int i = 0; i < resistIcons.Length; i++)
             {
-                int value = stats == null ? 0 : SlimDXLibrary.Percentage(stats, ResistanceStats[i]);
+                int value = stats == null ? 0 : Resistance.Percentage(stats, ResistanceStats[i]);
                 resistValues[i].Text = stats == null ? "—" : $"{value}%";
                 resistValues[i].ForeColour = value > 0 ? Color.FromArgb(151, 205, 133) : value < 0 ? Color.IndianRed : Color.Wheat;
                 resistIcons[i].Hint = resistLabels[i] + ": " + resistValues[i].Text + "\n" + source;
