@@ -276,15 +276,15 @@ namespace Client.Scenes.Views
         {
             int viewportWidth = GameScene.Game?.UISize.Width ?? 600;
             int uiHeight = GameScene.Game?.UISize.Height ?? 768;
-            int viewportHeight = 0;
-            // viewportHeight holds a bit mask of the visible trait icons, with bit i set when
+            int traitMask = 0;
+            // traitMask holds a bit mask of the visible trait icons, with bit i set when
             // traits[i] shows. For example, traits 0, 1 and 4 visible gives 1 + 2 + 16 = 19. It
             // goes into the Traits slot of the layout key, so showing or hiding a trait forces a
             // new layout.
             for (int i = 0; i < traits.Length; i++)
                 if (traits[i].Visible)
-                    viewportHeight |= 1 << i;
-            (int Width, int Height, bool Semi, bool Expanded, bool Phases, int States, int Traits, (int Current, int Total)) requested = (viewportWidth, uiHeight, Info(Boss)?.IsSemiBoss == true, expanded, hasPhases, stateCells.Count, viewportHeight, (currentPhase, phaseCount));
+                    traitMask |= 1 << i;
+            (int Width, int Height, bool Semi, bool Expanded, bool Phases, int States, int Traits, (int Current, int Total)) requested = (viewportWidth, uiHeight, Info(Boss)?.IsSemiBoss == true, expanded, hasPhases, stateCells.Count, traitMask, (currentPhase, phaseCount));
             if (lastLayout == requested)
                 return;
             lastLayout = requested;
