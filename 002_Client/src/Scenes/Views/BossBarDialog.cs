@@ -155,15 +155,15 @@ namespace Client.Scenes.Views
                 nextRefresh = DateTime.MinValue;
             }
             GameScene.Game.DataDictionary.TryGetValue(Boss.ObjectID, out var data);
-            // newHp and newMax keep the previous values so the text is reformatted only when
+            // oldHp and oldMax keep the previous values so the text is reformatted only when
             // health changes or the label is still empty.
-            long newHp = hp, newMax = maximum;
+            long oldHp = hp, oldMax = maximum;
             hp = data?.Health ?? 0;
             maximum = data?.MaxHealth ?? 0;
-            if (hp != newHp || maximum != newMax || string.IsNullOrEmpty(health.Text))
+            if (hp != oldHp || maximum != oldMax || string.IsNullOrEmpty(health.Text))
                 health.Text = maximum > 0
                     ? $"{Math.Max(0L, hp):N0} / {maximum:N0}" : "—";
-            if (hp != newHp || maximum != newMax || string.IsNullOrEmpty(percent.Text))
+            if (hp != oldHp || maximum != oldMax || string.IsNullOrEmpty(percent.Text))
                 percent.Text = maximum > 0 ? $"{Math.Clamp((double)hp / maximum, 0, 1):P0}" : "—";
             health.Hint = maximum > 0 ? health.Text : (Spanish ? "Esperando vida del servidor" : "Waiting for server health");
             currentPhase = data?.BossPhase ?? 0;
