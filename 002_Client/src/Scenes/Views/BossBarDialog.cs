@@ -30,7 +30,7 @@ namespace Client.Scenes.Views
         private readonly DXControl details;
         private readonly DXLabel[] stats = new DXLabel[4], resistValues = new DXLabel[8];
         private readonly DXImageControl[] resistIcons = new DXImageControl[8], traits = new DXImageControl[5];
-        private readonly PhaseToken[] phaseTokens = new PhaseToken[6];
+        private readonly PhaseToken[] phaseTokens = new PhaseToken[BossStatusLayout.MaxPhaseTokens];
         private readonly List<DXControl> stateCells = new List<DXControl>();
         private string stateKey;
         private MapObject previousBoss;

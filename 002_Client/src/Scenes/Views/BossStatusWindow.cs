@@ -63,7 +63,7 @@ internal int SeparatorTop => HeaderHeight + 119;
     /// The count is clamped to 1..6. Width 260 gives (140) / 28 = 5. Width 360 gives 8, which is
     /// capped to 6.
     /// </summary>
-    internal int TokenCapacity => Math.Min(6, Math.Max(1, (Width - 120) / 28));
+    internal int TokenCapacity => Math.Min(MaxPhaseTokens, Math.Max(1, (Width - 120) / 28));
 
     internal int FrameHeight(bool expanded, bool phases) => expanded ? DetailBottom : HeaderHeight;
 
