@@ -643,7 +643,7 @@ namespace Client.Models
         /// </summary>
         public MapObject SelectMonsterTarget(int searchRange = 10)
         {
-            MapObject behind = null;
+            MapObject target = null;
             int range = searchRange;
 
             // Pets of any owner are never chosen.
@@ -657,7 +657,7 @@ namespace Client.Models
                 // An adjacent monster is taken at once without scanning the rest.
                 if (distance == 1)
                 {
-                    behind = ob;
+                    target = ob;
                     break;
                 }
 
@@ -666,10 +666,10 @@ namespace Client.Models
                 if (distance < range)
                 {
                     range = distance;
-                    behind = ob;
+                    target = ob;
                 }
             }
-            return behind;
+            return target;
         }
 
         /// <summary>
@@ -697,11 +697,11 @@ namespace Client.Models
         /// </summary>
         private void RandomJump()
         {
-            Point behind = GetNextSearchLocation();
+            Point destination = GetNextSearchLocation();
             // A spot this close is not worth walking to; the next tick draws a new one.
-            if (Functions.InRange(behind, MapControl.User.CurrentLocation, 5))
+            if (Functions.InRange(destination, MapControl.User.CurrentLocation, 5))
                 return;
-            var path = PathFinder.FindPath(MapControl.User.CurrentLocation, behind);
+            var path = PathFinder.FindPath(MapControl.User.CurrentLocation, destination);
             if (path != null && path.Count > 0)
             {
                 LogPathNodes("RandomJump", path);
