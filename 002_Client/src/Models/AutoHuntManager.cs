@@ -716,8 +716,7 @@ namespace Client.Models
             // bound of Next is exclusive).
             int chance = rand.Next(0, 8);
             int distance = rand.Next(5, 15);
-            Point point = Functions.Move(MapControl.User.CurrentLocation, Functions.ShiftDirection(MirDirection.Up, chance), distance);
-            return point;
+            return Functions.Move(MapControl.User.CurrentLocation, Functions.ShiftDirection(MirDirection.Up, chance), distance);
         }
 
         /// <summary>
