@@ -714,9 +714,9 @@ namespace Client.Models
             Random rand = CEnvir.Random;
             // Picks one of 8 directions turned from Up and a distance of 5 to 14 cells (the upper
             // bound of Next is exclusive).
-            int chance = rand.Next(0, 8);
+            int turn = rand.Next(0, 8);
             int distance = rand.Next(5, 15);
-            return Functions.Move(MapControl.User.CurrentLocation, Functions.ShiftDirection(MirDirection.Up, chance), distance);
+            return Functions.Move(MapControl.User.CurrentLocation, Functions.ShiftDirection(MirDirection.Up, turn), distance);
         }
 
         /// <summary>
