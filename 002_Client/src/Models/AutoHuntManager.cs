@@ -1055,7 +1055,7 @@ namespace Client.Models
             if (item == null || item.Info == null) return 0;
             // Each level is worth 1000 plus the sum of added stat values; for example, level 3
             // with added stats 5 and 2 gives 3007.
-            int value = (int)(item.Level * 1000);
+            int value = item.Level * 1000;
             if (item.AddedStats != null)
             {
                 int statSum = 0;
