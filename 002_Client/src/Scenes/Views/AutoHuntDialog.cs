@@ -189,7 +189,7 @@ namespace Client.Scenes.Views
             {
                 // Maps are sorted by Description, and the index is shown in the label so maps
                 // sharing a description can be told apart.
-                var sortedMaps = Globals.MapInfoList.Binding.Cast<MapInfo>().OrderBy(m => m.Description);
+                var sortedMaps = Globals.MapInfoList.Binding.OrderBy(m => m.Description);
                 foreach (var map in sortedMaps)
                 {
                     var item = new DXListBoxItem
@@ -846,7 +846,7 @@ namespace Client.Scenes.Views
                 return;
             }
 
-            var map = Globals.MapInfoList?.Binding?.Cast<MapInfo>().FirstOrDefault(m => m.Index == mapIndex);
+            var map = Globals.MapInfoList?.Binding?.FirstOrDefault(m => m.Index == mapIndex);
             if (map == null)
             {
                 GameScene.Game.ReceiveChat(CEnvir.Language.AutoHuntMapNotFound, MessageType.System);
