@@ -176,7 +176,7 @@ namespace Client.Scenes.Views
             GoMapButton.MouseClick += (o, e) => TryTeleportToSelectedMap();
 
             // Add "Current Map" option first
-            var currentMapItem = new DXListBoxItem
+            new DXListBoxItem
             {
                 Parent = TargetMapComboBox.ListBox,
                 Label = { Text = CEnvir.Language.AutoHuntCurrentMap },
@@ -192,7 +192,7 @@ namespace Client.Scenes.Views
                 var sortedMaps = Globals.MapInfoList.Binding.OrderBy(m => m.Description);
                 foreach (var map in sortedMaps)
                 {
-                    var item = new DXListBoxItem
+                    new DXListBoxItem
                     {
                         Parent = TargetMapComboBox.ListBox,
                         Label = { Text = $"{map.Description} ({map.Index})" },
