@@ -248,7 +248,7 @@ public sealed class PlayerStatusPanel : DXControl
 	private void DrawPortrait(Rectangle portrait)
 	{
 		// Class portrait textures are read as a 256x256 source.
-		Blit(classPortrait.GetTexture(MapObject.User!.Class), new(0,0,256,256), portrait, ClipArea, Color.White);
+		Blit(classPortrait.GetTexture(MapObject.User!.Class), new(0,0,PlayerClassPortrait.TextureSize,PlayerClassPortrait.TextureSize), portrait, ClipArea, Color.White);
 	}
 
 	protected override void Dispose(bool disposing)
