@@ -170,8 +170,7 @@ public sealed class PlayerStatusPanel : DXControl
 		manaLabel.Location = mana.Location; manaLabel.Size = mana.Size;
 		// 8 pt for health and 7 pt for mana at full scale, never below 1. At scale 0.5 they are 4
 		// and 3.5.
-		float fontSize = Math.Max(1, 8 * LayoutScale);
-		SetFont(healthLabel, fontSize); SetFont(manaLabel, Math.Max(1,7*LayoutScale));
+		SetFont(healthLabel, Math.Max(1, 8 * LayoutScale)); SetFont(manaLabel, Math.Max(1,7*LayoutScale));
 	}
 
 	static void SetFont(DXLabel label, float size)
@@ -206,8 +205,7 @@ public sealed class PlayerStatusPanel : DXControl
 
 		// Order matters: portrait backing, class art, then the frame over both, and the fills
 		// last.
-		Rectangle portrait = At(PlayerStatusLayout.Portrait);
-		DrawAsset(3, portrait, ClipArea);
+		DrawAsset(3, At(PlayerStatusLayout.Portrait), ClipArea);
 		DrawPortrait(At(PlayerStatusLayout.ClassPortrait));
 		DrawAsset(0, At(new Rectangle(Point.Empty, PlayerStatusLayout.FrameSize)), ClipArea);
 
