@@ -51,7 +51,7 @@ public sealed class IslandTravelDialog:DXWindow
         hasSequence=true;
         // Frames 0–239 must all exist. If any one is missing, playback is disabled and only the
         // still fallback image is shown.
-        for(int i=0;i<240;i++)
+        for(int i=0;i<IslandTravel.FrameCount;i++)
             if(!File.Exists(FramePath(i))){hasSequence=false;break;}
         try{current=hasSequence?LoadFrame(0):Fallback();}
         catch(Exception ex){Trace.TraceWarning("Island travel frame unavailable: {0}",ex.Message);hasSequence=false;current=Fallback();}
