@@ -147,7 +147,7 @@ namespace Client.Scenes.Views
             var recipes = dialog.VisibleRecipes;
             // Up to six rows from RecipeOffset. The "recipe" + i button is the screen row, not the
             // recipe's index in the list.
-            for (int i = 0; i < 6 && dialog.RecipeOffset + i < recipes.Count; i++)
+            for (int i = 0; i < AlchemyDialog.RecipePageSize && dialog.RecipeOffset + i < recipes.Count; i++)
             {
                 var candidate = recipes[dialog.RecipeOffset + i];
                 var button = dialog.Actions["recipe" + i];

@@ -174,7 +174,7 @@ public sealed class AlchemyDialog : DXWindow
     private void OnPreviousRecipesClicked()
     {
         // Steps back one page of six, never below 0.
-        this.RecipeOffset = Math.Max(0, this.RecipeOffset - 6);
+        this.RecipeOffset = Math.Max(0, this.RecipeOffset - RecipePageSize);
         this.RefreshControls();
     }
 
@@ -182,7 +182,7 @@ public sealed class AlchemyDialog : DXWindow
     {
         // Caps at the start of the last page, e.g. 14 recipes gives 13/6*6 = 12; with no recipes
         // the cap is 0.
-        this.RecipeOffset = Math.Min(Math.Max(0, val2: this.VisibleRecipes.Count - 1) / 6 * 6, this.RecipeOffset + 6);
+        this.RecipeOffset = Math.Min(Math.Max(0, val2: this.VisibleRecipes.Count - 1) / RecipePageSize * RecipePageSize, this.RecipeOffset + RecipePageSize);
         this.RefreshControls();
     }
 
@@ -515,7 +515,7 @@ public sealed class AlchemyDialog : DXWindow
         // Tighter spacing is used when there are six rows. Five rows at 57 px end at 98+4*57+52 =
         // 378, the top of the footer.
         int recipeStride = recipes.Count > 5 ? 47 : 57;
-        for (int row = 0; row < 6; row++)
+        for (int row = 0; row < RecipePageSize; row++)
         {
             int recipe = this.RecipeOffset + row;
             bool visible = recipe < recipes.Count;
@@ -530,9 +530,9 @@ public sealed class AlchemyDialog : DXWindow
                 this._actions["recipe" + row].LocalizedHint = recipes[recipe].Name;
             }
         }
-        this._actions["previous-recipes"].Visible = this._actions["next-recipes"].Visible = recipes.Count > 6;
+        this._actions["previous-recipes"].Visible = this._actions["next-recipes"].Visible = recipes.Count > RecipePageSize;
         this._actions["previous-recipes"].Enabled = this.RecipeOffset > 0;
-        this._actions["next-recipes"].Enabled = this.RecipeOffset + 6 < recipes.Count;
+        this._actions["next-recipes"].Enabled = this.RecipeOffset + RecipePageSize < recipes.Count;
 
         int ingredients = this.Selection.Recipe?.Ingredients?.Count ?? 0;
         // Keeps the offset a valid ingredient index, or 0 when there are none.
@@ -567,11 +567,11 @@ public sealed class AlchemyDialog : DXWindow
             add.Enabled = current && !this.IsOperating && this.Selection.Placed(ingredient) < this.Selection.Required(ingredient)
                 && this.Selection.Available(ingredient) > this.Selection.Placed(ingredient);
 
-            this._icons[6 + visible].Visible = current;
-            this._icons[6 + visible].Location = new Point(slot.X + 2, slot.Y + 1);
-            this._icons[6 + visible].ImageIndex = current ? this.Selection.Recipe!.Ingredients[ingredient].Image : -1;
+            this._icons[RecipePageSize + visible].Visible = current;
+            this._icons[RecipePageSize + visible].Location = new Point(slot.X + 2, slot.Y + 1);
+            this._icons[RecipePageSize + visible].ImageIndex = current ? this.Selection.Recipe!.Ingredients[ingredient].Image : -1;
             // Greyed out when nothing is placed and none is in the bag.
-            this._icons[6 + visible].Ghost = this.Selection.Placed(ingredient) == 0 && this.Selection.Available(ingredient) == 0;
+            this._icons[RecipePageSize + visible].Ghost = this.Selection.Placed(ingredient) == 0 && this.Selection.Available(ingredient) == 0;
             if (current)
             {
                 remove.LocalizedHint = this.Selection.Recipe!.Ingredients[ingredient].Name + ": "
