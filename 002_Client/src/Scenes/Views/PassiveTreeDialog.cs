@@ -804,7 +804,7 @@ public sealed class PassiveTreeDialog : DXControl
         Point world = World(e.Location);
         // Add type 4 places a decoration; 1 adds a Keystone (180), 2 a Notable (90), and any other
         // positive type a Minor (55).
-        if (_addType == 4)
+        if (_addType == PassiveTreeNodeType.Decorative)
         {
             Edit(() =>
             {
@@ -824,8 +824,8 @@ public sealed class PassiveTreeDialog : DXControl
                 Point p = _free.Checked ? world
                     : new Point((int)Math.Round(world.X / 25d) * 25, (int)Math.Round(world.Y / 25d) * 25);
                 Selected = Draft.Add(parent, Math.Clamp(p.X, -10000, 10000), Math.Clamp(p.Y, -10000, 10000),
-                    type == 2 ? PassiveNodeType.Notable : type == 1 ? PassiveNodeType.Keystone : PassiveNodeType.Minor,
-                    type == 2 ? 90 : type == 1 ? 180 : 55);
+                    type == PassiveTreeNodeType.Substat ? PassiveNodeType.Notable : type == PassiveTreeNodeType.Main ? PassiveNodeType.Keystone : PassiveNodeType.Minor,
+                    type == PassiveTreeNodeType.Substat ? 90 : type == PassiveTreeNodeType.Main ? 180 : 55);
                 _selection.Clear(); _selection.Add(Selected);
                 _addType = 0; _decorative = -1;
             });
