@@ -21,22 +21,22 @@ namespace Client.Scenes.Views
             // cached per current rarity.
             if (!Thresholds.TryGetValue(rarity, out int value))
             {
-                int PrecisionLow = 1000;
-                int PrecisionHigh = 100000;
-                while (PrecisionLow < PrecisionHigh)
+                int low = 1000;
+                int high = 100000;
+                while (low < high)
                 {
                     // Taking half the gap from low keeps the sum within int range.
-                    int candidate = PrecisionLow + (PrecisionHigh - PrecisionLow) / 2;
+                    int candidate = low + (high - low) / 2;
                     int candidateRank = SocketRules.RarityRank(
                         SocketRules.GetRarityFromPurities(new[] { candidate })
                     );
                     if (candidateRank >= SocketRules.RarityRank(next.Value))
-                        PrecisionHigh = candidate;
+                        high = candidate;
                     else
-                        PrecisionLow = candidate + 1;
+                        low = candidate + 1;
                 }
                 // The loop ends with low equal to high, which is the first purity that qualifies.
-                Thresholds[rarity] = value = PrecisionLow;
+                Thresholds[rarity] = value = low;
             }
 
             // The value is in thousandths, so 2500 prints as "2.5". The invariant culture keeps a
