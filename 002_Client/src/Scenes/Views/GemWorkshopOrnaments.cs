@@ -147,10 +147,10 @@ internal sealed class GemWorkshopButton : Client.Controls.DXButton
         // A subtitle splits a plain button into two lines: the title in an 18 px band at the top
         // and the subtitle, at 0.8× the font size, below it. Navigation buttons ignore the
         // subtitle.
-        var end = !Navigation && !string.IsNullOrEmpty(Subtitle);
-        if (end) text = new Rectangle(6, 3, Size.Width - 12, 18);
+        var subtitled = !Navigation && !string.IsNullOrEmpty(Subtitle);
+        if (subtitled) text = new Rectangle(6, 3, Size.Width - 12, 18);
         System.Windows.Forms.TextRenderer.DrawText(g, Label.Text, Label.Font, text, IsEnabled ? GemCraftingSkin.Ink : Color.FromArgb(157, 145, 119), System.Windows.Forms.TextFormatFlags.HorizontalCenter | System.Windows.Forms.TextFormatFlags.VerticalCenter | System.Windows.Forms.TextFormatFlags.SingleLine | System.Windows.Forms.TextFormatFlags.EndEllipsis | System.Windows.Forms.TextFormatFlags.NoPrefix | System.Windows.Forms.TextFormatFlags.NoPadding);
-        if (end)
+        if (subtitled)
             using (var small = new Font(Label.Font.FontFamily, Label.Font.Size * 0.8F))
                 System.Windows.Forms.TextRenderer.DrawText(g, Client.Envir.GameText.T(Subtitle), small, new Rectangle(6, 21, Size.Width - 12, Size.Height - 25), IsEnabled ? SubtitleColour : Color.FromArgb(157, 145, 119), System.Windows.Forms.TextFormatFlags.HorizontalCenter | System.Windows.Forms.TextFormatFlags.VerticalCenter | System.Windows.Forms.TextFormatFlags.SingleLine | System.Windows.Forms.TextFormatFlags.EndEllipsis | System.Windows.Forms.TextFormatFlags.NoPrefix | System.Windows.Forms.TextFormatFlags.NoPadding);
     }
