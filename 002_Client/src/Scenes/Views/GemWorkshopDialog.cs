@@ -429,9 +429,9 @@ public sealed class GemWorkshopDialog : DXWindow
     graphics.DrawImage(image, new Rectangle(Point.Empty, WindowSize));
     string scene = mode == GemWorkshopMode.Cutting ? "cutting-feudal.png" : mode == GemWorkshopMode.Combining ? "combining-v2.png" : "socketing-v2.png";
     using (var sceneStream = typeof(GemWorkshopDialog).Assembly.GetManifestResourceStream("Client.Assets.GemWorkshop." + scene) ?? throw new InvalidOperationException("Missing embedded workshop scene: " + scene))
-    using (var keeper = System.Drawing.Image.FromStream(sceneStream))
+    using (var sceneImage = System.Drawing.Image.FromStream(sceneStream))
     {
-      graphics.DrawImage(keeper, new Rectangle(175, 54, 373, 265));
+      graphics.DrawImage(sceneImage, new Rectangle(175, 54, 373, 265));
       using var border = new Pen(Color.FromArgb(129, 101, 55));
       graphics.DrawRectangle(border, 175, 54, 373, 265);
     }
