@@ -149,9 +149,9 @@ internal static class PassiveTreeRenderer
         using Graphics g = Graphics.FromImage(result);
         g.SmoothingMode = SmoothingMode.AntiAlias;
         using Pen pen = new(Color.FromArgb(230, 255, 238, 191), 1.1f);
-        float y = size * .415f;
-        g.DrawArc(pen, size / 2f - y, size / 2f - y, y * 2, y * 2, -70, 50);
-        g.DrawArc(pen, size / 2f - y, size / 2f - y, y * 2, y * 2, 110, 50);
+        float radius = size * .415f;
+        g.DrawArc(pen, size / 2f - radius, size / 2f - radius, radius * 2, radius * 2, -70, 50);
+        g.DrawArc(pen, size / 2f - radius, size / 2f - radius, radius * 2, radius * 2, 110, 50);
         return result;
     }
 
