@@ -66,19 +66,19 @@ internal static class ProfessionPresentation
         ItemInfo FindOre(string name)
         {
             // Taking two is enough to tell a single match from an ambiguous one.
-            ItemInfo[] exact = ores.Where(i => string.Equals(i.ItemName,
+            ItemInfo[] prefixed = ores.Where(i => string.Equals(i.ItemName,
                 "Minería: " + name, StringComparison.OrdinalIgnoreCase)).Take(2).ToArray();
 
-            if (exact.Length > 0)
+            if (prefixed.Length > 0)
             {
                 // Two prefixed matches give null without falling back to the bare name.
-                return exact.Length == 1 ? exact[0] : null;
+                return prefixed.Length == 1 ? prefixed[0] : null;
             }
 
-            ItemInfo[] prefixed = ores.Where(i => string.Equals(i.ItemName, name,
+            ItemInfo[] bare = ores.Where(i => string.Equals(i.ItemName, name,
                 StringComparison.OrdinalIgnoreCase)).Take(2).ToArray();
 
-            return prefixed.Length == 1 ? prefixed[0] : null;
+            return bare.Length == 1 ? bare[0] : null;
         }
     }
 
