@@ -267,16 +267,15 @@ public sealed class ProfessionDialog : DXWindow
         _plantListSummary.LocalizedText = $"Nivel {level}";
         for (int i = 0; i < _plantRows.Length; i++)
         {
-            int plantIndex = i;
-            _plantRows[i].Visible = plantIndex < plants.Length;
-            if (plantIndex >= plants.Length)
+            _plantRows[i].Visible = i < plants.Length;
+            if (i >= plants.Length)
             {
                 _plantNames[i].LocalizedText = _plantAmounts[i].LocalizedText = _plantRequirements[i].LocalizedText = "";
                 _plantPortraits[i].ImageIndex = -1;
             }
             else
             {
-                HerbalismRules.Plant plant = plants[plantIndex];
+                HerbalismRules.Plant plant = plants[i];
                 _plantNames[i].LiteralText = plant.Name;
                 _plantRequirements[i].LocalizedText = plant.RequiredLevel.ToString();
                 // For example, image 612 gives (612 - 610) * 1000 = 2000.
