@@ -13,7 +13,7 @@ namespace Client.Scenes.Views;
 
 static class SakuraMapArtwork
 {
-    static readonly Lazy<Bitmap> W = new(() => SakuraCraftArtwork.Load("inventory-native.png"));
+    static readonly Lazy<Bitmap> Window = new(() => SakuraCraftArtwork.Load("inventory-native.png"));
     static readonly Lazy<Bitmap> Background = new(() => SakuraCraftArtwork.Load("background-original.png"));
     static readonly Lazy<Bitmap> Group = new(() => SakuraCraftArtwork.Load("reference-stats-frame.png"));
     static readonly Lazy<Bitmap> MiniHeader = new(CreateMiniHeader);
@@ -24,17 +24,17 @@ static class SakuraMapArtwork
     static Bitmap CreateMiniHeader()
     {
         var result = new Bitmap(977, 210, PixelFormat.Format32bppArgb); result.SetResolution(96, 96);
-        using var bottom = W.Value.Clone(new Rectangle(0, 1510, 977, 100), PixelFormat.Format32bppArgb);
+        using var bottom = Window.Value.Clone(new Rectangle(0, 1510, 977, 100), PixelFormat.Format32bppArgb);
         // Flipped, the bottom border serves as the top rim.
         bottom.RotateFlip(RotateFlipType.RotateNoneFlipY);
         using var graphics = Graphics.FromImage(result);
         SakuraCraftPainter.Prepare(graphics);
         // 460 middle columns stretch to 717; later draws overlay parts of it, so order matters.
-        graphics.DrawImage(W.Value, new Rectangle(260, 0, 717, 210), new Rectangle(260,0,460,210), GraphicsUnit.Pixel);
+        graphics.DrawImage(Window.Value, new Rectangle(260, 0, 717, 210), new Rectangle(260,0,460,210), GraphicsUnit.Pixel);
         graphics.DrawImage(bottom, new Rectangle(260, 0, 717, 30), new Rectangle(260,0,717,30), GraphicsUnit.Pixel);
         graphics.DrawImage(bottom, new Rectangle(877, 0, 100, 100), new Rectangle(877,0,100,100), GraphicsUnit.Pixel);
-        graphics.DrawImage(W.Value, new Rectangle(936, 100, 41, 110), new Rectangle(936,210,41,110), GraphicsUnit.Pixel);
-        graphics.DrawImage(W.Value, new Rectangle(0,0,260,210), new Rectangle(0,0,260,210), GraphicsUnit.Pixel);
+        graphics.DrawImage(Window.Value, new Rectangle(936, 100, 41, 110), new Rectangle(936,210,41,110), GraphicsUnit.Pixel);
+        graphics.DrawImage(Window.Value, new Rectangle(0,0,260,210), new Rectangle(0,0,260,210), GraphicsUnit.Pixel);
         return result;
     }
 
@@ -79,12 +79,12 @@ static class SakuraMapArtwork
             var bottomHeight = mini ? 18 : 34; var side = mini ? 8 : 14;
             // TileFlipXY keeps scaled pieces from fading at their edges.
             attributes = new ImageAttributes(); attributes.SetWrapMode(WrapMode.TileFlipXY);
-            Cap(mini ? MiniHeader.Value : W.Value, 0, 210, new RectangleF(0, 0, size.Width, topScale));
+            Cap(mini ? MiniHeader.Value : Window.Value, 0, 210, new RectangleF(0, 0, size.Width, topScale));
             if (!pureWindow)
             {
-                Cap(W.Value, 1510, 100, new RectangleF(0, size.Height - bottomHeight, size.Width, bottomHeight));
-                Piece(W.Value, new RectangleF(0, topScale, side, size.Height-topScale-bottomHeight), new Rectangle(0,210,41,1300));
-                Piece(W.Value, new RectangleF(size.Width-side, topScale, side, size.Height-topScale-bottomHeight), new Rectangle(936,210,41,1300));
+                Cap(Window.Value, 1510, 100, new RectangleF(0, size.Height - bottomHeight, size.Width, bottomHeight));
+                Piece(Window.Value, new RectangleF(0, topScale, side, size.Height-topScale-bottomHeight), new Rectangle(0,210,41,1300));
+                Piece(Window.Value, new RectangleF(size.Width-side, topScale, side, size.Height-topScale-bottomHeight), new Rectangle(936,210,41,1300));
                 using var pen = new Pen(SakuraCraftPainter.Bronze, .75f);
                 // Half-unit offset and one-unit growth keep the line outside the cleared viewport.
                 if (reveal) g.DrawRectangle(pen, viewport.X - .5f, viewport.Y - .5f, viewport.Width + 1, viewport.Height + 1);
