@@ -10,10 +10,10 @@ namespace Client.Scenes.Views;
 /// </summary>
 internal static class SakuraTargetArtwork
 {
-    private static readonly Lazy<Bitmap> W = new(() => SakuraCraftArtwork.Load("inventory-native.png"));
+    private static readonly Lazy<Bitmap> Window = new(() => SakuraCraftArtwork.Load("inventory-native.png"));
     private static readonly Lazy<Bitmap> Cloth = new(() => SakuraCraftArtwork.Load("background-original.png"));
     private static readonly Lazy<Bitmap> Rail = new(() =>
-        W.Value.Clone(new Rectangle(260, 0, 460, 28), PixelFormat.Format32bppPArgb));
+        Window.Value.Clone(new Rectangle(260, 0, 460, 28), PixelFormat.Format32bppPArgb));
     private static readonly Lazy<Bitmap> Crest = new(() =>
     {
         using Stream source = typeof(SakuraTargetArtwork).Assembly.GetManifestResourceStream(
@@ -90,7 +90,7 @@ internal static class SakuraTargetArtwork
             SakuraCraftPainter.Background(g, Cloth.Value, new Rectangle(Point.Empty, size));
             g.Restore(cloth);
         }
-        using Bitmap source = W.Value.Clone(new Rectangle(0, 1510, 977, 100), PixelFormat.Format32bppPArgb);
+        using Bitmap source = Window.Value.Clone(new Rectangle(0, 1510, 977, 100), PixelFormat.Format32bppPArgb);
         using Bitmap horizontal = (Bitmap)source.Clone();
         horizontal.RotateFlip(RotateFlipType.RotateNoneFlipY);
         // Three-slice: each 100 px source end is squeezed into 18 units, and the middle stretches.
@@ -113,8 +113,8 @@ internal static class SakuraTargetArtwork
         // The side strips are drawn only when the panel is taller than the two 18-unit edges.
         if (size.Height > 36)
         {
-            Copy(W.Value, new(0, 18, 6, size.Height - 36), new(0, 210, 41, 1300));
-            Copy(W.Value, new(size.Width - 6, 18, 6, size.Height - 36), new(936, 210, 41, 1300));
+            Copy(Window.Value, new(0, 18, 6, size.Height - 36), new(0, 210, 41, 1300));
+            Copy(Window.Value, new(size.Width - 6, 18, 6, size.Height - 36), new(936, 210, 41, 1300));
         }
         g.Restore(state);
     }
