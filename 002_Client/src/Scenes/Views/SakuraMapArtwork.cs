@@ -75,16 +75,16 @@ static class SakuraMapArtwork
                 using var clear = new SolidBrush(Color.Transparent); g.FillRectangle(clear, viewport); g.Restore(save);
             }
             // Mini corners scale with header height: at 38, both round to 47.
-            var topScale = mini ? Math.Min(38, size.Height) : 71; left = mini ? (int)Math.Round(260 * topScale / 210f) : 88; right = mini ? (int)Math.Round(257 * topScale / 210f) : 87;
+            var topHeight = mini ? Math.Min(38, size.Height) : 71; left = mini ? (int)Math.Round(260 * topHeight / 210f) : 88; right = mini ? (int)Math.Round(257 * topHeight / 210f) : 87;
             var bottomHeight = mini ? 18 : 34; var side = mini ? 8 : 14;
             // TileFlipXY keeps scaled pieces from fading at their edges.
             attributes = new ImageAttributes(); attributes.SetWrapMode(WrapMode.TileFlipXY);
-            Cap(mini ? MiniHeader.Value : Window.Value, 0, 210, new RectangleF(0, 0, size.Width, topScale));
+            Cap(mini ? MiniHeader.Value : Window.Value, 0, 210, new RectangleF(0, 0, size.Width, topHeight));
             if (!pureWindow)
             {
                 Cap(Window.Value, 1510, 100, new RectangleF(0, size.Height - bottomHeight, size.Width, bottomHeight));
-                Piece(Window.Value, new RectangleF(0, topScale, side, size.Height-topScale-bottomHeight), new Rectangle(0,210,41,1300));
-                Piece(Window.Value, new RectangleF(size.Width-side, topScale, side, size.Height-topScale-bottomHeight), new Rectangle(936,210,41,1300));
+                Piece(Window.Value, new RectangleF(0, topHeight, side, size.Height-topHeight-bottomHeight), new Rectangle(0,210,41,1300));
+                Piece(Window.Value, new RectangleF(size.Width-side, topHeight, side, size.Height-topHeight-bottomHeight), new Rectangle(936,210,41,1300));
                 using var pen = new Pen(SakuraCraftPainter.Bronze, .75f);
                 // Half-unit offset and one-unit growth keep the line outside the cleared viewport.
                 if (reveal) g.DrawRectangle(pen, viewport.X - .5f, viewport.Y - .5f, viewport.Width + 1, viewport.Height + 1);
