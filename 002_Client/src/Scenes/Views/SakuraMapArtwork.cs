@@ -67,8 +67,8 @@ static class SakuraMapArtwork
                 var save = g.Save(); g.SetClip(border); SakuraCraftPainter.Background(g, Background.Value, new RectangleF(PointF.Empty, size)); g.Restore(save);
             }
             // Mini windows 40 or less tall show only the header.
-            var pureWindow = mini && size.Height <= 40; var reveal = viewport.Width > 0 && viewport.Height > 0;
-            if (!pureWindow && reveal)
+            var headerOnly = mini && size.Height <= 40; var reveal = viewport.Width > 0 && viewport.Height > 0;
+            if (!headerOnly && reveal)
             {
                 // SourceCopy writes transparency instead of blending, cutting a hole for the map.
                 var save = g.Save(); g.CompositingMode = CompositingMode.SourceCopy;
@@ -80,7 +80,7 @@ static class SakuraMapArtwork
             // TileFlipXY keeps scaled pieces from fading at their edges.
             attributes = new ImageAttributes(); attributes.SetWrapMode(WrapMode.TileFlipXY);
             Cap(mini ? MiniHeader.Value : Window.Value, 0, 210, new RectangleF(0, 0, size.Width, topHeight));
-            if (!pureWindow)
+            if (!headerOnly)
             {
                 Cap(Window.Value, 1510, 100, new RectangleF(0, size.Height - bottomHeight, size.Width, bottomHeight));
                 Piece(Window.Value, new RectangleF(0, topHeight, side, size.Height-topHeight-bottomHeight), new Rectangle(0,210,41,1300));
