@@ -492,12 +492,12 @@ internal sealed class SakuraMagicArtwork : IDisposable
         // clipped 5px in from the left starts sampling at source.X + 10.
         var drawn = Rectangle.Intersect(target, clip);
         if (drawn.Width <= 0 || drawn.Height <= 0) return;
-        float sourceBorder = (float)source.Width / target.Width, sourceHeight = (float)source.Height / target.Height;
+        float scaleX = (float)source.Width / target.Width, scaleY = (float)source.Height / target.Height;
         var sample = Rectangle.FromLTRB(
-            source.X + (int)Math.Floor((drawn.X - target.X) * sourceBorder),
-            source.Y + (int)Math.Floor((drawn.Y - target.Y) * sourceHeight),
-            Math.Min(source.Right, source.X + (int)Math.Ceiling((drawn.Right - target.X) * sourceBorder)),
-            Math.Min(source.Bottom, source.Y + (int)Math.Ceiling((drawn.Bottom - target.Y) * sourceHeight)));
+            source.X + (int)Math.Floor((drawn.X - target.X) * scaleX),
+            source.Y + (int)Math.Floor((drawn.Y - target.Y) * scaleY),
+            Math.Min(source.Right, source.X + (int)Math.Ceiling((drawn.Right - target.X) * scaleX)),
+            Math.Min(source.Bottom, source.Y + (int)Math.Ceiling((drawn.Bottom - target.Y) * scaleY)));
 
         var filter = RenderingPipelineManager.GetTextureFilter();
         var opacityValue = RenderingPipelineManager.GetOpacity();
