@@ -297,8 +297,8 @@ internal sealed class PassiveTreeRenderCache : IDisposable
 
             token.ThrowIfCancellationRequested();
             // A class that is not playable falls back to the Warrior backdrop.
-            MirClass persistedRace = PassiveTreeClasses.IsPlayable(race) ? race : MirClass.Warrior;
-            Bitmap background = PassiveTreeReferenceArt.ClassBackground(persistedRace);
+            MirClass backdropRace = PassiveTreeClasses.IsPlayable(race) ? race : MirClass.Warrior;
+            Bitmap background = PassiveTreeReferenceArt.ClassBackground(backdropRace);
             // The background gets its own page at origin (0, 0), which is why DrawBackground uses
             // its source coordinates without an X or Y offset.
             data.Background = new Sprite(data.Pages.Count, new Rectangle(Point.Empty, background.Size));
