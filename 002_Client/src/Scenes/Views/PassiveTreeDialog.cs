@@ -1,7 +1,7 @@
 using System;
-using SColour = System.Drawing.Color;
-using SPoint = System.Drawing.Point;
-using SSize = System.Drawing.Size;
+using Color = System.Drawing.Color;
+using Point = System.Drawing.Point;
+using Size = System.Drawing.Size;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
@@ -61,13 +61,13 @@ public sealed class PassiveTreeDialog : DXControl
     {
         Movable = false;
         Sort = true;
-        BackColour = SColour.Black;
+        BackColour = Color.Black;
         Size = new(Math.Max(640, Config.GameSize.Width), Math.Max(520, Config.GameSize.Height - 70));
 
         _canvas = new(this) { Parent = this };
-        _sidebar = new DXControl { Parent = this, Size = new(212, 430), DrawTexture = true, BackColour = SColour.FromArgb(220, 45, 42, 40), Border = true, BorderColour = SColour.Gray, Visible = false };
-        _header = Label(this, "Available points: 0", 8, 8, 370, 20, SColour.White);
-        _details = Label(_sidebar, "", 12, 72, 264, 246, SColour.Gainsboro);
+        _sidebar = new DXControl { Parent = this, Size = new(212, 430), DrawTexture = true, BackColour = Color.FromArgb(220, 45, 42, 40), Border = true, BorderColour = Color.Gray, Visible = false };
+        _header = Label(this, "Available points: 0", 8, 8, 370, 20, Color.White);
+        _details = Label(_sidebar, "", 12, 72, 264, 246, Color.Gainsboro);
         _reset = Button(_sidebar, "Devolver todos los puntos", 12, 386, 264, () =>
         {
             Confirm("¿Devolver todos tus puntos? Es gratuito.", () =>
@@ -83,17 +83,17 @@ public sealed class PassiveTreeDialog : DXControl
             Location = new(8, 28),
             Size = new(506, 28),
             DrawTexture = true,
-            BackColour = SColour.FromArgb(180, 40, 38, 36),
+            BackColour = Color.FromArgb(180, 40, 38, 36),
             Border = true,
-            BorderColour = SColour.Gray,
+            BorderColour = Color.Gray,
             Visible = false,
         };
-        Label(_debug, "Debug:", 4, 6, 45, 18, SColour.White);
+        Label(_debug, "Debug:", 4, 6, 45, 18, Color.White);
         _edit = new DXCheckBox
         {
             Parent = _debug,
             Location = new(50, 4),
-            Label = { LocalizedText = "Editor", ForeColour = SColour.White },
+            Label = { LocalizedText = "Editor", ForeColour = Color.White },
         };
         _edit.CheckedChanged += (_, _) =>
         {
@@ -106,7 +106,7 @@ public sealed class PassiveTreeDialog : DXControl
         {
             Parent = _debug,
             Location = new(130, 4),
-            Label = { LocalizedText = "Libre", ForeColour = SColour.White },
+            Label = { LocalizedText = "Libre", ForeColour = Color.White },
             Enabled = false,
         };
         int xPos = 190;
@@ -133,7 +133,7 @@ public sealed class PassiveTreeDialog : DXControl
                         "Los efectos y las compras se validan en el servidor.", () => { });
             });
 
-        _status = Label(this, "", 228, 0, 600, 28, SColour.Silver);
+        _status = Label(this, "", 228, 0, 600, 28, Color.Silver);
         LayoutWindow();
         RefreshDetails();
     }
@@ -494,7 +494,7 @@ public sealed class PassiveTreeDialog : DXControl
             && PassiveTreeDefinition.Connected(n, _allocated);
     }
 
-    internal static readonly SColour Gold = SColour.FromArgb(227, 192, 123);
+    internal static readonly Color Gold = Color.FromArgb(227, 192, 123);
 
     private PassiveVisualState State(PassiveTreeNode n)
     {
@@ -631,7 +631,7 @@ public sealed class PassiveTreeDialog : DXControl
         _canvas.Positions();
     }
 
-    public override void OnSizeChanged(SSize old, SSize value)
+    public override void OnSizeChanged(Size old, Size value)
     {
         base.OnSizeChanged(old, value);
         // Size is set in the constructor before _close exists, so layout waits until the controls
@@ -653,7 +653,7 @@ public sealed class PassiveTreeDialog : DXControl
         return button;
     }
 
-    internal static DXLabel Label(DXControl parent, string text, int x, int y, int width, int height, SColour? colour = null)
+    internal static DXLabel Label(DXControl parent, string text, int x, int y, int width, int height, Color? colour = null)
     {
         return new DXLabel
         {
@@ -662,7 +662,7 @@ public sealed class PassiveTreeDialog : DXControl
             Location = new(x, y),
             Size = new(width, height),
             AutoSize = false,
-            ForeColour = colour ?? SColour.White,
+            ForeColour = colour ?? Color.White,
             Font = new System.Drawing.Font("Segoe UI", 9f),
             DrawFormat = TextFormatFlags.Left | TextFormatFlags.Top | TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix,
             PassThrough = true
@@ -945,7 +945,7 @@ public sealed class PassiveTreeDialog : DXControl
                 System.Numerics.Matrix3x2.CreateScale(zoom) *
                 System.Numerics.Matrix3x2.CreateRotation(decoration.Rotation * MathF.PI / 180) *
                 System.Numerics.Matrix3x2.CreateTranslation(DisplayArea.X + p.X, DisplayArea.Y + p.Y);
-            RenderingPipelineManager.DrawTexture(texture, bounds, matrix, System.Numerics.Vector3.Zero, System.Numerics.Vector3.Zero, SColour.White);
+            RenderingPipelineManager.DrawTexture(texture, bounds, matrix, System.Numerics.Vector3.Zero, System.Numerics.Vector3.Zero, Color.White);
         }
     }
 
@@ -1027,7 +1027,7 @@ public sealed class PassiveTreeDialog : DXControl
 
         protected override void DrawControl()
         {
-            RenderingPipelineManager.FillRectangle(DisplayArea, SColour.Black);
+            RenderingPipelineManager.FillRectangle(DisplayArea, Color.Black);
             Art.DrawBackground(_dialog.BackgroundBounds(), Rectangle.Intersect(DisplayArea, ClipArea));
 
             // The old width is restored in the finally block, including the early return when
@@ -1043,12 +1043,12 @@ public sealed class PassiveTreeDialog : DXControl
                     for (int x = -10000; x <= 10000; x += 25)
                     {
                         Point p = _dialog.CanvasPoint(x, -10000);
-                        if (p.X >= 0 && p.X <= Size.Width) Line(p, _dialog.CanvasPoint(x, 10000), SColour.FromArgb(90, 70, 70, 70));
+                        if (p.X >= 0 && p.X <= Size.Width) Line(p, _dialog.CanvasPoint(x, 10000), Color.FromArgb(90, 70, 70, 70));
                     }
                     for (int y = -10000; y <= 10000; y += 25)
                     {
                         Point p = _dialog.CanvasPoint(-10000, y);
-                        if (p.Y >= 0 && p.Y <= Size.Height) Line(p, _dialog.CanvasPoint(10000, y), SColour.FromArgb(90, 70, 70, 70));
+                        if (p.Y >= 0 && p.Y <= Size.Height) Line(p, _dialog.CanvasPoint(10000, y), Color.FromArgb(90, 70, 70, 70));
                     }
                 }
                 if (_dialog.Tree == null) return;
@@ -1073,11 +1073,11 @@ public sealed class PassiveTreeDialog : DXControl
                         })
                         {
                             RenderingPipelineManager.SetLineWidth(Math.Max(1, glow.Width * _dialog._zoom));
-                            Line(_dialog.Screen(edge.From), _dialog.Screen(edge.To), SColour.FromArgb(glow.Alpha, 255, 215, 0));
+                            Line(_dialog.Screen(edge.From), _dialog.Screen(edge.To), Color.FromArgb(glow.Alpha, 255, 215, 0));
                         }
                     }
                     RenderingPipelineManager.SetLineWidth(Math.Max(1, 3 * _dialog._zoom));
-                    Line(_dialog.Screen(edge.From), _dialog.Screen(edge.To), SColour.FromArgb(255, 79, 67, 31));
+                    Line(_dialog.Screen(edge.From), _dialog.Screen(edge.To), Color.FromArgb(255, 79, 67, 31));
                 }
                 // Halo dorado alrededor de los nodos asignados.
                 foreach (var node in _dialog.Tree.Nodes.Where(n => n.Id != 0 && _dialog._allocated.Contains(n.Id)))
@@ -1096,14 +1096,14 @@ public sealed class PassiveTreeDialog : DXControl
                             (int)(c.Y + MathF.Sin(i * MathF.PI * 2 / 32) * layer.Radius * _dialog._zoom));
                         RenderingPipelineManager.SetLineWidth(Math.Max(1, layer.Width * _dialog._zoom));
                         for (int i = 0; i < 32; i++)
-                            Line(At(i), At(i + 1), SColour.FromArgb(layer.Alpha, 255, 215, 0));
+                            Line(At(i), At(i + 1), Color.FromArgb(layer.Alpha, 255, 215, 0));
                     }
                 }
             }
             finally { RenderingPipelineManager.SetLineWidth(oldLineWidth); }
         }
 
-        private void Line(Point a, Point b, SColour colour)
+        private void Line(Point a, Point b, Color colour)
         {
             // Liang–Barsky clipping in canvas-local coordinates: low and high bound the part of
             // a→b, as fractions 0..1, that lies inside 0..Width by 0..Height; the segment is

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using Client.Controls;
 using Client.Envir;
 using Shared.Rendering;
-using RenderFont = System.Drawing.Font;
+using Font = System.Drawing.Font;
 
 namespace Client.Scenes.Views
 {
@@ -15,7 +15,7 @@ namespace Client.Scenes.Views
         internal static readonly Color Ink = Color.FromArgb(242, 225, 205);
         internal static readonly Color Gold = Color.FromArgb(185, 150, 99);
         internal static readonly Color Rose = Color.FromArgb(211, 133, 152);
-        private readonly Dictionary<float, RenderFont> fonts = new Dictionary<float, RenderFont>();
+        private readonly Dictionary<float, Font> fonts = new Dictionary<float, Font>();
         private RenderTexture texture, backing, solid, button, rule;
 
         internal static Rectangle Bounds(int x, int y, int w, int h)
@@ -31,13 +31,13 @@ namespace Client.Scenes.Views
             return Bounds(b.X, b.Y, b.Width, b.Height);
         }
 
-        internal RenderFont Font(float points)
+        internal Font Font(float points)
         {
             // Sizes below 7 are raised to 7. The cache is keyed on the final size, so requests
             // that resolve to the same size share one font, which Dispose releases.
             float size = Math.Max(7f, CEnvir.FontSize(points));
-            RenderFont result;
-            if (!fonts.TryGetValue(size, out result)) fonts[size] = result = new RenderFont("Georgia", size);
+            Font result;
+            if (!fonts.TryGetValue(size, out result)) fonts[size] = result = new Font("Georgia", size);
             return result;
         }
 
@@ -192,7 +192,7 @@ namespace Client.Scenes.Views
             foreach (RenderTexture t in new[] { texture, backing, solid, button, rule }) if (t.IsValid) RenderingPipelineManager.ReleaseTexture(t);
             // Clears the fields so released textures are not released again.
             texture = backing = solid = button = rule = default(RenderTexture);
-            foreach (RenderFont font in fonts.Values) font.Dispose();
+            foreach (Font font in fonts.Values) font.Dispose();
             fonts.Clear();
         }
     }
