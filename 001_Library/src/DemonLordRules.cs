@@ -98,7 +98,7 @@ public static class DemonLordRules
     public static Point[] FireCells(Point origin, Func<Point, bool> walkable, Random random, int phase = 1)
     {
         // Reach grows with phase: 6, 7, then 8 cells.
-        int radius = 6 + Math.Clamp(phase, 1, 3) - 1;
+        int radius = FireRadius + Math.Clamp(phase, 1, 3) - 1;
         var connected = new HashSet<Point>();
         var pending = new Queue<Point>();
         if (!walkable(origin)) return [];
