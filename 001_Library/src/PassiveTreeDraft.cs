@@ -46,7 +46,7 @@ public sealed class PassiveTreeDraft
     }
     public int Add(int parentId, int x, int y, PassiveNodeType type = PassiveNodeType.Minor, int diameter = 90)
     {
-        if (Tree.Nodes.Count >= 512) throw new ArgumentException("Máximo de 512 nodos.");
+        if (Tree.Nodes.Count >= PassiveTreeCodec.MaximumNodes) throw new ArgumentException("Máximo de 512 nodos.");
         if (Tree.NextNodeId >= int.MaxValue - 1) throw new ArgumentException("Se ha agotado el rango de IDs de nodos.");
         // This matches the ID given inside Change, because both read NextNodeId before it is
         // incremented.
@@ -116,7 +116,7 @@ public sealed class PassiveTreeDraft
     {
         var copy = source.Where(n => n.Id != 0).ToArray();
         if (copy.Length == 0) return [];
-        if (Tree.Nodes.Count + copy.Length > 512 || (long)Tree.NextNodeId + copy.Length >= int.MaxValue)
+        if (Tree.Nodes.Count + copy.Length > PassiveTreeCodec.MaximumNodes || (long)Tree.NextNodeId + copy.Length >= int.MaxValue)
             throw new ArgumentException("No hay espacio para pegar estos nodos.");
         var result = new List<int>();
         Change(t =>
