@@ -12,7 +12,7 @@ public sealed class PassiveTreeDefinition
     public int ClassId { get; set; } = -1;
     public int Revision { get; set; } = 1;
     public int NextNodeId { get; set; } = 64;
-    public int MaximumPoints { get; set; } = 63;
+    public int MaximumPoints { get; set; } = PassiveTree.MaximumPoints;
     public int PointsPerLevel { get; set; } = 1;
     public List<PassiveTreeNode> Nodes { get; set; } = [];
     public List<PassiveTreeDecoration> Decorations { get; set; } = [];
