@@ -196,7 +196,7 @@ public static class PassiveTree
             // Class bits are not checked, so every class gets every allocated node's stats. Aura
             // nodes are included, so this total equals CalculateRegularStats plus
             // CalculateAuraStats.
-            if (node.Id == 0 || !allocated.Contains(node.Id) || node.Stats == null) continue;
+            if (node.Id == StartNodeId || !allocated.Contains(node.Id) || node.Stats == null) continue;
 
             result.Add(node.Stats, true);
         }
@@ -215,7 +215,7 @@ public static class PassiveTree
         {
             // Skipping aura nodes here, and keeping only them in CalculateAuraStats, puts each
             // allocated node in exactly one of the two totals.
-            if (node.GrantsAura || node.Id == 0 || !allocated.Contains(node.Id) || node.Stats == null) continue;
+            if (node.GrantsAura || node.Id == StartNodeId || !allocated.Contains(node.Id) || node.Stats == null) continue;
             result.Add(node.Stats, true);
         }
         return result;
