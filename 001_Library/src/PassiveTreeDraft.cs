@@ -70,7 +70,7 @@ public sealed class PassiveTreeDraft
                 Icon = 6,
                 Classes = parent.Classes,
                 MinimumLevel = parent.MinimumLevel,
-                Artwork = t.ClassId < 0 ? 289 : PassiveTreeClasses.Artwork((MirClass)(byte)t.ClassId)
+                Artwork = t.ClassId < 0 ? 289 : PassiveTreeClasses.Artwork((MirClass)t.ClassId)
             });
         });
         return id;
