@@ -56,10 +56,10 @@ public static class DemonLordRules
     {
         (int minimum, int maximum) = (skill, Math.Clamp(phase, 1, 3)) switch
         {
-            (DemonLordSkill.Hellfire, 1) => (RaidRadius, 24),
+            (DemonLordSkill.Hellfire, 1) => (18, 24),
             (DemonLordSkill.Hellfire, 2) => (15, 20),
             (DemonLordSkill.Hellfire, _) => (12, 16),
-            (DemonLordSkill.Beckon, 1) => (12, RaidRadius),
+            (DemonLordSkill.Beckon, 1) => (12, 18),
             (DemonLordSkill.Beckon, 2) => (9, 14),
             (DemonLordSkill.Beckon, _) => (7, 10),
             (DemonLordSkill.Purification, 1) => (12, 16),
