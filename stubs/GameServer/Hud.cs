@@ -99,7 +99,7 @@ namespace GameServer
                 Name = partner.Character.Name, Level = partner.Character.Level, Online = online, X = partner.Location.X, Y = partner.Location.Y,
                 MapName = Globals.MapInfoList.Binding.FirstOrDefault(x => x.Index == partner.Map)?.Description ?? partner.Map.ToString(),
             },
-            IsMaster = player.Character.Level >= partner.Character.Level,
+            IsMaster = partner.Character.Level > player.Character.Level,
             InExperienceRange = player.Map == partner.Map && Functions.InRange(player.Location, partner.Location, Program.Settings.ChatRange),
             Dead = partner.Connection.Dead,
         };
