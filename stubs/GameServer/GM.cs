@@ -5,7 +5,7 @@
 // this world (levels, GameGold, bans, items, monsters, weather, light, access…) and its result comes
 // back as ActionMessage/ActionSucceeded. Non-admins are refused. ObserverRequest lets an admin watch
 // an online player (a StartGame of that player with Observer set); C.Logout leaves it.
-// There is no combat here, so the demon lord casts on a timer while a player is near: each cast is
+// The demon lord casts on a timer while a player is near: each cast is
 // the next of the demon-lord effects (S.ObjectEffect on the boss, S.MapEffect at the player's cell).
 using System;
 using System.Collections.Generic;
