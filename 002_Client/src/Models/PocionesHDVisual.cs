@@ -81,7 +81,7 @@ internal static class PocionesHDVisual
                 {
                     // Each artwork frame must be exactly four times the size of its original
                     // frame, e.g. 28x66 becomes 112x264.
-                    if (artwork.GetSize(27334 + i) !=
+                    if (artwork.GetSize(DataLibraryCatalog.PocionesStart + i) !=
                         new Size(OriginalSizes[i].Width * 4, OriginalSizes[i].Height * 4))
                         throw new InvalidDataException("Unexpected Pociones artwork dimensions.");
                 }
@@ -123,7 +123,7 @@ internal static class PocionesHDVisual
         RenderTexture texture = default;
         Rectangle? offset = null;
         if (!TryLayout(npc, out Rectangle source, out RectangleF destination) ||
-            !artwork.TryGetTexture(27334 + npc.BodyFrame - 100, ImageType.Image, out image, out texture, out offset))
+            !artwork.TryGetTexture(DataLibraryCatalog.PocionesStart + npc.BodyFrame - 100, ImageType.Image, out image, out texture, out offset))
             return false;
         // The texture may be a sub-region of a larger sheet. The source rectangle is shifted by
         // that region's position.
@@ -160,7 +160,7 @@ internal static class PocionesHDVisual
             // that pixel is visible.
             int x = source.X + (int)((point.X - destination.X) * source.Width / destination.Width);
             int y = source.Y + (int)((point.Y - destination.Y) * source.Height / destination.Height);
-            hit = artwork.VisiblePixel(27334 + npc.BodyFrame - 100, new Point(x, y), true);
+            hit = artwork.VisiblePixel(DataLibraryCatalog.PocionesStart + npc.BodyFrame - 100, new Point(x, y), true);
         }
         return true;
     }

@@ -80,7 +80,7 @@ internal static class SastreHDVisual
                 {
                     // Each artwork frame must match its listed size exactly, or the artwork is
                     // dropped for the rest of the session.
-                    if (artwork.GetSize(27338 + i) != ArtworkSizes[i])
+                    if (artwork.GetSize(DataLibraryCatalog.SastreStart + i) != ArtworkSizes[i])
                         throw new InvalidDataException("Unexpected Sastre artwork dimensions.");
                 }
             }
@@ -117,7 +117,7 @@ internal static class SastreHDVisual
         RenderTexture texture = default;
         Rectangle? offset = null;
         if (!TryLayout(npc, out Rectangle source, out RectangleF destination) ||
-            !artwork.TryGetTexture(27338 + npc.BodyFrame - 700, ImageType.Image, out image, out texture, out offset))
+            !artwork.TryGetTexture(DataLibraryCatalog.SastreStart + npc.BodyFrame - 700, ImageType.Image, out image, out texture, out offset))
             return false;
         if (offset.HasValue)
             source.Offset(offset.Value.Location);
@@ -150,7 +150,7 @@ internal static class SastreHDVisual
             // whether that pixel is visible.
             int x = source.X + (int)((point.X - destination.X) * source.Width / destination.Width);
             int y = source.Y + (int)((point.Y - destination.Y) * source.Height / destination.Height);
-            hit = artwork.VisiblePixel(27338 + npc.BodyFrame - 700, new Point(x, y), true);
+            hit = artwork.VisiblePixel(DataLibraryCatalog.SastreStart + npc.BodyFrame - 700, new Point(x, y), true);
         }
         return true;
     }

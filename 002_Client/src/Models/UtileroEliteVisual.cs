@@ -49,7 +49,7 @@ internal static class UtileroEliteVisual
                 // differs from SourceSize discards the whole library rather than drawing it
                 // misaligned.
                 for (int i = 0; i < 6; i++)
-                    if (artwork.GetSize(27328 + i) != SourceSize(i) || artwork.GetOffSet(27328 + i) != Point.Empty)
+                    if (artwork.GetSize(DataLibraryCatalog.UtileroStart + i) != SourceSize(i) || artwork.GetOffSet(DataLibraryCatalog.UtileroStart + i) != Point.Empty)
                         throw new System.IO.InvalidDataException("Unexpected Utilero artwork dimensions.");
             }
             catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException
@@ -113,7 +113,7 @@ internal static class UtileroEliteVisual
     internal static bool TryDraw(NPCObject npc)
     {
         if (!TryLayout(npc, out Rectangle sample, out RectangleF bounds) ||
-            !artwork.TryGetTexture(27328 + npc.BodyFrame - 9400, ImageType.Image, out _, out RenderTexture texture, out Rectangle? _))
+            !artwork.TryGetTexture(DataLibraryCatalog.UtileroStart + npc.BodyFrame - 9400, ImageType.Image, out _, out RenderTexture texture, out Rectangle? _))
             return false;
 
         // The first flush keeps already batched sprites on the old filter. The second draws this
@@ -152,7 +152,7 @@ internal static class UtileroEliteVisual
             // frame 0 gives x ≈ 94 of 189.
             int x = (int)((point.X - bounds.X) / bounds.Width * sample.Width);
             int y = (int)((point.Y - bounds.Y) / bounds.Height * sample.Height);
-            hit = artwork.VisiblePixel(27328 + npc.BodyFrame - 9400, new Point(x, y), true);
+            hit = artwork.VisiblePixel(DataLibraryCatalog.UtileroStart + npc.BodyFrame - 9400, new Point(x, y), true);
         }
 
         return true;
@@ -163,7 +163,7 @@ internal static class UtileroEliteVisual
         if (!TryLayout(npc, out _, out _))
             return false;
 
-        artwork.Draw(27328 + npc.BodyFrame - 9400, npc.DrawX, npc.DrawY, Color.White, true, opacity,
+        artwork.Draw(DataLibraryCatalog.UtileroStart + npc.BodyFrame - 9400, npc.DrawX, npc.DrawY, Color.White, true, opacity,
             ImageType.Shadow, floatingOffset: 1f);
         return true;
     }
