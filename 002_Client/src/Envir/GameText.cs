@@ -73,7 +73,7 @@ namespace Client.Envir
                 box.Label.DrawFormat = System.Windows.Forms.TextFormatFlags.WordBreak | System.Windows.Forms.TextFormatFlags.NoPrefix | System.Windows.Forms.TextFormatFlags.HorizontalCenter;
                 // The height is measured at the fixed 380 width with wrapping, plus 8 padding. A
                 // 3-line text 45 high gives a 380×53 label.
-                box.Label.Size = new Size(380, System.Windows.Forms.TextRenderer.MeasureText(box.Label.Text, box.Label.Font, new Size(380, int.MaxValue), box.Label.DrawFormat).Height + 8);
+                box.Label.Size = new Size(DXMessageBox.TextWidth, System.Windows.Forms.TextRenderer.MeasureText(box.Label.Text, box.Label.Font, new Size(DXMessageBox.TextWidth, int.MaxValue), box.Label.DrawFormat).Height + 8);
                 box.SetClientSize(box.Label.Size);
             }
             fit();
