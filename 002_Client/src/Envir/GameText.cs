@@ -90,8 +90,7 @@ namespace Client.Envir
             input.TitleLabel.LocalizedText = caption;
             void fit()
             {
-                var drawFormat = System.Windows.Forms.TextFormatFlags.WordBreak | System.Windows.Forms.TextFormatFlags.NoPrefix | System.Windows.Forms.TextFormatFlags.HorizontalCenter;
-                input.Label.DrawFormat = drawFormat;
+                input.Label.DrawFormat = System.Windows.Forms.TextFormatFlags.WordBreak | System.Windows.Forms.TextFormatFlags.NoPrefix | System.Windows.Forms.TextFormatFlags.HorizontalCenter;
                 input.Label.Size = new Size(300, System.Windows.Forms.TextRenderer.MeasureText(input.Label.Text, input.Label.Font, new Size(300, int.MaxValue), input.Label.DrawFormat).Height + 4);
                 input.SetClientSize(new Size(300, input.Label.Size.Height + 30));
                 input.Label.Location = input.ClientArea.Location;
