@@ -81,7 +81,7 @@ namespace Client.Controls
                 // is measured again because the wrapping changes.
                 if (bounded) { message.Size = new Size(width - 64, fit); one = 22; fit = Math.Max(one, DXLabel.GetHeight(message, message.Size.Width).Height); }
                 owner.Size = new Size(width, head + visible + tools + foot); owner.ClientArea = new Rectangle(20, head, width - 40, visible + tools);
-                style.Label(owner.TitleLabel, new Rectangle(94, 12, width - 148, 28), 13F, new Color?(Color.FromArgb(239, 211, 178)), true);
+                style.Label(owner.TitleLabel, new Rectangle(94, 12, width - 148, 28), 13F, Color.FromArgb(239, 211, 178), true);
                 owner.CloseButton.Size = new Size(28, 27);
                 owner.CloseButton.Location = new Point(width - 40, 13);
                 body.Location = new Point(22, head); body.Size = new Size(width - (bounded ? 64 : 44), visible);
