@@ -80,7 +80,7 @@ namespace Client.Controls
         public static int FrameAt(double seconds)
         {
             if (!double.IsFinite(seconds) || seconds < 0) return 0;
-            return (int)(seconds % (FrameCount / 24D) * 24);
+            return (int)(seconds % (FrameCount / (double)FramesPerSecond) * FramesPerSecond);
         }
 
         /// <summary>
