@@ -52,19 +52,19 @@ namespace Client.Controls
         public static SakuraLoginBackground TryCreate(string archivePath)
         {
             Bitmap first = null;
-            Bitmap props = null;
+            Bitmap backdrop = null;
             LoginFrameArchive archive = null;
             try
             {
                 archive = new LoginFrameArchive(archivePath, FrameCount);
                 first = archive.Load(FramePath(0), FrameSize);
-                props = archive.Load("backdrop.jpg", new Size(508, 360));
-                return new SakuraLoginBackground(archive, first, props);
+                backdrop = archive.Load("backdrop.jpg", new Size(508, 360));
+                return new SakuraLoginBackground(archive, first, backdrop);
             }
             catch (Exception ex)
             {
                 first?.Dispose();
-                props?.Dispose();
+                backdrop?.Dispose();
                 archive?.Dispose();
                 Trace.TraceWarning("Sakura login unavailable: {0}", ex.Message);
                 return null;
