@@ -50,11 +50,11 @@ namespace Client.Models.Particles
                 int impactHeight = random.Next(nearestHeight, furthestHeight + 1);
                 // 86% start on the top edge. The rest start on the right edge, above their impact
                 // height minus 12.
-                bool leftPoint = random.Next(100) < 86;
-                Vector2 leftSource = new(random.Next(GameScene.Game.Size.Width), 1);
+                bool fromTop = random.Next(100) < 86;
+                Vector2 topSource = new(random.Next(GameScene.Game.Size.Width), 1);
                 Vector2 topRightSource = new(GameScene.Game.Size.Width,
                     random.Next(Math.Max(1, impactHeight - 12)));
-                Vector2 point = leftPoint ? leftSource : topRightSource;
+                Vector2 point = fromTop ? topSource : topRightSource;
 
                 // Buckets: 42% small, 42% medium, 16% large.
                 int size = random.Next(100);
