@@ -204,7 +204,7 @@ public sealed class SakuraPetals
         public readonly int Image = image;
     }
 
-    private static bool Library(out MirLibrary library)
+    private static bool TryGetLibrary(out MirLibrary library)
     {
         library = null;
         // GroundImage + 6 is the last petal colour, since Colour is i % 6 from FirstPetalImage.
@@ -235,7 +235,7 @@ public sealed class SakuraPetals
     /// </summary>
     public void DrawGround(float originX, float originY, Size viewport)
     {
-        if (trees.Count == 0 || !Library(out MirLibrary library)) return;
+        if (trees.Count == 0 || !TryGetLibrary(out MirLibrary library)) return;
         MirImage image = default;
         RenderTexture texture = default;
         Rectangle? source = null;
@@ -265,7 +265,7 @@ public sealed class SakuraPetals
     public void DrawRow(int y, float originX, float originY, Size viewport, DateTime now)
     {
         if (!Config.DrawEffects || !Config.DrawParticles ||
-            !rows.TryGetValue(y, out List<Tree> row) || !Library(out MirLibrary library)) return;
+            !rows.TryGetValue(y, out List<Tree> row) || !TryGetLibrary(out MirLibrary library)) return;
         double seconds = (now - epoch).TotalSeconds;
         TextureFilterMode filter = RenderingPipelineManager.GetTextureFilter();
         RenderingPipelineManager.SetTextureFilter(TextureFilterMode.Linear);
