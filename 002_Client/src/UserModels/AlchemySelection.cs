@@ -199,8 +199,8 @@ public sealed class AlchemySelection
         var item = _inventory(slot);
         if (item is null) return Reject("Ese objeto ya no está disponible.");
         // Takes the first matching index. Ids are unique, so there is at most one.
-        int child = Recipe?.Ingredients?.ToList().FindIndex(i => i.ItemId == item.ItemId) ?? -1;
-        return child < 0 ? Reject("Ese material no corresponde a esta receta.") : Place(child, slot, wholeStack);
+        int ingredient = Recipe?.Ingredients?.ToList().FindIndex(i => i.ItemId == item.ItemId) ?? -1;
+        return ingredient < 0 ? Reject("Ese material no corresponde a esta receta.") : Place(ingredient, slot, wholeStack);
     }
 
     public bool Place(int ingredient, int slot, bool wholeStack = false)
