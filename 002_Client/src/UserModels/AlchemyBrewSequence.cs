@@ -22,7 +22,7 @@ public sealed class AlchemyBrewSequence
  /// </summary>
  public void Advance(double now){if(!IsBusy||!double.IsFinite(now))return;Elapsed=Math.Max(Elapsed,Math.Max(0,now-_started));UpdateState();}
  /// <summary>
- /// Reaching the end before confirmation waits in AwaitingServer; a later success completes it.
+ /// Reaching the end before confirmation waits in WaitingForResult; a later success completes it.
  /// </summary>
  void UpdateState(){if(Elapsed<DurationSeconds)return;var next=_confirmed?AlchemyBrewState.Completed:AlchemyBrewState.WaitingForResult;if(State!=next){State=next;Revision++;}}
  public bool TakeCompletion(){if(State!=AlchemyBrewState.Completed||_delivered)return false;_delivered=true;return true;}
