@@ -149,7 +149,7 @@ namespace Client.Models.Particles
                 return new Particle(Library, 550,
                     0.19F + (float)random.NextDouble() * 0.14F,
                     start, direction16, direction, 0F, 0F,
-                    Color.FromArgb(255, 174, 153, 108), scale, 0F,
+                    Color, scale, 0F,
                     TimeSpan.FromMilliseconds(travel / speed * 10F),
                     true, 0.018F, -1F, false, 10)
                 {
