@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using Client.Scenes.Views;
-using SCArt = Client.Scenes.Views.SakuraSocialArtwork;
-using SCraft = Client.Scenes.Views.SakuraCraftPainter;
 
 namespace Client.Controls
 {
@@ -13,19 +11,19 @@ namespace Client.Controls
         /// Twice the 780 x 520 surface in each direction.
         /// </summary>
         internal static readonly Rectangle Crop = new(0, 0, 1560, 1040);
-        internal static readonly Color Ink = SCraft.Ivory;
+        internal static readonly Color Ink = SakuraCraftPainter.Ivory;
         internal static readonly Color Muted = Color.FromArgb(185, 171, 151);
-        internal static readonly Color Rose = SCraft.Rose;
+        internal static readonly Color Rose = SakuraCraftPainter.Rose;
         internal static Bitmap CreateSurface() => CreateSizedSurface(new Size(780, 520));
         /// <summary>
         /// Two panels: a left column and a right pane, both starting 74 down and ending 33 above
         /// the bottom. At 780 x 520 that gives 161 x 413 at x 17 and 569 x 413 at x 193.
         /// </summary>
-        private static Bitmap CreateSizedSurface(Size size) => SCArt.Surface(size, new[] { new Rectangle(17, 74, 161, size.Height - 107), new Rectangle(193, 74, size.Width - 211, size.Height - 107) });
+        private static Bitmap CreateSizedSurface(Size size) => SakuraSocialArtwork.Surface(size, new[] { new Rectangle(17, 74, 161, size.Height - 107), new Rectangle(193, 74, size.Width - 211, size.Height - 107) });
 
         private readonly SakuraMapStyle render = new((size, _, _, _) => CreateSizedSurface(size));
         private readonly Dictionary<(float points, bool title), Font> fonts = new();
-        private readonly SCArt checks = new(null);
+        private readonly SakuraSocialArtwork checks = new(null);
 
         internal Font Font(float points, bool title = false)
         {
@@ -39,7 +37,7 @@ namespace Client.Controls
         internal void Draw(DXControl owner) => render.Frame(owner, Rectangle.Empty, Rectangle.Empty, false);
         internal void Close(DXControl owner) { }
         internal void Check(DXCheckBox control) => checks.Check(control, new Rectangle(0, 0, 16, 16), string.Empty);
-        internal void Rule(DXControl owner, Rectangle bounds, bool vertical = false) => render.Fill(owner, bounds, SCraft.Bronze);
+        internal void Rule(DXControl owner, Rectangle bounds, bool vertical = false) => render.Fill(owner, bounds, SakuraCraftPainter.Bronze);
         internal void Button(DXControl owner, bool selected = false)
         {
             render.Button(owner);
