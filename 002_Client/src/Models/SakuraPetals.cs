@@ -225,7 +225,7 @@ public sealed class SakuraPetals
     {
         // A cell is 48x32 px. A tree extends Width to the right of its origin cell and Height
         // upward, with a 16 px and 32 px margin.
-        float x = originX + tree.X * 48, y = originY + tree.Y * 32;
+        float x = originX + tree.X * MapControl.CellWidth, y = originY + tree.Y * MapControl.CellHeight;
         return x + tree.Width + 16 >= 0 && x - 16 < viewport.Width &&
                y + 32 >= 0 && y - tree.Height < viewport.Height;
     }
@@ -247,7 +247,7 @@ public sealed class SakuraPetals
             foreach (Tree tree in trees)
             {
                 if (!Visible(tree, originX, originY, viewport)) continue;
-                float x = originX + tree.X * 48, y = originY + tree.Y * 32;
+                float x = originX + tree.X * MapControl.CellWidth, y = originY + tree.Y * MapControl.CellHeight;
                 // 440, 340 or 320 times 0.96 gives 422.4, 326.4 or 307.2 px.
                 float width = (tree.Model == 2 || tree.Model == 3 ? 440 : tree.Model == 1 ? 340 : 320) * 0.96f;
                 float height = 96f;
@@ -280,7 +280,7 @@ public sealed class SakuraPetals
                 for (int i = 0; i < ParticleCount; i++)
                 {
                     if (!Evaluate(tree, i, seconds, out Sample sample) || sample.Alpha <= 0) continue;
-                    float sx = originX + tree.X * 48 + sample.X, sy = originY + tree.Y * 32 + sample.Y;
+                    float sx = originX + tree.X * MapControl.CellWidth + sample.X, sy = originY + tree.Y * MapControl.CellHeight + sample.Y;
                     if (sx + sample.Size < 0 || sy + sample.Size < 0 || sx - sample.Size > viewport.Width ||
                         sy - sample.Size > viewport.Height ||
                         !library.TryGetTexture(sample.Image, ImageType.Image, out image, out texture, out source))
