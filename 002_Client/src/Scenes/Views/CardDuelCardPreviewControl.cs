@@ -142,7 +142,7 @@ namespace Client.Scenes.Views
         private void FitDescription(bool simple)
         {
             float fontSize = simple ? 12F : 10F;
-            float minimumFontSize = simple ? (float)fontSize : 9.5F;
+            float minimumFontSize = simple ? fontSize : 9.5F;
             for (float candidate = fontSize; candidate >= minimumFontSize; candidate -= 0.5F)
             {
                 var font = new Font(CardDuelPreviewPresentation.FontFamily, Client.Envir.CEnvir.FontSize(candidate), simple ? FontStyle.Bold : FontStyle.Regular);
