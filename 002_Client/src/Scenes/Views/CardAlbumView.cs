@@ -127,14 +127,14 @@ internal sealed class CardAlbumCardControl : DXControl
         Border = false;
         PassThrough = true;
         IsControl = false;
-        _name = Label(CardDuelPreviewPresentation.NameBounds, 11F, FontStyle.Bold);
-        _type = Label(CardDuelPreviewPresentation.TypeBounds, 9F, FontStyle.Bold);
-        _description = Label(CardDuelPreviewPresentation.DescriptionBounds(true), 10F, FontStyle.Regular);
-        _stats = Label(CardDuelPreviewPresentation.StatsBounds, 10F, FontStyle.Bold);
-        _hiddenName = HiddenLabel(CardAlbumPreviewPresentation.HiddenNameBounds, 11.7F, CardAlbumPreviewPresentation.NameInk);
+        _name = Label(CardDuelPreviewPresentation.NameBounds, CardDuelPreviewPresentation.NameFontSize, FontStyle.Bold);
+        _type = Label(CardDuelPreviewPresentation.TypeBounds, CardDuelPreviewPresentation.TypeFontSize, FontStyle.Bold);
+        _description = Label(CardDuelPreviewPresentation.DescriptionBounds(true), CardDuelPreviewPresentation.DescriptionFontSize, FontStyle.Regular);
+        _stats = Label(CardDuelPreviewPresentation.StatsBounds, CardDuelPreviewPresentation.StatsFontSize, FontStyle.Bold);
+        _hiddenName = HiddenLabel(CardAlbumPreviewPresentation.HiddenNameBounds, CardAlbumPreviewPresentation.HiddenNameFontSize, CardAlbumPreviewPresentation.NameInk);
         // All label fonts scale with width over 240, matching Scale.
-        _question = HiddenLabel(CardAlbumPreviewPresentation.QuestionBounds, 79.2F, CardAlbumPreviewPresentation.QuestionInk);
-        _hiddenState = HiddenLabel(CardAlbumPreviewPresentation.HiddenStateBounds, 10.8F, CardAlbumPreviewPresentation.StateInk);
+        _question = HiddenLabel(CardAlbumPreviewPresentation.QuestionBounds, CardAlbumPreviewPresentation.QuestionFontSize, CardAlbumPreviewPresentation.QuestionInk);
+        _hiddenState = HiddenLabel(CardAlbumPreviewPresentation.HiddenStateBounds, CardAlbumPreviewPresentation.HiddenStateFontSize, CardAlbumPreviewPresentation.StateInk);
         // These texts are fixed. Only the hidden name changes per card.
         _question.LocalizedText = "?";
         _hiddenState.LocalizedText = "Sin conseguir";
@@ -206,16 +206,16 @@ internal sealed class CardAlbumCardControl : DXControl
         _description.LocalizedText = CardDuelPreviewPresentation.DisplayDescription(_card!);
         // Simple effects are centred. Other descriptions wrap from the top left.
         _description.DrawFormat = TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding | (classicEffect ? TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter : TextFormatFlags.Default);
-        const float baseSize = 10F;
+        const float baseSize = CardDuelPreviewPresentation.DescriptionFontSize;
         // Sizes are tried from 12 bold (simple effects) or 10 regular, down to 9.5 in steps of
         // 0.5. The first size that fits wins, which is at most six tries.
-        for (float size = classicEffect ? 12F : baseSize; size >= 9.5F; size -= 0.5F)
+        for (float size = classicEffect ? CardDuelPreviewPresentation.SimpleEffectFontSize : baseSize; size >= CardDuelPreviewPresentation.MinimumDescriptionFontSize; size -= 0.5F)
         {
             var candidate = new Font(CardDuelPreviewPresentation.FontFamily, CEnvir.FontSize(size * Size.Width / 240F), classicEffect ? FontStyle.Bold : FontStyle.Regular);
             var measured = RenderingPipelineManager.MeasureText(_description.Text, candidate, _description.Size, _description.DrawFormat);
             // Steps of 0.5 are exact in float, so the equality test reaches 9.5. At 9.5 the font
             // is kept even if the text still overflows.
-            if (measured.Height <= _description.Size.Height || size == 9.5F)
+            if (measured.Height <= _description.Size.Height || size == CardDuelPreviewPresentation.MinimumDescriptionFontSize)
             {
                 var previous = _description.Font;
                 _description.Font = candidate;

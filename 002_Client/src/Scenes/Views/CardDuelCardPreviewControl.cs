@@ -51,11 +51,11 @@ namespace Client.Scenes.Views
                 Parent = this,
                 Location = Point.Empty
             };
-            _name = Label(CardDuelPreviewPresentation.NameBounds, 11, FontStyle.Bold);
-            _type = Label(CardDuelPreviewPresentation.TypeBounds, 9F, FontStyle.Bold);
-            _description = Label(CardDuelPreviewPresentation.DescriptionBounds(false), 10F, FontStyle.Regular);
+            _name = Label(CardDuelPreviewPresentation.NameBounds, CardDuelPreviewPresentation.NameFontSize, FontStyle.Bold);
+            _type = Label(CardDuelPreviewPresentation.TypeBounds, CardDuelPreviewPresentation.TypeFontSize, FontStyle.Bold);
+            _description = Label(CardDuelPreviewPresentation.DescriptionBounds(false), CardDuelPreviewPresentation.DescriptionFontSize, FontStyle.Regular);
             _description.DrawFormat = TextFormatFlags.Top | TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak;
-            _stats = Label(CardDuelPreviewPresentation.StatsBounds, 10, FontStyle.Bold);
+            _stats = Label(CardDuelPreviewPresentation.StatsBounds, CardDuelPreviewPresentation.StatsFontSize, FontStyle.Bold);
             _stats.DrawFormat = TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine;
 
             // This must run last, because SetCard writes to every label and art control created
@@ -141,8 +141,8 @@ namespace Client.Scenes.Views
         /// </summary>
         private void FitDescription(bool simple)
         {
-            float fontSize = simple ? 12F : 10F;
-            float minimumFontSize = simple ? fontSize : 9.5F;
+            float fontSize = simple ? CardDuelPreviewPresentation.SimpleEffectFontSize : CardDuelPreviewPresentation.DescriptionFontSize;
+            float minimumFontSize = simple ? fontSize : CardDuelPreviewPresentation.MinimumDescriptionFontSize;
             for (float candidate = fontSize; candidate >= minimumFontSize; candidate -= 0.5F)
             {
                 var font = new Font(CardDuelPreviewPresentation.FontFamily, Client.Envir.CEnvir.FontSize(candidate), simple ? FontStyle.Bold : FontStyle.Regular);
