@@ -217,10 +217,10 @@ namespace Client.Scenes.Views
             _playerMonsterLabel = CreateSectionLabel("PLAYER MONSTER FIELD", CardDuelLayout.RowLabelY(484), Color.FromArgb(207, 154, 71));
             _playerSpellTrapLabel = CreateSectionLabel("PLAYER SPELL / TRAP", CardDuelLayout.RowLabelY(628), Color.FromArgb(174, 127, 72));
 
-            CreateZones(_npcMonsterZones, 324, 'M', 31);
-            CreateZones(_npcSpellTrapZones, 180, 'S', 32);
-            CreateZones(_playerMonsterZones, 484, 'M', 31);
-            CreateZones(_playerSpellTrapZones, 628, 'S', 32);
+            CreateZones(_npcMonsterZones, 324, 'M', CardDuelLayout.MonsterZoneV2ImageIndex);
+            CreateZones(_npcSpellTrapZones, 180, 'S', CardDuelLayout.SupportZoneV2ImageIndex);
+            CreateZones(_playerMonsterZones, 484, 'M', CardDuelLayout.MonsterZoneV2ImageIndex);
+            CreateZones(_playerSpellTrapZones, 628, 'S', CardDuelLayout.SupportZoneV2ImageIndex);
 
             for (int i = 0; i < _playerMonsterZones.Count; i++)
             {
@@ -326,7 +326,7 @@ namespace Client.Scenes.Views
                 Enabled = false,
             };
 
-            new CardDuelArtControl(51, CardDuelLayout.ResultPanelBounds.Size) { Parent = _resultPanel, Location = Point.Empty };
+            new CardDuelArtControl(CardDuelLayout.ResultMasterImageIndex, CardDuelLayout.ResultPanelBounds.Size) { Parent = _resultPanel, Location = Point.Empty };
 
             _resultLabel = new DXLabel
             {
@@ -515,13 +515,13 @@ namespace Client.Scenes.Views
             RenderTexture backdropTexture = default;
             Rectangle? backdropSource = default;
             MirImage image = default;
-            if (_backdropLibrary.GetSize(42) == Size && _backdropLibrary.TryGetTexture(42, ImageType.Image, out image, out backdropTexture, out backdropSource))
+            if (_backdropLibrary.GetSize(CardDuelLayout.Backdrop1280ImageIndex) == Size && _backdropLibrary.TryGetTexture(CardDuelLayout.Backdrop1280ImageIndex, ImageType.Image, out image, out backdropTexture, out backdropSource))
                 PresentTexture(backdropTexture, backdropSource, Parent, DisplayArea, Color.White, this, 0, 0, 1F, true);
 
             Rectangle fieldBounds = CardDuelLayout.FieldArtBounds;
             RenderTexture fieldTexture = default;
             Rectangle? fieldSource = default;
-            bool available = _backdropLibrary.GetSize(41) == fieldBounds.Size && _backdropLibrary.TryGetTexture(41, ImageType.Image, out image, out fieldTexture, out fieldSource);
+            bool available = _backdropLibrary.GetSize(CardDuelLayout.FieldContinuityImageIndex) == fieldBounds.Size && _backdropLibrary.TryGetTexture(CardDuelLayout.FieldContinuityImageIndex, ImageType.Image, out image, out fieldTexture, out fieldSource);
             SetFieldArtAvailable(available);
             if (!available) return;
 
@@ -816,9 +816,9 @@ namespace Client.Scenes.Views
 
         private void CreateHeader()
         {
-            new CardDuelArtControl(43, CardDuelLayout.HeaderArtBounds.Size) { Parent = this, Location = CardDuelLayout.HeaderArtBounds.Location };
+            new CardDuelArtControl(CardDuelLayout.HeaderMasterImageIndex, CardDuelLayout.HeaderArtBounds.Size) { Parent = this, Location = CardDuelLayout.HeaderArtBounds.Location };
 
-            _turnBand = new CardDuelArtControl(48, CardDuelLayout.HeaderTurnBandBounds.Size) { Parent = this, Location = CardDuelLayout.HeaderTurnBandBounds.Location };
+            _turnBand = new CardDuelArtControl(CardDuelLayout.TurnBandMasterImageIndex, CardDuelLayout.HeaderTurnBandBounds.Size) { Parent = this, Location = CardDuelLayout.HeaderTurnBandBounds.Location };
 
             DXControl titleHost = new DXControl
             {
@@ -958,7 +958,7 @@ namespace Client.Scenes.Views
         /// </summary>
         private DXButton CreateActionButton(string text, int index)
         {
-            int artIndex = index == 0 ? 49 : 50;
+            int artIndex = index == 0 ? CardDuelLayout.EndTurnMasterImageIndex : CardDuelLayout.SurrenderMasterImageIndex;
             DXButton button = new CardDuelActionButton(artIndex, artIndex, artIndex)
             {
                 Parent = this,

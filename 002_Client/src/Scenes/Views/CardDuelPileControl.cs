@@ -34,7 +34,7 @@ public sealed class CardDuelPileControl : DXControl
         BackColour = Color.Transparent;
         PassThrough = true;
 
-        var shadow = new CardDuelArtControl(isDeck ? 52 : 53, new Size(240, 216)) { Parent = this, Location = Point.Empty };
+        var shadow = new CardDuelArtControl(isDeck ? CardDuelLayout.DeckMasterImageIndex : CardDuelLayout.GraveyardMasterImageIndex, new Size(240, 216)) { Parent = this, Location = Point.Empty };
 
         // Layers are added deepest first, so layer 0 is added last. Tint and offset use i + 1, so
         // depth 1 is the layer right under the top card.

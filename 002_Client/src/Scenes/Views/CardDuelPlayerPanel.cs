@@ -59,7 +59,7 @@ public sealed class CardDuelPlayerPanel : DXControl
         IsControl = true;
         PassThrough = false;
 
-        _frameImage = new CardDuelArtControl(44, CardDuelLayout.PlayerPanelArtSize)
+        _frameImage = new CardDuelArtControl(CardDuelLayout.HudMasterImageIndex, CardDuelLayout.PlayerPanelArtSize)
         {
             Parent = this,
             Location = Point.Empty
@@ -67,9 +67,9 @@ public sealed class CardDuelPlayerPanel : DXControl
         _frameImage.RefreshAsset();
 
         var portraitFrame = CardDuelLayout.HudPortraitFrameBounds(portraitOnRight);
-        _portraitFrameImage = new CardDuelArtControl(45, portraitFrame.Size) { Parent = this, Location = portraitFrame.Location };
+        _portraitFrameImage = new CardDuelArtControl(CardDuelLayout.PortraitFrameMasterImageIndex, portraitFrame.Size) { Parent = this, Location = portraitFrame.Location };
         var portrait = CardDuelLayout.HudPortraitBounds(portraitOnRight);
-        _portraitImage = new CardDuelArtControl(portraitOnRight ? 47 : 46, portrait.Size) { Parent = this, Location = portrait.Location };
+        _portraitImage = new CardDuelArtControl(portraitOnRight ? CardDuelLayout.PlayerPortraitMasterImageIndex : CardDuelLayout.OpponentPortraitMasterImageIndex, portrait.Size) { Parent = this, Location = portrait.Location };
 
         var nameBounds = CardDuelLayout.HudNameBounds(portraitOnRight);
         var roleBounds = CardDuelLayout.HudRoleBounds(portraitOnRight);
