@@ -125,7 +125,7 @@ namespace Client.Scenes.Views
         public static bool UseTemporaryGeometry => true;
         public static bool UseBackdropImage => true;
         public static Rectangle FieldArtBounds => new(272, 164, 736, 608);
-        public static Size ActionArtSize => new(ActionButtonWidth, CardBackFieldV3ImageIndex);
+        public static Size ActionArtSize => new(ActionButtonWidth, 56);
         public static Size ActionMasterArtSize => new(ActionButtonWidth, ActionButtonHeight);
         /// <summary>
         /// Returns -1 for any size with no native card back. NativeCardBackReady treats -1 as not
@@ -198,9 +198,9 @@ namespace Client.Scenes.Views
         public static Size PlayerPanelArtSize => new(PlayerPanelWidth, PlayerPanelHeight);
         public static Rectangle HeaderArtBounds => new(HeaderCenterX, 0, HeaderCenterWidth, 160);
         public static Rectangle HeaderTurnBandBounds => HeaderContentBounds(110, 68, 228, 32);
-        public static Rectangle HeaderMasterTitleBounds => HeaderContentBounds(102, TrapOctagonSmallArtImageIndex, 244, Backdrop1280ImageIndex);
+        public static Rectangle HeaderMasterTitleBounds => HeaderContentBounds(102, 21, 244, 42);
         public static Rectangle HeaderMasterTurnBounds => HeaderContentBounds(114, 70, 220, 26);
-        public static Rectangle HeaderMasterTimerBounds => HeaderContentBounds(182, 103, 84, Backdrop1280ImageIndex);
+        public static Rectangle HeaderMasterTimerBounds => HeaderContentBounds(182, 103, 84, 42);
         /// <summary>
         /// Offsets are relative to HeaderArtBounds, so the turn band at (110,68) lands at (526,68).
         /// </summary>
@@ -208,9 +208,9 @@ namespace Client.Scenes.Views
             new(HeaderArtBounds.X + x, HeaderArtBounds.Y + y, width, height);
         public static Rectangle HudPortraitBounds(bool right) => new(right ? 220 : 12, 16, 112, 112);
         public static Rectangle HudPortraitFrameBounds(bool right) => new(right ? 212 : 4, 8, 128, 128);
-        public static Rectangle HudNameBounds(bool right) => new(right ? 12 : 132, NeutralizeSmallArtImageIndex, 200, PlayerPanelV2ImageIndex);
-        public static Rectangle HudRoleBounds(bool right) => new(right ? 12 : 132, SurrenderMasterImageIndex, 200, ZumaGuardianPreviewArtImageIndex);
-        public static Rectangle HudLifePointsBounds(bool right) => new(right ? 12 : 132, 78, 200, PortraitFrameMasterImageIndex);
+        public static Rectangle HudNameBounds(bool right) => new(right ? 12 : 132, 19, 200, 30);
+        public static Rectangle HudRoleBounds(bool right) => new(right ? 12 : 132, 50, 200, 24);
+        public static Rectangle HudLifePointsBounds(bool right) => new(right ? 12 : 132, 78, 200, 45);
         public static Rectangle HudHighlightBounds => new(8, 8, 328, 128);
         /// <summary>
         /// A null state, a finished or complete duel, or any panel value other than Npc or Player
@@ -248,7 +248,7 @@ namespace Client.Scenes.Views
         /// The log spans 688 to 944, ending 16 above the window bottom.
         /// </summary>
         public static Rectangle LogBounds => new(Margin, 688, UtilityWidth, 256);
-        public static Rectangle LogTitleBounds => new(12, 10, PileHeight, ZumaGuardianPreviewArtImageIndex);
+        public static Rectangle LogTitleBounds => new(12, 10, 216, 24);
         public static Rectangle LogViewportBounds => new(12, 42, 192, 198);
         public static Rectangle LogScrollbarBounds => new(212, 42, 16, 198);
         /// <summary>
