@@ -212,15 +212,15 @@ namespace Client.Scenes.Views
 
             // Created hidden. The selection prompts sit on the line of the top label; that label
             // is hidden while a prompt shows and shown again when a selection resets.
-            _opponentSpellTrapLabel = CreateSectionLabel("NPC SPELL / TRAP", CardDuelLayout.RowLabelY(180), Color.FromArgb(174, 127, 72));
-            _opponentMonsterLabel = CreateSectionLabel("NPC MONSTER FIELD", CardDuelLayout.RowLabelY(324), Color.FromArgb(207, 154, 71));
-            _playerMonsterLabel = CreateSectionLabel("PLAYER MONSTER FIELD", CardDuelLayout.RowLabelY(484), Color.FromArgb(207, 154, 71));
-            _playerSpellTrapLabel = CreateSectionLabel("PLAYER SPELL / TRAP", CardDuelLayout.RowLabelY(628), Color.FromArgb(174, 127, 72));
+            _opponentSpellTrapLabel = CreateSectionLabel("NPC SPELL / TRAP", CardDuelLayout.RowLabelY(CardDuelLayout.NpcSpellTrapY), Color.FromArgb(174, 127, 72));
+            _opponentMonsterLabel = CreateSectionLabel("NPC MONSTER FIELD", CardDuelLayout.RowLabelY(CardDuelLayout.NpcMonsterY), Color.FromArgb(207, 154, 71));
+            _playerMonsterLabel = CreateSectionLabel("PLAYER MONSTER FIELD", CardDuelLayout.RowLabelY(CardDuelLayout.PlayerMonsterY), Color.FromArgb(207, 154, 71));
+            _playerSpellTrapLabel = CreateSectionLabel("PLAYER SPELL / TRAP", CardDuelLayout.RowLabelY(CardDuelLayout.PlayerSpellTrapY), Color.FromArgb(174, 127, 72));
 
-            CreateZones(_npcMonsterZones, 324, 'M', CardDuelLayout.MonsterZoneV2ImageIndex);
-            CreateZones(_npcSpellTrapZones, 180, 'S', CardDuelLayout.SupportZoneV2ImageIndex);
-            CreateZones(_playerMonsterZones, 484, 'M', CardDuelLayout.MonsterZoneV2ImageIndex);
-            CreateZones(_playerSpellTrapZones, 628, 'S', CardDuelLayout.SupportZoneV2ImageIndex);
+            CreateZones(_npcMonsterZones, CardDuelLayout.NpcMonsterY, 'M', CardDuelLayout.MonsterZoneV2ImageIndex);
+            CreateZones(_npcSpellTrapZones, CardDuelLayout.NpcSpellTrapY, 'S', CardDuelLayout.SupportZoneV2ImageIndex);
+            CreateZones(_playerMonsterZones, CardDuelLayout.PlayerMonsterY, 'M', CardDuelLayout.MonsterZoneV2ImageIndex);
+            CreateZones(_playerSpellTrapZones, CardDuelLayout.PlayerSpellTrapY, 'S', CardDuelLayout.SupportZoneV2ImageIndex);
 
             for (int i = 0; i < _playerMonsterZones.Count; i++)
             {
@@ -247,10 +247,10 @@ namespace Client.Scenes.Views
                 _playerSpellTrapZones[i].CardControl.MouseClick += (o, e) => PlayerSpellTrapZoneClicked(zoneIndex, e);
             }
 
-            _npcDeck = CreatePile("NPC DECK", 16, 192, true);
-            _npcGraveyard = CreatePile("NPC GRAVE", 16, 448, false);
-            _playerDeck = CreatePile("PLAYER DECK", 1024, 192, true);
-            _playerGraveyard = CreatePile("PLAYER GRAVE", 1024, 448, false);
+            _npcDeck = CreatePile("NPC DECK", CardDuelLayout.NpcDeckX, CardDuelLayout.NpcDeckY, true);
+            _npcGraveyard = CreatePile("NPC GRAVE", CardDuelLayout.NpcGraveyardX, CardDuelLayout.NpcGraveyardY, false);
+            _playerDeck = CreatePile("PLAYER DECK", CardDuelLayout.PlayerDeckX, CardDuelLayout.PlayerDeckY, true);
+            _playerGraveyard = CreatePile("PLAYER GRAVE", CardDuelLayout.PlayerGraveyardX, CardDuelLayout.PlayerGraveyardY, false);
             AttachCardHover(_npcGraveyard.DisplayCard);
             AttachCardHover(_playerGraveyard.DisplayCard);
 
@@ -272,8 +272,8 @@ namespace Client.Scenes.Views
             _handPanel = new DXControl
             {
                 Parent = this,
-                Location = new Point(288, 756),
-                Size = new Size(704, 188),
+                Location = new Point(CardDuelLayout.HandPanelX, CardDuelLayout.HandPanelY),
+                Size = new Size(CardDuelLayout.HandPanelWidth, CardDuelLayout.HandPanelHeight),
                 BorderSize = 2F,
                 BorderColour = Color.FromArgb(121, 82, 39),
                 BackColour = Color.FromArgb(0, 0, 0, 0),
@@ -1075,7 +1075,7 @@ namespace Client.Scenes.Views
                 var handCard = new CardDuelCardControl
                 {
                     Parent = _handPanel,
-                    Location = new Point(CardDuelLayout.HandCardX(i, cards.Count) - 288, 8),
+                    Location = new Point(CardDuelLayout.HandCardX(i, cards.Count) - CardDuelLayout.HandPanelX, CardDuelLayout.HandCardY),
                 };
                 handCard.SetCard(cards[i]);
                 AttachCardHover(handCard);
@@ -1716,7 +1716,7 @@ namespace Client.Scenes.Views
         {
             // The anchor is the field area between the header and the hand panel: x 288 to 992, y
             // 180 to 756.
-            ShowContextSelector("PASS", string.Empty, new Rectangle(288, 180, 704, 576), false, true, true);
+            ShowContextSelector("PASS", string.Empty, new Rectangle(CardDuelLayout.BoardX, CardDuelLayout.BoardY, CardDuelLayout.BoardWidth, CardDuelLayout.BoardHeight), false, true, true);
         }
 
         private void SubmitTrapResponse(int zoneIndex)
@@ -2219,7 +2219,7 @@ namespace Client.Scenes.Views
 
         private void PositionPreview(DXControl cardControl)
         {
-            _cardPreview.Location = new Point(1024, 288);
+            _cardPreview.Location = new Point(CardDuelLayout.PreviewRightX, CardDuelLayout.PreviewY);
             _cardPreview.BringToFront();
             CloseButton.BringToFront();
         }
@@ -2654,7 +2654,7 @@ namespace Client.Scenes.Views
             {
                 Parent = this,
                 AutoSize = false,
-                Location = new Point(288, CardDuelLayout.RowLabelY(180)),
+                Location = new Point(288, CardDuelLayout.RowLabelY(CardDuelLayout.NpcSpellTrapY)),
                 Size = new Size(704, 18),
                 ForeColour = Color.Wheat,
                 BackColour = Color.FromArgb(235, 22, 18, 14),
@@ -3395,7 +3395,7 @@ namespace Client.Scenes.Views
                     CancelCardPlacementSelection();
             };
 
-            _resurrectionPrompt = ResurrectionLabel(this, "", new Rectangle(288, CardDuelLayout.RowLabelY(180), 704, 18), 9F);
+            _resurrectionPrompt = ResurrectionLabel(this, "", new Rectangle(288, CardDuelLayout.RowLabelY(CardDuelLayout.NpcSpellTrapY), 704, 18), 9F);
             _resurrectionPrompt.BackColour = Color.FromArgb(240, 12, 18, 24);
             _resurrectionPrompt.Visible = false;
         }
