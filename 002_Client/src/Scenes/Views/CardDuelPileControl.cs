@@ -34,13 +34,13 @@ public sealed class CardDuelPileControl : DXControl
         BackColour = Color.Transparent;
         PassThrough = true;
 
-        var shadow = new CardDuelArtControl(isDeck ? CardDuelLayout.DeckMasterImageIndex : CardDuelLayout.GraveyardMasterImageIndex, new Size(240, 216)) { Parent = this, Location = Point.Empty };
+        var shadow = new CardDuelArtControl(isDeck ? CardDuelLayout.DeckMasterImageIndex : CardDuelLayout.GraveyardMasterImageIndex, new Size(CardDuelLayout.PileWidth, CardDuelLayout.PileHeight)) { Parent = this, Location = Point.Empty };
 
         // Layers are added deepest first, so layer 0 is added last. Tint and offset use i + 1, so
         // depth 1 is the layer right under the top card.
         for (var i = _layers.Length - 1; i >= 0; i--)
         {
-            var cardSize = new Size(104, 144);
+            var cardSize = new Size(CardDuelLayout.PileCardWidth, CardDuelLayout.PileCardHeight);
             _layers[i] = new CardDuelArtControl(CardDuelLayout.NativeCardBackIndex(cardSize), cardSize)
             {
                 Parent = this,
@@ -50,7 +50,7 @@ public sealed class CardDuelPileControl : DXControl
         }
 
         // Decks never show a face, so this stays null for them and every use checks for null.
-        _displayCard = isDeck ? null : new CardDuelCardControl(new Size(104, 144)) { Parent = this, Visible = false };
+        _displayCard = isDeck ? null : new CardDuelCardControl(new Size(CardDuelLayout.PileCardWidth, CardDuelLayout.PileCardHeight)) { Parent = this, Visible = false };
 
         _titleLabel = new DXLabel
         {
@@ -70,8 +70,8 @@ public sealed class CardDuelPileControl : DXControl
         _cardBack = new DXControl
         {
             Parent = this,
-            Location = new Point((Size.Width - 104) / 2, 40),
-            Size = new Size(104, 144),
+            Location = new Point((Size.Width - CardDuelLayout.PileCardWidth) / 2, CardDuelLayout.PileCardY),
+            Size = new Size(CardDuelLayout.PileCardWidth, CardDuelLayout.PileCardHeight),
             Border = true,
             BorderSize = 2F,
             BorderColour = Color.FromArgb(167, 113, 46),

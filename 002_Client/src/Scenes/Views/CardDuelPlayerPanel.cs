@@ -50,7 +50,7 @@ public sealed class CardDuelPlayerPanel : DXControl
 
     public CardDuelPlayerPanel(bool portraitOnRight)
     {
-        Size = new Size(344, 144);
+        Size = new Size(CardDuelLayout.PlayerPanelWidth, CardDuelLayout.PlayerPanelHeight);
         Border = false;
         BorderSize = 2F;
         BorderColour = Color.Transparent;

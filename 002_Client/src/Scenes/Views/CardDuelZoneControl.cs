@@ -114,10 +114,10 @@ namespace Client.Scenes.Views
             BackColour = Color.FromArgb(0);
             IsControl = true;
 
-            _zoneFrame = new CardDuelArtControl(frameImageIndex, new S::Drawing.Size(128, 128))
+            _zoneFrame = new CardDuelArtControl(frameImageIndex, new S::Drawing.Size(CardDuelLayout.ZoneWidth, CardDuelLayout.ZoneHeight))
             {
                 Parent = this,
-                Location = new Point(4, 4),
+                Location = new Point(CardDuelLayout.ZoneHostPadding, CardDuelLayout.ZoneHostPadding),
                 FixedSize = true,
                 LibraryFile = LibraryFile.CardDuel,
                 Index = frameImageIndex,
@@ -145,10 +145,10 @@ namespace Client.Scenes.Views
 
             // This centred position only lasts until SetCard, which moves the card to
             // CardDuelLayout.HostedCardLocation.
-            var hos = new CardDuelCardControl(new Size(104, 136))
+            var hos = new CardDuelCardControl(new Size(CardDuelLayout.ZoneCardWidth, CardDuelLayout.ZoneCardHeight))
             {
                 Parent = this,
-                Location = new Point((Size.Width - 104) / 2, (Size.Height - 136) / 2),
+                Location = new Point((Size.Width - CardDuelLayout.ZoneCardWidth) / 2, (Size.Height - CardDuelLayout.ZoneCardHeight) / 2),
             };
             _cardControl = hos;
 
@@ -231,7 +231,7 @@ namespace Client.Scenes.Views
             if (_cardControl.Card?.IsPresent == true) return;
 
             CardDuelHighlightPainter.Draw(
-                new Rectangle(DisplayArea.X + 4, DisplayArea.Y + 4, 128, 128),
+                new Rectangle(DisplayArea.X + CardDuelLayout.ZoneHostPadding, DisplayArea.Y + CardDuelLayout.ZoneHostPadding, CardDuelLayout.ZoneWidth, CardDuelLayout.ZoneHeight),
                 CurrentHighlight);
         }
 
