@@ -145,12 +145,11 @@ namespace Client.Scenes.Views
 
             // This centred position only lasts until SetCard, which moves the card to
             // CardDuelLayout.HostedCardLocation.
-            var hos = new CardDuelCardControl(new Size(CardDuelLayout.ZoneCardWidth, CardDuelLayout.ZoneCardHeight))
+            _cardControl = new CardDuelCardControl(new Size(CardDuelLayout.ZoneCardWidth, CardDuelLayout.ZoneCardHeight))
             {
                 Parent = this,
                 Location = new Point((Size.Width - CardDuelLayout.ZoneCardWidth) / 2, (Size.Height - CardDuelLayout.ZoneCardHeight) / 2),
             };
-            _cardControl = hos;
 
             // A late-loading frame image changes what the slot draws, so the visual state is
             // refreshed.
