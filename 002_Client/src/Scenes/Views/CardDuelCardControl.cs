@@ -289,7 +289,7 @@ namespace Client.Scenes.Views
 
         /// <summary>
         /// Legacy art is shown only when the main artwork isn't ready. Text is dark on the frame
-        /// and light without it, and the name is dark only on Unit and Conspiracy frames. The
+        /// and light without it, and the name is dark only on Monster and Trap frames. The
         /// visual state is refreshed only when frame readiness flips.
         /// </summary>
         private void RefreshCardFront()

@@ -213,7 +213,7 @@ namespace Client.Scenes.Views
         public static Rectangle HudLifePointsBounds(bool right) => new(right ? 12 : 132, 78, 200, 45);
         public static Rectangle HudHighlightBounds => new(8, 8, 328, 128);
         /// <summary>
-        /// A null state, a finished or complete duel, or any panel value other than Npc or Player
+        /// A null state, a finished or complete duel, or any panel value other than Opponent or Player
         /// gives false.
         /// </summary>
         public static bool IsTurnPanelActive(Library.CardDuel.CardDuelStateView state,

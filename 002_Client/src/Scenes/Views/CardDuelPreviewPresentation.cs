@@ -116,7 +116,7 @@ namespace Client.Scenes.Views
             _ => -1
         };
         /// <summary>
-        /// Item and Magic names use a light colour. Every other type uses the dark Ink.
+        /// Equip and Spell names use a light colour. Every other type uses the dark Ink.
         /// </summary>
         public static Color NameColour(CardType type) => type is CardType.Spell or CardType.Equip
             ? Color.FromArgb(255, 244, 214) : Ink;
