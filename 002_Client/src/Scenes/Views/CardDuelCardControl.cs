@@ -79,7 +79,7 @@ namespace Client.Scenes.Views
         }
 
         public CardDuelCardControl()
-            : this(new Size(120, 180))
+            : this(new Size(CardDuelLayout.HandCardWidth, CardDuelLayout.HandCardHeight))
         {
         }
 
