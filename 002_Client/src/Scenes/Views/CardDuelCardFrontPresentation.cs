@@ -50,7 +50,7 @@ namespace Client.Scenes.Views
         public static int FrameIndex(Library.CardDuel.CardType type, System.Drawing.Size size)
         {
             if (!Supported(size)) return -1;
-            int monster = type switch
+            int frameBase = type switch
             {
                 Library.CardDuel.CardType.Monster => 57,
                 Library.CardDuel.CardType.Spell => 59,
@@ -58,15 +58,15 @@ namespace Client.Scenes.Views
                 Library.CardDuel.CardType.Equip => 63,
                 _ => -1
             };
-            return monster < 0
+            return frameBase < 0
                 ? -1
                 : IsHand(size)
-                    ? 80 + (monster - 57) / 2
+                    ? 80 + (frameBase - 57) / 2
                     : IsField(size)
-                        ? 125 + (monster - 57) / 2
+                        ? 125 + (frameBase - 57) / 2
                         : IsPile(size)
-                            ? 137 + (monster - 57) / 2
-                            : monster + 1;
+                            ? 137 + (frameBase - 57) / 2
+                            : frameBase + 1;
         }
 
         /// <summary>
