@@ -102,7 +102,7 @@ namespace Client.Scenes.Views
             {
                 // Each label gets its own font, so disposing one label's font never affects
                 // another.
-                System.Drawing.Font font = new(Config.FontName, CEnvir.FontSize(10F));
+                System.Drawing.Font font = new(Config.FontName, CEnvir.FontSize(CardDuelLayout.LogFontSize));
                 var flags = TextFormatFlags.WordBreak | TextFormatFlags.EndEllipsis;
                 const int minimumEntryHeight = 18;
                  // Height is measured wrapped to the viewport width, with a floor of 18 px per
