@@ -2294,19 +2294,19 @@ namespace Client.Scenes.Views
                 // Environment.TickCount64 is a monotonic millisecond count. The trap presentation
                 // runs on CEnvir.Now instead, so the two timings are independent.
                 double elapsed = Environment.TickCount64 - _motionStarted;
-                if (!_damageStarted && elapsed >= 200)
+                if (!_damageStarted && elapsed >= CardDuelAttackMotionPresentation.StrikeMilliseconds)
                 {
                     _damageStarted = true;
-                    StartBattleDamage(_currentMotion, _motionStarted + 200);
+                    StartBattleDamage(_currentMotion, _motionStarted + CardDuelAttackMotionPresentation.StrikeMilliseconds);
                 }
-                if (elapsed < 400)
+                if (elapsed < CardDuelAttackMotionPresentation.DurationMilliseconds)
                 {
                     var offset = CardDuelAttackMotionPresentation.Offset(new(_motionOrigin.X + _motionCard.Size.Width / 2, _motionOrigin.Y + _motionCard.Size.Height / 2), _motionTarget, elapsed);
                     _motionCard.Location = new(_motionOrigin.X + offset.X, _motionOrigin.Y + offset.Y);
                     return;
                 }
                 var motion = _currentMotion;
-                long time = _motionStarted + 400;
+                long time = _motionStarted + CardDuelAttackMotionPresentation.DurationMilliseconds;
                 EndAttackMotion();
                 StartBattleBurn(motion, time);
             }
