@@ -2197,8 +2197,8 @@ namespace Client.Scenes.Views
             foreach (var handCard in _handCards)
             {
                 bool hovered = handCard == _hoveredHandCard;
-                handCard.HoverRestExtension = hovered ? 8 : 0;
-                handCard.Location = new Point(handCard.Location.X, 8 - (hovered ? 8 : 0));
+                handCard.HoverRestExtension = hovered ? CardDuelLayout.HandHoverLift : 0;
+                handCard.Location = new Point(handCard.Location.X, CardDuelLayout.HandCardY - (hovered ? CardDuelLayout.HandHoverLift : 0));
                 _handPanel.Controls.Remove(handCard);
                 _handPanel.Controls.Add(handCard);
             }
