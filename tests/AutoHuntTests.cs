@@ -26,7 +26,7 @@ public class AutoHuntTests
     private static ClientUserItem Item(int info, int slot, int level = 1) =>
         new(Globals.ItemInfoList.Binding.First(x => x.Index == info), 1) { Slot = slot, Level = level };
 
-    /// <summary>A warrior at 50:50 out of town with auto-hunt on, a bag of <paramref name="bag"/>, and each packet sent so far cleared.</summary>
+    /// <summary>A warrior at 50:50 out of town with auto-hunt on, the server's pick-up radius of 1, a bag of <paramref name="bag"/>, and each packet sent so far cleared.</summary>
     private static GameScene Scene(params ClientUserItem[] bag)
     {
         Config.AutoHuntEnabled = true;
@@ -40,7 +40,7 @@ public class AutoHuntTests
         {
             ObjectID = 1, Name = "Kenji", Class = MirClass.Warrior, MapIndex = 1, Location = new Point(50, 50), CurrentHP = 100, CurrentMP = 100,
             AutoTime = TimeSpan.FromMinutes(5), InventorySize = Math.Max(1, bag.Length), Inventory = bag.ToList(),
-            Stats = new Stats { [Stat.Health] = 100, [Stat.Mana] = 100, [Stat.BagWeight] = 100, [Stat.WearWeight] = 100 },
+            Stats = new Stats { [Stat.Health] = 100, [Stat.Mana] = 100, [Stat.BagWeight] = 100, [Stat.WearWeight] = 100, [Stat.PickUpRadius] = 1 },
         });
         scene.User.InSafeZone = false;
         CEnvir.OutgoingPackets.Clear();
@@ -92,15 +92,18 @@ public class AutoHuntTests
     [InlineData(Rarity.Common, 3, true)]     // a common sword next to the user is picked up
     [InlineData(Rarity.Elite, 3, false)]     // below the minimum rarity it is left
     [InlineData(Rarity.Elite, 1, true)]      // a potion is picked up whatever the minimum
-    public void PickUpFollowsTheRarityFilterAndIsNotResentAtOnce(Rarity minimum, int info, bool picked)
+    [InlineData(Rarity.Common, 3, false, 0)] // with no pick-up radius the user walks onto it first
+    public void PickUpFollowsTheRarityFilterAndIsNotResentAtOnce(Rarity minimum, int info, bool picked, int radius = 1)
     {
         GameScene scene = Scene();
         try
         {
             Config.MinPickupRarity = minimum;
+            scene.User.Stats[Stat.PickUpRadius] = radius;
             Add(scene, 20, 51, 51, item: Item(info, 0));
             scene.AutoHuntManager.PickupItems();
             Assert.Equal(picked, Sent().OfType<C.PickUp>().Any());
+            Assert.Equal(radius == 0, scene.AutoHuntManager.CurrentPath?.Last().Location == new Point(51, 51));
             scene.AutoHuntManager.PickupItems();
             Assert.Empty(Sent());
         }
@@ -110,12 +113,14 @@ public class AutoHuntTests
     [Theory]
     [InlineData(5, true)]    // a superior ring beats the bag's cheapest item, which is dropped for it
     [InlineData(3, false)]   // a common sword of the same worth as the cheapest does not
-    public void AFullBagDropsItsLowestValueItemOnlyForABetterOne(int floorInfo, bool replaced)
+    [InlineData(3, true, 0)] // but it does when it beats the worn sword, which stays on
+    public void AFullBagDropsItsLowestValueItemOnlyForABetterOne(int floorInfo, bool replaced, int wornLevel = -1)
     {
         GameScene scene = Scene(Item(3, 0, level: 3), Item(2, 1, level: 1), Item(4, 2, level: 2));
         try
         {
             Config.AutoReplaceEnabled = true;
+            if (wornLevel >= 0) scene.Equipment[(int)EquipmentSlot.Weapon] = Item(3, (int)EquipmentSlot.Weapon, wornLevel);
             Add(scene, 20, 51, 50, item: Item(floorInfo, 0));
             scene.AutoHuntManager.PickupItems();
             List<Packet> sent = Sent();
@@ -142,6 +147,28 @@ public class AutoHuntTests
         finally
         {
             Config.AutoHPPotionEnabled = Config.AutoMPPotionEnabled = false;
+            Done(scene);
+        }
+    }
+
+    [Theory]
+    [InlineData(5, false)]   // within its 10 cells a wizard using skills stays where it is
+    [InlineData(12, true)]   // beyond them it walks to the target
+    public void ACasterUsingSkillsWalksOnlyWhenItsTargetIsOutOfRange(int distance, bool walks)
+    {
+        GameScene scene = Scene();
+        try
+        {
+            scene.User.Class = MirClass.Wizard;
+            Config.AutoSkillEnabled = true;
+            Add(scene, 10, 50 + distance, 50, monster: 1);
+            scene.AutoHuntManager.Update();
+            Assert.Equal(10u, scene.TargetObject?.ObjectID);
+            Assert.Equal(walks, scene.AutoHuntManager.CurrentPath != null);
+        }
+        finally
+        {
+            Config.AutoSkillEnabled = false;
             Done(scene);
         }
     }
@@ -216,6 +243,34 @@ public class AutoHuntTests
             scene.AutoHuntManager.Update();
             C.ItemMove move = Assert.Single(Sent().OfType<C.ItemMove>());
             Assert.Equal((GridType.Inventory, 2, GridType.Storage, 0), (move.FromGrid, move.FromSlot, move.ToGrid, move.ToSlot));
+        }
+        finally { Done(scene); }
+    }
+
+    [Fact]
+    public void ANewTownVisitLooksForTheShopAgain()
+    {
+        GameScene scene = Scene(Item(4, 0));
+        try
+        {
+            Config.AutoSellInCityEnabled = Config.AutoMoveToStorageInCityEnabled = Config.AutoSellRarityCommon = true;
+            scene.User.InSafeZone = true;
+            Add(scene, 30, 52, 50, npc: 10);     // Merchant
+            Add(scene, 31, 50, 52, npc: 11);     // Storekeeper
+            for (int i = 0; i < 3; i++) scene.AutoHuntManager.Update();
+            scene.AutoHuntManager.OnNPCDialogOpened(Globals.NPCPageList.Binding.First(x => x.Index == 20));
+            for (int i = 0; i < 2; i++) scene.AutoHuntManager.Update();
+            Assert.Equal(new[] { 30u, 31u }, Sent().OfType<C.NPCCall>().Select(x => x.ObjectID));
+            // The storekeeper answers with a page that isn't its Repair page, which ends the visit.
+            scene.AutoHuntManager.OnNPCDialogOpened(Globals.NPCPageList.Binding.First(x => x.Index == 20));
+            scene.AutoHuntManager.Update();
+
+            scene.User.InSafeZone = false;
+            scene.AutoHuntManager.Update();
+            scene.User.InSafeZone = true;
+            Sent();
+            for (int i = 0; i < 3; i++) scene.AutoHuntManager.Update();
+            Assert.Equal(30u, Assert.Single(Sent().OfType<C.NPCCall>()).ObjectID);
         }
         finally { Done(scene); }
     }

@@ -212,9 +212,9 @@ namespace Client.Models
                     }
                 }
 
-                // No new path is planned while one is pending, so an existing walk is never cut
-                // short here.
-                if (distance > 1)
+                // Out of attack range, a path to the target is planned; none is while one is pending,
+                // so an existing walk is never cut short here.
+                if (distance > attackRange)
                 {
                     if (CurrentPath == null || CurrentPath.Count == 0)
                         ChangeAutoFightLocation();
@@ -456,8 +456,7 @@ namespace Client.Models
             {
                 // When buying potions, a shop that stocks HP or MP goods is preferred; any general
                 // store is the fallback.
-                if (Config.AutoBuyPotionsInCityEnabled)
-                    _cityRoutineTargetNPC = FindNearestNPCForSellBuy(requireBuyableGoods: true);
+                _cityRoutineTargetNPC = Config.AutoBuyPotionsInCityEnabled ? FindNearestNPCForSellBuy(requireBuyableGoods: true) : null;
                 if (_cityRoutineTargetNPC == null)
                     _cityRoutineTargetNPC = FindNearestNPCForSellBuy(requireBuyableGoods: false);
                 // If no shop is found or it cannot be reached, selling is skipped and the routine
@@ -827,7 +826,7 @@ namespace Client.Models
             // A PickupRange of 0 means no distance limit.
             if (Config.PickupRange > 0 && distanceToItem > Config.PickupRange) return;
 
-            if (distanceToItem > 1)
+            if (distanceToItem > MapControl.User.Stats[Stat.PickUpRadius])
             {
                 // A pending path is left alone; a walk to the item is planned only when idle.
                 if (CurrentPath == null || CurrentPath.Count == 0)
@@ -869,13 +868,14 @@ namespace Client.Models
                         // has room.
                         if (!CanUseItemClass(nearestItem.Item) && IsInventoryFull())
                             return;
-                        if (IsBetterThanEquipped(nearestItem.Item, out ClientUserItem equippedItem))
+                        if (IsBetterThanEquipped(nearestItem.Item, out _))
                         {
-                            // When the bag is full and the floor item beats a worn piece, that
-                            // worn piece is dropped from the equipment grid instead of a bag item.
+                            // When the bag is full and the floor item beats a worn piece, the
+                            // weakest bag item is dropped to make room, even if it ranks above the
+                            // floor item; the worn piece stays on.
                             if (IsInventoryFull() && user.BagWeight + itemWeight <= bagLimit)
                             {
-                                CEnvir.Enqueue(new ItemDrop { Link = new CellLinkInfo { GridType = GridType.Equipment, Slot = equippedItem.Slot, Count = 1 } });
+                                DropInventoryItem(FindLowestValueInventoryItem());
                                 GameScene.Game.PickUpTime = CEnvir.Now.AddMilliseconds(500);
                                 return;
                             }
@@ -897,7 +897,7 @@ namespace Client.Models
                 }
 
                 CEnvir.Enqueue(new PickUp());
-                // PickUp has no target; it collects what lies under the user.
+                // PickUp has no target; it collects what lies within the user's PickUpRadius.
                 GameScene.Game.PickUpTime = CEnvir.Now.AddMilliseconds(250);
             }
         }
