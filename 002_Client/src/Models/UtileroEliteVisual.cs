@@ -160,11 +160,18 @@ internal static class UtileroEliteVisual
 
     internal static bool TryDrawShadow(NPCObject npc, float opacity)
     {
-        if (!TryLayout(npc, out _, out _))
+        if (!TryLayout(npc, out Rectangle sample, out RectangleF bounds) ||
+            !artwork.TryGetTexture(DataLibraryCatalog.UtileroStart + npc.BodyFrame - 9400, ImageType.Image, out _, out RenderTexture texture, out Rectangle? _))
             return false;
 
-        artwork.Draw(DataLibraryCatalog.UtileroStart + npc.BodyFrame - 9400, npc.DrawX, npc.DrawY, Color.White, true, opacity,
-            ImageType.Shadow, floatingOffset: 1f);
+        // The body at its own scale, in black, sheared to half height; its bottom row lies on the
+        // body's, so a source row y lands at bounds.Y + (bounds.Height + y × scale) / 2.
+        float scale = bounds.Height / sample.Height;
+        float originalOpacity = RenderingPipelineManager.GetOpacity();
+        RenderingPipelineManager.SetOpacity(opacity);
+        RenderingPipelineManager.DrawTexture(texture, sample, new System.Numerics.Matrix3x2(scale, 0F, -scale / 2F, scale / 2F,
+            bounds.X + bounds.Height / 2F, bounds.Y + bounds.Height / 2F), System.Numerics.Vector3.Zero, System.Numerics.Vector3.Zero, Color.Black);
+        RenderingPipelineManager.SetOpacity(originalOpacity);
         return true;
     }
 }
