@@ -58,6 +58,16 @@ public class ControlTests
     }
 
     [Fact]
+    public void TabButtonsNarrowAlikeWhenTheirCaptionsOverflowTheRow()
+    {
+        var tabs = new DXTabControl { Size = new Size(200, 100) };
+        for (int i = 0; i < 5; i++) new DXTab { Parent = tabs, TabButton = { Label = { Text = "Auto Skills" } } };
+        DXButton last = tabs.Tabs.Last().TabButton;
+        Assert.InRange(last.Location.X + last.Size.Width, 150, 200);
+        Assert.Single(tabs.Tabs.Select(x => x.TabButton.Size.Width).Distinct());
+    }
+
+    [Fact]
     public void MessageBoxWrapsAt380PixelsBlocksTheSceneAndClosesOnOK()
     {
         var scene = new DXControl { Size = new Size(1024, 768) };

@@ -32,14 +32,15 @@ namespace Client.Controls
             UpdateTabs();
         }
 
-        /// <summary>Buttons side by side, each as wide as its caption; pages fill the rest.</summary>
+        /// <summary>Buttons side by side, each as wide as its caption, narrowed alike when the row is wider than the control; pages fill the rest.</summary>
         public void UpdateTabs()
         {
-            int x = 0;
+            int x = 0, captions = Tabs.Sum(tab => Math.Max(40, TextRendererWidth(tab.TabButton.Label) + 16)), room = Math.Max(0, Size.Width - Tabs.Length);
             foreach (DXTab tab in Tabs)
             {
                 DXButton button = tab.TabButton;
                 int width = Math.Max(40, TextRendererWidth(button.Label) + 16);
+                if (captions > room) width = width * room / captions;
                 button.Location = new Point(x, 0);
                 button.Size = new Size(width, TabHeight);
                 button.BackColour = tab == SelectedTab ? Color.FromArgb(96, 76, 46) : Color.FromArgb(40, 32, 22);
