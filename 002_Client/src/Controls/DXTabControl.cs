@@ -35,12 +35,14 @@ namespace Client.Controls
         /// <summary>Buttons side by side, each as wide as its caption, narrowed alike when the row is wider than the control; pages fill the rest.</summary>
         public void UpdateTabs()
         {
-            int x = 0, captions = Tabs.Sum(tab => Math.Max(40, TextRendererWidth(tab.TabButton.Label) + 16)), room = Math.Max(0, Size.Width - Tabs.Length);
-            foreach (DXTab tab in Tabs)
+            DXTab[] tabs = Tabs;
+            int[] widths = tabs.Select(tab => Math.Max(40, TextRendererWidth(tab.TabButton.Label) + 16)).ToArray();
+            int x = 0, captions = widths.Sum(), room = Math.Max(0, Size.Width - tabs.Length);
+            for (int i = 0; i < tabs.Length; i++)
             {
+                DXTab tab = tabs[i];
                 DXButton button = tab.TabButton;
-                int width = Math.Max(40, TextRendererWidth(button.Label) + 16);
-                if (captions > room) width = width * room / captions;
+                int width = captions > room ? widths[i] * room / captions : widths[i];
                 button.Location = new Point(x, 0);
                 button.Size = new Size(width, TabHeight);
                 button.BackColour = tab == SelectedTab ? Color.FromArgb(96, 76, 46) : Color.FromArgb(40, 32, 22);
